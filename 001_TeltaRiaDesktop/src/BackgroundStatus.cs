@@ -1,0 +1,6 @@
+namespace TeltaRia.Desktop;
+
+/// <summary>
+/// Optimized defaults to false when unspecified.
+/// </summary>
+internal sealed record BackgroundStatus(BackgroundState State, string Message, bool Optimized = false);
