@@ -91,6 +91,24 @@ internal sealed record AppSettings(
     }
 
     /// <summary>
+    /// Writes a temporary copy and swaps it in, keeping the old file as a GUID-named backup until
+    /// the swap has finished, so an interrupted save leaves a file or a backup that Load recovers.
+    /// </summary>
+    public void Save(string? filePath = null)
+    {
+        filePath = Path.GetFullPath(filePath ?? FilePath);
+        lock (FileGate(filePath))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
+            var temporary = $"{filePath}.{Guid.NewGuid():N}.tmp";
+            File.WriteAllText(temporary, JsonSerializer.Serialize(this, JsonOptions));
+            if (File.Exists(filePath)) File.Replace(temporary, filePath, $"{filePath}.{Guid.NewGuid():N}.backup");
+            else File.Move(temporary, filePath);
+            foreach (var backup in RecoveryBackups(filePath).ToArray()) File.Delete(backup);
+        }
+    }
+
+    /// <summary>
     /// FileShare.Delete lets another process replace or delete the file while it is being read.
     /// </summary>
     internal static FileStream OpenSettingsRead(string filePath) => new(
@@ -261,3 +279,16 @@ internal static class CameraLensExtensions
     public static string Label(this CameraLens value) => value == CameraLens.Front ? "Front camera" : "Back camera";
     public static string ProtocolValue(this CameraLens value) => value == CameraLens.Front ? "front" : "back";
 }
+
+internal enum StreamResolution { Sd480, Hd720, FullHd1080, UltraHd4K }
+
+// The numeric value is the frame rate itself.
+internal enum StreamFrameRate { Fps24 = 24, Fps30 = 30, Fps60 = 60 }
+
+internal enum CameraLens { Front, Back }
+
+internal enum CameraFormatMode { Automatic, Standard, Compatibility }
+
+internal enum ZoomMode { Crop, Phone }
+
+internal enum AppAppearance { Auto, Light, Dark }

@@ -12,3 +12,10 @@ internal sealed class BackgroundClock : IBackgroundClock
 
     public TimeSpan Elapsed(long earlier, long later) => Stopwatch.GetElapsedTime(earlier, later);
 }
+
+internal interface IBackgroundClock
+{
+    long Timestamp { get; }
+
+    TimeSpan Elapsed(long earlier, long later);
+}

@@ -140,3 +140,12 @@ internal sealed record BackgroundSettingsActions(
     Func<bool>? CanRetry = null,
     Func<string?>? PhoneUnavailableReason = null,
     ProcessingDebugActions? Diagnostics = null);
+
+internal enum BackgroundQuality { Balanced, High }
+
+internal enum BackgroundProcessing { Computer, Phone }
+
+// Stored as numbers and indexed by the processor combo, so the values are fixed.
+internal enum BackgroundProcessor { Automatic = 0, Gpu = 1, Cpu = 2, Legacy = 3 }
+
+internal enum BackgroundState { Off, WaitingForStream, Preparing, Active, Recovering, Failed }

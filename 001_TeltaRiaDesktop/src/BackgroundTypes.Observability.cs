@@ -79,3 +79,23 @@ internal sealed record ProcessingDebugSample(
     int? FailureHResult = null,
     bool? PhoneSupported = null,
     PhoneBackgroundDiagnostics? PhoneDiagnostics = null);
+
+internal enum ProcessingDebugKind { Settings, CaptureRequest, Phone, PhoneState, Inference, Anomaly, ManualOutput, OutputFrame, Process, Failure }
+
+internal enum ProcessingDebugStage { EngineSetup, Inference, Refinement, Output, PhoneCapability, ProcessSampling }
+
+internal enum ProcessingDebugFailure { Unknown, MissingFile, MissingNativeLibrary, InvalidData, Unauthorized, Canceled, NativeRuntime, Io, PhoneUnsupported }
+
+internal enum ProcessingDebugDecision { FreshMask, SceneBridge, InputGapHold, Safety, SafeBackground, PhoneHeld, PhoneSafeBackground }
+
+internal enum ProcessingDebugProvider { Cpu, Gpu, DirectML, Direct3D11, OpenCV }
+
+// Zero is a healthy mask: a held phone frame reports it as a literal 0.
+internal enum ProcessingDebugReason { MaskHealthy, MaskStale, MaskMissing, InputGapHold, Interrupted, Paused, ModeNeedsCamera, NoBackgroundSelected, UnavailableSafety, PreparingSafety, PhoneCatchingUp, PhoneWaiting, Failure }
+
+// None means the capture is still running.
+internal enum ProcessingDebugStop { None, Manual, Automatic, ByteLimit, WriteFailure, Shutdown }
+
+internal sealed record ProcessingDebugActions(Func<ProcessingDebugState> Read, Action Start, Action Stop, Action OpenFolder);
+
+internal sealed record ProcessingDebugState(bool Running, bool Finishing, int RemainingSeconds, bool Failed, bool CanOpenFolder, bool HasCapture);

@@ -61,3 +61,11 @@ internal static class CaptureModes
             }
         };
 }
+
+internal enum CaptureMode { Performance, Balanced, Quality }
+
+internal sealed record ResolutionChoice(StreamResolution Value, string Label);
+
+internal sealed record FrameRateChoice(StreamFrameRate Value, string Label);
+
+internal sealed record CameraChoice(CameraLens Value, string Label);

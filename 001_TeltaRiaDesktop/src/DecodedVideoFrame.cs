@@ -19,3 +19,11 @@ internal sealed record DecodedVideoFrame(
     long DecodedAt = 0,
     long SourceGeneration = 0,
     bool SourceMetadataKnown = true);
+
+internal interface IH264FrameDecoder : IDisposable
+{
+    void Reset();
+
+    IReadOnlyList<DecodedVideoFrame> Decode(byte[] accessUnit, long sequence, long capturedAtNanos,
+        int rotationDegrees, bool keyFrame);
+}

@@ -31,3 +31,8 @@ internal sealed record DesktopPalette(Color Canvas, Color Surface, Color Input, 
     internal static DesktopPalette For(AppAppearance appearance) =>
         appearance == AppAppearance.Dark ? Dark : Light;
 }
+
+internal interface ISettingsThemeControl
+{
+    void ApplyPalette(DesktopPalette palette);
+}

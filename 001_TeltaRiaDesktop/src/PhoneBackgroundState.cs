@@ -83,3 +83,17 @@ internal sealed record PhoneBackgroundDiagnostics
 
 internal sealed record PhoneBackgroundFrame(long SessionToken, long Revision,
     long CaptureGeneration, bool Enabled, bool Composed, bool Safe);
+
+internal sealed record PhoneBackgroundView(double CropZoom, double FocusX, double FocusY, int ManualRotation);
+
+internal interface IPhoneBackgroundTransport
+{
+    Task<PhoneBackgroundState> ClaimAsync(Guid sessionId, CancellationToken cancellation);
+
+    Task UploadAsync(Guid sessionId, string hash, byte[] image, CancellationToken cancellation);
+
+    Task<PhoneBackgroundState> ConfigureAsync(Guid sessionId, long revision, bool enabled, string? hash,
+        PhoneBackgroundView view, CancellationToken cancellation);
+
+    Task<PhoneBackgroundState> ReadAsync(Guid sessionId, CancellationToken cancellation);
+}

@@ -77,7 +77,7 @@ internal static class PhoneDiscovery
         {
             ordered = candidates.Values.Take(MaxCandidates).ToArray();
         }
-        using var http = new HttpClient(handler ?? new SocketsHttpHandler
+        using var http = new HttpClient(handler ?? new HttpClientHandler
         {
             UseProxy = false,
             AllowAutoRedirect = false,
@@ -175,7 +175,7 @@ internal static class PhoneDiscovery
                 return null;
             }
 
-            await using var stream = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
+            using var stream = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
             // One byte more than the limit is read, so a body of exactly 4096 bytes is accepted
             // while 4097 or more is detected and refused.
             var buffer = new byte[MaxHealthBytes + 1];

@@ -78,8 +78,8 @@ public sealed class Nv12Resampler
 
         // Bars use blackLevel for luma and 128, neutral chroma, for the interleaved U,V plane.
         // This fill runs before Apply, which overwrites only the centered draw area.
-        Array.Fill(target, blackLevel, 0, targetWidth * targetHeight);
-        Array.Fill(target, (byte)128, targetWidth * targetHeight, targetWidth * targetHeight / 2);
+        target.AsSpan(0, targetWidth * targetHeight).Fill(blackLevel);
+        target.AsSpan(targetWidth * targetHeight, targetWidth * targetHeight / 2).Fill(128);
         luma.Apply(source, target, top * targetWidth + left, targetWidth);
         chroma!.Apply(source, target, targetWidth * targetHeight + (top / 2) * targetWidth + left, targetWidth);
     }
@@ -90,8 +90,8 @@ public sealed class Nv12Resampler
     {
         // The constructor validates the buffer lengths, so these unchecked reads stay inside both
         // arrays.
-        ref byte bits = ref MemoryMarshal.GetArrayDataReference(source);
-        ref byte output = ref MemoryMarshal.GetArrayDataReference(target);
+        ref byte bits = ref MemoryMarshal.GetReference(source.AsSpan());
+        ref byte output = ref MemoryMarshal.GetReference(target.AsSpan());
         for (var targetRow = 0; targetRow < targetHeight; ++targetRow)
         {
             var source0 = targetRow * 2 * width;
@@ -230,10 +230,10 @@ public sealed class Nv12Resampler
         {
             // Cached rows belong to the previous frame's source, so they are invalidated on every
             // call.
-            Array.Fill(cachedRows, -1);
+            cachedRows.AsSpan().Fill(-1);
             for (var outputRow = 0; outputRow < rows; ++outputRow)
             {
-                Array.Clear(accumulated);
+                Array.Clear(accumulated, 0, accumulated.Length);
                 for (var tap = vertical.Starts[outputRow]; tap < vertical.Starts[outputRow + 1]; ++tap)
                 {
                     var sourceRow = vertical.Offsets[tap];
@@ -270,7 +270,7 @@ public sealed class Nv12Resampler
                         ? (rows - 1 - outputRow) * components
                         : (columns - 1) * targetStride + outputRow * components);
                     var lineStep = transposedRotation == 90 ? targetStride : -targetStride;
-                    ref var value = ref MemoryMarshal.GetArrayDataReference(target);
+                    ref var value = ref MemoryMarshal.GetReference(target.AsSpan());
                     for (var column = 0; column < columns; ++column)
                     {
                         // Horizontal values carry 8 fraction bits and vertical weights carry 14,
@@ -286,14 +286,14 @@ public sealed class Nv12Resampler
                 var index = 0;
                 if (Vector.IsHardwareAccelerated)
                 {
-                    var rounding = new Vector<int>(1 << 21);
+                    var rounding = new Vector<int>(1 << 21); var shift = new Vector<int>(1 << 22);
                     const int vectors = 4;
                     for (var width = Vector<int>.Count; index <= rowLength - width * vectors; index += width * vectors)
                     {
-                        var first = new Vector<int>(accumulated, index) + rounding >> 22;
-                        var second = new Vector<int>(accumulated, index + width) + rounding >> 22;
-                        var third = new Vector<int>(accumulated, index + width * 2) + rounding >> 22;
-                        var fourth = new Vector<int>(accumulated, index + width * 3) + rounding >> 22;
+                        var first = (new Vector<int>(accumulated, index) + rounding) / shift;
+                        var second = (new Vector<int>(accumulated, index + width) + rounding) / shift;
+                        var third = (new Vector<int>(accumulated, index + width * 2) + rounding) / shift;
+                        var fourth = (new Vector<int>(accumulated, index + width * 3) + rounding) / shift;
                         // Narrow keeps the low bits of each lane. It is correct only because
                         // weights that sum to One keep every result within 0..255.
                         Vector.Narrow(Vector.Narrow(Vector.AsVectorUInt32(first), Vector.AsVectorUInt32(second)),
@@ -308,8 +308,8 @@ public sealed class Nv12Resampler
 
         private void FilterRow(byte[] source, int sourceRow, int output)
         {
-            ref var bits = ref MemoryMarshal.GetArrayDataReference(source);
-            ref var cacheValue = ref MemoryMarshal.GetArrayDataReference(cache);
+            ref var bits = ref MemoryMarshal.GetReference(source.AsSpan());
+            ref var cacheValue = ref MemoryMarshal.GetReference(cache.AsSpan());
             var bilinear = horizontal.Bilinear;
             if (bilinear != null)
             {
@@ -330,8 +330,8 @@ public sealed class Nv12Resampler
                 return;
             }
 
-            ref var offsets = ref MemoryMarshal.GetArrayDataReference(horizontal.Offsets);
-            ref var weights = ref MemoryMarshal.GetArrayDataReference(horizontal.Weights);
+            ref var offsets = ref MemoryMarshal.GetReference(horizontal.Offsets.AsSpan());
+            ref var weights = ref MemoryMarshal.GetReference(horizontal.Weights.AsSpan());
             for (var column = 0; column < columns; ++column)
             {
                 var value = 0;
