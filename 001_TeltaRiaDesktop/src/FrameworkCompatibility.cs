@@ -1,8 +1,9 @@
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace TeltaRia.Desktop;
 
-// The few .NET 5+ static members that the code calls and that net48 and Polyfill lack.
+// The few .NET 5+ members that the code calls and that net48 and Polyfill lack.
 internal static class FrameworkCompatibility
 {
     extension(double)
@@ -40,4 +41,44 @@ internal static class FrameworkCompatibility
             return System.Text.Encoding.UTF8.GetString(bytes);
         }
     }
+
+    extension(Control control)
+    {
+        /// <summary>
+        /// Control.InvokeAsync of .NET 9: runs the action on the control's thread and completes
+        /// with its outcome.
+        /// </summary>
+        public Task InvokeAsync(Action action)
+        {
+            var completion = new TaskCompletionSource();
+            control.BeginInvoke(new Action(() =>
+            {
+                try { action(); completion.SetResult(); }
+                catch (Exception exception) { completion.SetException(exception); }
+            }));
+            return completion.Task;
+        }
+
+        /// <summary>
+        /// DeviceDpi where the runtime has it; Mono's WinForms lacks it and draws at the screen's
+        /// DPI.
+        /// </summary>
+        public int Dpi
+        {
+            get
+            {
+                try { return DeviceDpiOf(control); }
+                catch (MissingMethodException) { return ScreenDpi.Value; }
+            }
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int DeviceDpiOf(Control control) => control.DeviceDpi;
+
+    private static readonly Lazy<int> ScreenDpi = new(() =>
+    {
+        try { using var graphics = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(graphics.DpiX); }
+        catch (Exception) { return 96; }
+    });
 }

@@ -193,7 +193,7 @@ internal static class SettingsLayout
             using var pen = new Pen(primary ? fill : palette.Border);
             // The radius is 6 pixels at 96 DPI and 9 at 144, limited to half the shorter side so
             // the corners never overlap.
-            var radius = Math.Min((int)(6 * DeviceDpi / 96F), Math.Min(bounds.Width, bounds.Height) / 2);
+            var radius = Math.Min((int)(6 * this.Dpi / 96F), Math.Min(bounds.Width, bounds.Height) / 2);
             GraphicsExtensions.FillRoundedRectangle(graphics, background, bounds, radius);
             GraphicsExtensions.DrawRoundedRectangle(graphics, pen, bounds, radius);
             TextRenderer.DrawText(
@@ -259,7 +259,7 @@ internal sealed class SettingsTabs : TabControl, ISettingsThemeControl
             using var graphics = Graphics.FromHwnd(Handle);
             PaintHeader(graphics);
         }
-        else if ((message.Msg is Print or PrintClient) && message.WParam != nint.Zero)
+        else if ((message.Msg is Print or PrintClient) && message.WParam != IntPtr.Zero)
         {
             using var graphics = Graphics.FromHdc(message.WParam);
             PaintHeader(graphics);
@@ -305,7 +305,7 @@ internal sealed class SettingsTabs : TabControl, ISettingsThemeControl
         {
             // The accent underline is 3 pixels at 96 DPI, inset 10 pixels from each tab edge and 2
             // pixels above the bottom.
-            using var active = new Pen(palette.Accent, 3 * DeviceDpi / 96F);
+            using var active = new Pen(palette.Accent, 3 * this.Dpi / 96F);
             graphics.DrawLine(active, bounds.Left + 10, bounds.Bottom - 2, bounds.Right - 10, bounds.Bottom - 2);
             if (Focused && ShowFocusCues)
             {
@@ -349,13 +349,13 @@ internal sealed class SettingsCheckBox : CheckBox, ISettingsThemeControl
         e.Graphics.Clear(Parent?.BackColor ?? palette.Surface);
         // The box is 14 pixels at 96 DPI and 21 at 144, never below 12. It starts at x 1 and is
         // centred vertically.
-        var glyph = Math.Max(12, (int)Math.Round(14 * DeviceDpi / 96F));
+        var glyph = Math.Max(12, (int)Math.Round(14 * this.Dpi / 96F));
         var box = new Rectangle(1, (Height - glyph) / 2, glyph, glyph);
         using var border = new Pen(Enabled && Checked ? palette.Accent : palette.Secondary);
         e.Graphics.DrawRectangle(border, box);
         if (Checked)
         {
-            using var mark = new Pen(Enabled ? palette.Accent : palette.Secondary, Math.Max(1.5F, 2 * DeviceDpi / 96F));
+            using var mark = new Pen(Enabled ? palette.Accent : palette.Secondary, Math.Max(1.5F, 2 * this.Dpi / 96F));
             // The check mark points are fractions of the glyph size, so the mark scales with DPI.
             e.Graphics.DrawLines(
                 mark,
@@ -368,7 +368,7 @@ internal sealed class SettingsCheckBox : CheckBox, ISettingsThemeControl
 
         // The label starts after the glyph plus a 6-pixel gap at 96 DPI. The width is kept at
         // least 1 so a narrow control never yields a negative rectangle.
-        var text = new Rectangle(glyph + (int)(6 * DeviceDpi / 96F), 0, Math.Max(1, Width - glyph - (int)(6 * DeviceDpi / 96F)), Height);
+        var text = new Rectangle(glyph + (int)(6 * this.Dpi / 96F), 0, Math.Max(1, Width - glyph - (int)(6 * this.Dpi / 96F)), Height);
         var foreground = Enabled ? palette.Text : palette.Secondary;
         TextRenderer.DrawText(e.Graphics, Text, Font, text, foreground, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
         if (Focused && ShowFocusCues)
@@ -411,7 +411,7 @@ internal sealed class SettingsRadioButton : RadioButton, ISettingsThemeControl
         e.Graphics.Clear(Parent?.BackColor ?? palette.Surface);
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         // The circle is 12 pixels at 96 DPI, never below 10.
-        var glyph = Math.Max(10, (int)Math.Round(12 * DeviceDpi / 96F));
+        var glyph = Math.Max(10, (int)Math.Round(12 * this.Dpi / 96F));
         var circle = new Rectangle(1, (Height - glyph) / 2, glyph, glyph);
         var foreground = Enabled ? palette.Text : palette.Secondary;
         using var ring = new Pen(Enabled && Checked ? palette.Accent : palette.Secondary);
@@ -420,12 +420,12 @@ internal sealed class SettingsRadioButton : RadioButton, ISettingsThemeControl
         {
             // Integer division truncates, so the dot inset is 3 pixels at 96 DPI and 4 at 144 (432
             // / 96).
-            circle.Inflate(-3 * DeviceDpi / 96, -3 * DeviceDpi / 96);
+            circle.Inflate(-3 * this.Dpi / 96, -3 * this.Dpi / 96);
             using var dot = new SolidBrush(Enabled ? palette.Accent : palette.Secondary);
             e.Graphics.FillEllipse(dot, circle);
         }
 
-        var text = new Rectangle(glyph + (int)(6 * DeviceDpi / 96F), 0, Width - glyph - (int)(6 * DeviceDpi / 96F), Height);
+        var text = new Rectangle(glyph + (int)(6 * this.Dpi / 96F), 0, Width - glyph - (int)(6 * this.Dpi / 96F), Height);
         TextRenderer.DrawText(e.Graphics, Text, Font, text, foreground, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
         if (Focused && ShowFocusCues)
         {
@@ -551,7 +551,7 @@ internal sealed class SettingsComboBox : ComboBox, ISettingsThemeControl
             using var graphics = Graphics.FromHwnd(Handle);
             PaintBorderAndArrow(graphics);
         }
-        else if ((message.Msg is Print or PrintClient) && message.WParam != nint.Zero)
+        else if ((message.Msg is Print or PrintClient) && message.WParam != IntPtr.Zero)
         {
             using var graphics = Graphics.FromHdc(message.WParam);
             PaintBorderAndArrow(graphics);
@@ -567,12 +567,12 @@ internal sealed class SettingsComboBox : ComboBox, ISettingsThemeControl
 
         // At 96 DPI the button is 21 pixels wide, and at 144 DPI it is 32. It is capped at Width -
         // 2 so it stays inside the 1-pixel border.
-        var buttonWidth = Math.Min(Width - 2, (int)Math.Round(21 * DeviceDpi / 96F));
+        var buttonWidth = Math.Min(Width - 2, (int)Math.Round(21 * this.Dpi / 96F));
         var button = new Rectangle(Width - buttonWidth - 1, 1, buttonWidth, Height - 2);
         using var background = new SolidBrush(palette.Input);
         // A band this wide along every edge, plus the whole button area, is filled with Input to
         // hide the native border and arrow. It is 3 pixels at 96 DPI and never less than 2.
-        var clearance = Math.Max(2, (int)Math.Round(3 * DeviceDpi / 96F));
+        var clearance = Math.Max(2, (int)Math.Round(3 * this.Dpi / 96F));
         graphics.FillRectangle(background, 0, 0, Width, clearance);
         graphics.FillRectangle(background, 0, Height - clearance, Width, clearance);
         graphics.FillRectangle(background, 0, 0, clearance, Height);
@@ -581,7 +581,7 @@ internal sealed class SettingsComboBox : ComboBox, ISettingsThemeControl
         using var border = new Pen(Focused ? palette.Accent : palette.Border);
         graphics.DrawRectangle(border, 0, 0, Width - 1, Height - 1);
         var center = new Point(button.Left + button.Width / 2, button.Top + button.Height / 2);
-        var size = Math.Max(3, (int)Math.Round(3 * DeviceDpi / 96F));
+        var size = Math.Max(3, (int)Math.Round(3 * this.Dpi / 96F));
         using var arrow = new SolidBrush(Enabled ? palette.Text : palette.Secondary);
         // The triangle is 2 × size wide and size tall. At 96 DPI it is 6 × 3 pixels, centred in
         // the button.
