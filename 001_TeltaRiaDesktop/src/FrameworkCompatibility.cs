@@ -81,4 +81,9 @@ internal static class FrameworkCompatibility
         try { using var graphics = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(graphics.DpiX); }
         catch (Exception) { return 96; }
     });
+
+    extension(Task task)
+    {
+        public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+    }
 }

@@ -194,7 +194,7 @@ internal sealed partial class MainForm
         }
         var startHidden = Environment.GetCommandLineArgs()
             .Contains("--tray", StringComparer.OrdinalIgnoreCase);
-        CheckCameraSetupAsync(firstCheck: true, startHidden: startHidden);
+        CheckCameraSetupAsync(automatic: true, startInTray: startHidden);
         if (!startHidden)
         {
             AutoDiscoverAsync();

@@ -4,13 +4,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Drawing.Drawing2D;
 using System.Diagnostics.CodeAnalysis;
-using TeltaRia.Drivers;
-using TeltaRia.Desktop.Security;
-using TeltaRia.Native.Security;
-using TeltaRia.Vision;
-using TeltaRia.Vision.Cropping;
 using TeltaRia.Video;
-using TeltaRia.Video.Animated;
 namespace TeltaRia.Desktop;
 internal sealed partial class MainForm : Form
 {
@@ -37,7 +31,7 @@ internal sealed partial class MainForm : Form
 
         ConfigurePicker(resolutionInput);resolutionInput.Items.AddRange(Enum.GetValues<StreamResolution>().Select(value=>new ResolutionChoice(value,value.Label())).Cast<object>().ToArray());resolutionInput.DisplayMember=nameof(ResolutionChoice.Label);
         ConfigurePicker(frameRateInput);frameRateInput.Items.AddRange(Enum.GetValues<StreamFrameRate>().Select(value=>new FrameRateChoice(value,value.Label())).Cast<object>().ToArray());frameRateInput.DisplayMember=nameof(FrameRateChoice.Label);
-        resolutionInput.SelectedIndexChanged+=(_,_)=>OnCaptureSettingsChanged();frameRateInput.SelectedIndexChanged+=(_,_)=>OnCaptureSettingsChanged();
+        resolutionInput.SelectedIndexChanged+=(_,_)=>CaptureSelectionChanged();frameRateInput.SelectedIndexChanged+=(_,_)=>CaptureSelectionChanged();
 
         var modeTabs=Grid(3,1);modeTabs.AccessibleName="Capture mode";
         // Every tab except Quality gets a 3px right gap, so the spacing only falls between tabs
@@ -50,17 +44,16 @@ internal sealed partial class MainForm : Form
         var advanced=new ContextMenuStrip();advanced.Opening+=(_,e)=>advanced!.Visible=advancedCaptureButton.Visible;
         // A fresh ResolutionChoice is built here, so the selection only lands if it compares equal
         // to the matching item added to resolutionInput. Setting SelectedItem raises
-        // OnCaptureSettingsChanged, and ApplyCaptureChoice then applies the choice at once instead
+        // CaptureSelectionChanged, and ApplyCaptureChoice then applies the choice at once instead
         // of waiting for the Apply button. Each item adds its own Opening handler, so the check
-        // marks are refreshed from selectedResolution every time the menu opens.
-        var advancedResolution=new ToolStripMenuItem("Resolution");foreach(var choice in Enum.GetValues<StreamResolution>()){var resolution=choice;var item=new ToolStripMenuItem(resolution.Label(),null,(_,_)=>{resolutionInput.SelectedItem=Enum.GetValues<StreamResolution>().Select(value=>new ResolutionChoice(value,value.Label())).First(candidate=>candidate.Resolution==resolution);ApplyCaptureChoice();});advanced.Opening+=(_,_)=>item.Checked=selectedResolution==resolution;advancedResolution.DropDownItems.Add(item);}
+        // marks are refreshed from SelectedResolution every time the menu opens.
+        var advancedResolution=new ToolStripMenuItem("Resolution");foreach(var choice in Enum.GetValues<StreamResolution>()){var resolution=choice;var item=new ToolStripMenuItem(resolution.Label(),null,(_,_)=>{resolutionInput.SelectedItem=Enum.GetValues<StreamResolution>().Select(value=>new ResolutionChoice(value,value.Label())).First(candidate=>candidate.Value==resolution);ApplyCaptureChoice();});advanced.Opening+=(_,_)=>item.Checked=SelectedResolution==resolution;advancedResolution.DropDownItems.Add(item);}
         // Same pattern as the resolution items: selection relies on FrameRateChoice equality,
-        // applies immediately, and the check marks follow selectedFrameRate on each open.
-        var advancedRate=new ToolStripMenuItem("Frame rate target");foreach(var rate in Enum.GetValues<StreamFrameRate>()){var frameRate=rate;var item=new ToolStripMenuItem(rate.Label(),null,(_,_)=>{frameRateInput.SelectedItem=Enum.GetValues<StreamFrameRate>().Select(value=>new FrameRateChoice(value,value.Label())).First(candidate=>candidate.FrameRate==frameRate);ApplyCaptureChoice();});advanced.Opening+=(_,_)=>item.Checked=selectedFrameRate==frameRate;advancedRate.DropDownItems.Add(item);}
-        var advancedFormat=new ToolStripMenuItem("Camera format");((ToolStrip)advancedFormat.DropDown).ShowItemToolTips=true;foreach(var mode in Enum.GetValues<CameraFormatMode>()){var format=mode;var item=new ToolStripMenuItem(format.Label(),null,(_,_)=>SelectCameraFormat(format)){ToolTipText=format.Summary()};advanced.Opening+=(_,_)=>item.Checked=selectedCameraFormat==format;advancedFormat.DropDownItems.Add(item);}
-        // The label is recomputed on every open. It prefers the live cameraFormat, then the
-        // pending one, and shows "unavailable" when both are null.
-        var formatState=new ToolStripMenuItem{Enabled=false};advanced.Opening+=(_,_)=>{formatState!.Text=$"Camera format: {cameraFormat?.Summary()??Pending?.CameraFormat.Summary() ?? "unavailable"}";};advancedFormat.DropDownItems.Add(new ToolStripSeparator());advancedFormat.DropDownItems.Add(formatState);
+        // applies immediately, and the check marks follow SelectedFrameRate on each open.
+        var advancedRate=new ToolStripMenuItem("Frame rate target");foreach(var rate in Enum.GetValues<StreamFrameRate>()){var frameRate=rate;var item=new ToolStripMenuItem(rate.Label(),null,(_,_)=>{frameRateInput.SelectedItem=Enum.GetValues<StreamFrameRate>().Select(value=>new FrameRateChoice(value,value.Label())).First(candidate=>candidate.Value==frameRate);ApplyCaptureChoice();});advanced.Opening+=(_,_)=>item.Checked=SelectedFrameRate==frameRate;advancedRate.DropDownItems.Add(item);}
+        var advancedFormat=new ToolStripMenuItem("Camera format");((ToolStrip)advancedFormat.DropDown).ShowItemToolTips=true;foreach(var mode in Enum.GetValues<CameraFormatMode>()){var format=mode;var item=new ToolStripMenuItem(format.Label(),null,(_,_)=>SelectCameraFormat(format)){ToolTipText=format.Summary()};advanced.Opening+=(_,_)=>item.Checked=SelectedCameraFormat==format;advancedFormat.DropDownItems.Add(item);}
+        // The label is recomputed on every open from the formats currently offered.
+        var formatState=new ToolStripMenuItem{Enabled=false};advanced.Opening+=(_,_)=>{formatState!.Text=$"Camera format: {CameraFormatState()}";};advancedFormat.DropDownItems.Add(new ToolStripSeparator());advancedFormat.DropDownItems.Add(formatState);
         advanced.Items.Add(advancedResolution);advanced.Items.Add(advancedRate);advanced.Items.Add(advancedFormat);
         // Assigning a ContextMenuStrip does not make the button own it, so the menu is disposed
         // explicitly with the button. A left click also opens it, at the button's top-left corner,
@@ -69,10 +62,10 @@ internal sealed partial class MainForm : Form
         deviceToolTip.SetToolTip(captureModeHint,"Capture changes apply automatically while connected. The phone may use a lower supported resolution or frame rate.");
 
         ConfigurePicker(cameraInput);cameraInput.Items.AddRange(Enum.GetValues<CameraLens>().Select(value=>new CameraChoice(value,value.Label())).Cast<object>().ToArray());cameraInput.DisplayMember=nameof(CameraChoice.Label);
-        cameraInput.SelectedIndexChanged+=(_,_)=>OnCaptureSettingsChanged();
+        cameraInput.SelectedIndexChanged+=(_,_)=>CaptureSelectionChanged();
         // Only the button that becomes checked writes the selection, so the partner being
         // unchecked does not overwrite it. The new CameraChoice must compare equal to a list item.
-        // One selection change runs OnCaptureSettingsChanged first and then CameraChanged, in
+        // One selection change runs CaptureSelectionChanged first and then CameraChanged, in
         // subscription order. Front gets the 3px gap, which separates the two tabs only when it
         // comes first.
         cameraInput.SelectedIndexChanged+=CameraChanged;var cameraRow=Columns(33,67);var cameraLabel=Copy("Camera",9.5f,Muted,false);cameraLabel.TextAlign=ContentAlignment.MiddleLeft;cameraRow.Controls.Add(cameraLabel,0,0);var cameraTabs=Grid(2,1);cameraTabs.AccessibleName="Phone camera";cameraTabs.Dock=DockStyle.None;cameraTabs.Anchor=AnchorStyles.Left|AnchorStyles.Right;cameraTabs.Height=34;foreach(var lens in Enum.GetValues<CameraLens>()){var button=new SegmentButton{Text=lens.ToString(),Dock=DockStyle.Fill,Margin=new(0,0,lens==CameraLens.Front?3:0,0)};button.AccessibleName=lens.Label();button.CheckedChanged+=(_,_)=>{if(button.Checked)cameraInput.SelectedItem=new CameraChoice(lens,lens.Label());};deviceToolTip.SetToolTip(button,"Switch between the front and back camera (Alt+E).");cameraButtons.Add(lens,button);cameraTabs.Controls.Add(button);}cameraRow.Controls.Add(cameraTabs,1,0);
@@ -120,6 +113,8 @@ internal sealed partial class MainForm : Form
         // be shown later.
         var telemetry=Columns(37,63);telemetry.AccessibleName="Live stream statistics";telemetry.Visible=false;streamTelemetry=telemetry;connectionRail.Dock=DockStyle.Fill;connectionRail.Margin=Padding.Empty;
         telemetry.Controls.Add(connectionRail,0,0);performanceLabel.Text="";performanceLabel.Dock=DockStyle.Fill;performanceLabel.Font=new(Font.FontFamily,9.5f);performanceLabel.Margin=Padding.Empty;BindTheme(performanceLabel,p=>performanceLabel.ForeColor=p.Secondary);telemetry.Controls.Add(performanceLabel,1,0);
+        // The bitrate takes a third column at the right of the statistics.
+        telemetry.ColumnStyles[1].Width=43;telemetry.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,20));telemetry.ColumnCount=3;bitrateLabel.Text="— Mbps";bitrateLabel.Dock=DockStyle.Fill;bitrateLabel.Font=new(Font.FontFamily,9.5f);bitrateLabel.Margin=Padding.Empty;BindTheme(bitrateLabel,p=>bitrateLabel.ForeColor=p.Secondary);telemetry.Controls.Add(bitrateLabel,2,0);
         left.Controls.Add(telemetry,0,1);grid.Controls.Add(left,0,0);
         // Without platform integration no webcam check runs, hence "Not checked".
         deviceLabel.Text=enablePlatformIntegration?"Checking…":"Not checked";deviceLabel.Dock=DockStyle.Fill;deviceLabel.AutoEllipsis=true;deviceLabel.Font=new(Font.FontFamily,10);grid.Controls.Add(Metric("Virtual webcam",deviceLabel),2,0);

@@ -139,7 +139,7 @@ internal sealed partial class MainForm : Form
             if (recoveryOutputActive && !webcamSharing)
             {
                 CancelRecovery();
-                await DisconnectAsync(restart: true, saveSettings: false);
+                await DisconnectAsync(keepStatus: true);
                 SetStatus("Camera sharing is off.", false);
             }
             try
@@ -197,7 +197,7 @@ internal sealed partial class MainForm : Form
         {
             // Any other failure tears the connection down and restarts it, without saving the
             // toggles that failed to apply.
-            if (ReferenceEquals(client, active)) { SetStatus(error.Message, true); await DisconnectAsync(restart: true, saveSettings: false); }
+            if (ReferenceEquals(client, active)) { SetStatus(error.Message, true); await DisconnectAsync(keepStatus: true); }
         }
         finally
         { changingDevices = false; if (!IsDisposed) { SetDeviceControlsEnabled(true); UpdateCaptureActions(); } }

@@ -101,7 +101,7 @@ internal sealed partial class MainForm
 		catch (Exception error) when (error is System.Net.NetworkInformation.NetworkInformationException or System.Net.Sockets.SocketException or IOException or InvalidOperationException)
 		{
 			if (!IsDisposed && !exitRequested && !cancellation.IsCancellationRequested)
-				SetStatus("Search could not finish. You can still enter the phone's IP address and pairing code.", error: true);
+				SetStatus("Search could not finish. You can still enter the phone's IP address and pairing code.", isError: true);
 		}
 		finally
 		{
@@ -191,7 +191,7 @@ internal sealed partial class MainForm
 		if (recoveryOutputActive && client is null)
 		{
 			CancelRecovery();
-			DisconnectAsync(clearPairing: false);
+			DisconnectAsync();
 			return;
 		}
 		if (client is null || !isConnected || !webcamSharing || disconnecting || exitRequested) return;
@@ -338,7 +338,7 @@ internal sealed partial class MainForm
 					}
 					pauseCache = loaded;
 					pauseCacheError = failure;
-					if (failure is not null && !isFrozen) SetStatus($"Pause content could not be cached: {failure.Message}", error: true);
+					if (failure is not null && !isFrozen) SetStatus($"Pause content could not be cached: {failure.Message}", isError: true);
 					if (isFrozen) StartPauseContent();
 				}, () => loaded?.Dispose());
 			}
@@ -359,7 +359,7 @@ internal sealed partial class MainForm
 
 	private void PauseContentFailed(Exception error)
 	{
-		SetStatus($"Still paused. Could not load your pause content: {error.Message}", error: true);
+		SetStatus($"Still paused. Could not load your pause content: {error.Message}", isError: true);
 	}
 
 	private void PublishPauseFrame(Bitmap bitmap)
@@ -376,7 +376,8 @@ internal sealed partial class MainForm
 			// Keeps an unmirrored copy in pauseMirrorSource, which ToggleMirror and
 			// RefreshFrozenPreview reuse. The bitmap itself is then flipped for output.
 			FrameMirror.Render(bitmap, new RectangleF(0, 0, bitmap.Width, bitmap.Height), false, ref pauseMirrorSource);
-			if (mirrored) bitmap.RotateFlip(RotateFlipType.RotateNoneFlipX);
+			// Mono's RotateFlip leaves a bitmap that was drawn on unflipped, so a copy is flipped.
+			if (mirrored) { using Bitmap drawn = bitmap; bitmap = (Bitmap)drawn.Clone(); bitmap.RotateFlip(RotateFlipType.RotateNoneFlipX); }
 			frameBuffer?.Write(bitmap);
 			if (previewHidden || previewSuspended)
 			{
@@ -529,7 +530,7 @@ internal sealed partial class MainForm
 			}
 			catch (Exception error)
 			{
-				SetStatus($"Mirror changed, but could not be saved: {error.Message}", error: true);
+				SetStatus($"Mirror changed, but could not be saved: {error.Message}", isError: true);
 			}
 		}
 	}
@@ -561,8 +562,8 @@ internal sealed partial class MainForm
 		int previewWidth = Math.Max(2, (int)Math.Round(source.Width * previewScale));
 		int previewHeight = Math.Max(2, (int)Math.Round(source.Height * previewScale));
 		Bitmap preview = new(previewWidth, previewHeight, PixelFormat.Format32bppArgb);
-		using (Graphics graphics = Graphics.FromImage(preview)) graphics.DrawImage(source, new Rectangle(0, 0, previewWidth, previewHeight));
-		if (mirrored) preview.RotateFlip(RotateFlipType.RotateNoneFlipX);
+		// Drawn right to left when mirrored: Mono's RotateFlip leaves a bitmap that was drawn on unflipped.
+		using (Graphics graphics = Graphics.FromImage(preview)) graphics.DrawImage(source, mirrored ? new Rectangle(previewWidth, 0, -previewWidth, previewHeight) : new Rectangle(0, 0, previewWidth, previewHeight));
 		RectangleF normalizedCrop = new(crop.X / source.Width, crop.Y / source.Height, crop.Width / source.Width, crop.Height / source.Height);
 		// Mirror the crop rectangle. X 0.1 with width 0.5 has its right edge at 0.6, so the new X
 		// is 0.4.

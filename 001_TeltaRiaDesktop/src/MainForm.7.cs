@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using TeltaRia.Video;
-using DirectNCore;
 using System.Windows.Forms;
 using System.Drawing.Drawing2D;
 using DR = System.Drawing.Rectangle;
@@ -82,11 +81,10 @@ internal sealed partial class MainForm : Form
                 byte[] bytes;
                 try
                 {
-                    if (string.IsNullOrWhiteSpace(settings.ImagePath))
-                        throw new FileNotFoundException("Background image missing", settings.ImageName);
-                    await using var file = new FileStream(settings.ImagePath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.Asynchronous | FileOptions.SequentialScan);
-                    using var image = await Image.FromStreamAsync(file);
-                    bytes = EncodePhoneBackgroundImage(new Bitmap(image));
+                    if (settings.AssetId is null)
+                        throw new FileNotFoundException("Background image missing", settings.DisplayName);
+                    using var image = BackgroundAssets.LoadImage(settings.AssetId);
+                    bytes = EncodePhoneBackgroundImage(image);
                 }
                 catch
                 {
@@ -102,7 +100,7 @@ internal sealed partial class MainForm : Form
                         // Encoding can take a while. If the generation or settings changed
                         // meanwhile, the result is dropped. The completion is still set so that
                         // waiters do not hang.
-                        if (backgroundGeneration != generation || backgroundSettings != settings || !settings.Enabled ||
+                        if (backgroundPreparationGeneration != generation || backgroundSettings != settings || !settings.Enabled ||
                             settings.Processing != BackgroundProcessing.Phone)
                         {
                             completion.TrySetResult(); return;
@@ -365,7 +363,7 @@ internal sealed partial class MainForm : Form
         if (Interlocked.CompareExchange(ref previewConversionInFlight, 1, 0) != 0) return;
         lastPreviewAt = now;
         var gate = phoneBackgroundGate!;
-        // These values are captured now so the stillCurrent checks can reject a preview that
+        // These values are captured now so the validation checks can reject a preview that
         // finishes after the gate, epoch, crop geometry or expected state has changed.
         long epoch = previewEpoch, geometryGeneration = cropViewGeneration, decodedAt = backgroundDecodedAt;
         var expected = gate.Expected;
@@ -383,7 +381,7 @@ internal sealed partial class MainForm : Form
             {
                 var held = gate.IsHeldScene(camera);
                 preview = BackgroundWidePreviewRenderer.RenderSource(camera, new BackgroundGeometry(0, 0, camera.Width, camera.Height), mirrored);
-                QueuePreviewCore(preview.Image, epoch, true, true, geometryGeneration: geometryGeneration, stillCurrent: () =>
+                QueuePreviewCore(preview.Image, epoch, true, true, null, geometryGeneration, () =>
                     ReferenceEquals(gate, phoneBackgroundGate) && gate.Enabled && gate.Expected == expected &&
                     (!held || gate.IsHeldSceneCurrent(camera)));
             }
@@ -702,7 +700,7 @@ internal sealed partial class MainForm : Form
                 if (snapshot is not null) BeginRecoveryOutput(snapshot);
             }
             recoveryAttemptError = error;
-            await DisconnectAsync(allowReconnect: true, preservePeerIdentity: recoveryOutputActive);
+            await DisconnectAsync(keepStatus: true, preserveOutput: recoveryOutputActive);
             recoveryConnectionFailed?.TrySetResult(error);
             return;
         }
@@ -725,7 +723,7 @@ internal sealed partial class MainForm : Form
         using var paused = recover && hasLiveFrame || manualCandidate ? CaptureRecoveryPause() : null;
         if (paused is not null && (hasLiveFrame || manualCandidate)) BeginRecoveryOutput(paused);
         SetStatus(FriendlyConnectionError(error), true);
-        await DisconnectAsync(allowReconnect: true, preservePeerIdentity: recoveryOutputActive);
+        await DisconnectAsync(keepStatus: true, preserveOutput: recoveryOutputActive);
         // Recovery is skipped if the user cancelled during disconnect or a new client already
         // exists.
         if (recover && !recoveryCancelledByUser && !IsDisposed && !exitRequested && client is null)

@@ -213,7 +213,7 @@ internal sealed partial class MainForm : Form
                 () => zoomMode,
                 SetZoomMode,
                 () => CanAdjustView,
-                ReadPhoneCameraSession),
+                () => ReadPhoneCameraSession()),
             BackgroundActions());
         // The save callback and RefreshSystemAppearance reach the open dialog through this field.
         activeSettingsDialog = dialog;
@@ -506,7 +506,7 @@ internal sealed partial class MainForm : Form
     async void MainZoomChanged() {
         if (updatingMainZoom) return;
         if (zoomMode == ZoomMode.Crop) {
-            if (CanAdjustView) SetZoom(zoomInput.Value / 10.0);
+            if (CanAdjustView) SetZoom(zoomInput.Value / 10.0, false);
             return;
         }
         var phoneCamera = mainZoomState;
@@ -528,7 +528,7 @@ internal sealed partial class MainForm : Form
         } catch (Exception exception) { failure = exception; }
         // Nothing is marshalled back if the form was disposed during the request.
         if (IsDisposed) return;
-        await InvokeAsync(() => {
+        await this.InvokeAsync(() => {
             if (IsDisposed || edit != mainZoomEdit) return;
             RefreshCameraSettings();
             if (failure is not null)
@@ -579,7 +579,7 @@ internal sealed partial class MainForm : Form
 
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == 0x84) { m.Result = -1; return; }
+            if (m.Msg == 0x84) { m.Result = (IntPtr)(-1); return; }
             base.WndProc(ref m);
         }
     }

@@ -2,7 +2,6 @@ using System.ComponentModel;
 
 using TeltaRia;
 
-using TeltaRia.Desktop.Virtual;
 
 using TeltaRia.Video;
 
@@ -113,7 +112,7 @@ internal sealed partial class MainForm : Form
                         pe.Graphics.FillRegion(shade, outside);
                 }
 
-                using var frame = new Pen(Teal, 2f * DeviceDpi / 96f);
+                using var frame = new Pen(Teal, 2f * this.Dpi / 96f);
                 // Shrinks the rectangle by half the pen width so the whole stroke stays inside the
                 // crop. At 144 DPI the pen is 3px wide, so each edge moves in 1.5px. Nothing is
                 // drawn if this leaves no area.
@@ -128,7 +127,7 @@ internal sealed partial class MainForm : Form
 
             var g = pe.Graphics;
 
-            float dpi = DeviceDpi / 96f;
+            float dpi = this.Dpi / 96f;
 
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 

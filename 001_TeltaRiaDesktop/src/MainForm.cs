@@ -16,8 +16,8 @@ internal sealed partial class MainForm : Form
     /// Advanced by StopBackgroundSafetyTimer. Timer callbacks carrying an older value do nothing.
     /// </summary>
     private long backgroundTimerGeneration;
-    private BackgroundSettings backgroundSettings = BackgroundSettings.Default;
-    private BackgroundSettings committedBackgroundSettings = BackgroundSettings.Default;
+    private BackgroundSettings backgroundSettings = new();
+    private BackgroundSettings committedBackgroundSettings = new();
     /// <summary>
     /// Settings waiting to be committed after a freeze ends. Null when nothing is waiting.
     /// </summary>
@@ -139,8 +139,8 @@ internal sealed partial class MainForm : Form
     private bool changingDevices;
     private volatile bool webcamSharing;
     private int speakerVolume;
-    private ProcessingDebugCapture processingDebugCapture = ProcessingDebugCapture.Off;
-    private StreamMetrics processingDebugMetrics = new();
+    private ProcessingDebugCapture? processingDebugCapture;
+    private StreamMetrics? processingDebugMetrics;
     private CameraCapturePlan? phoneCapturePlan;
     private readonly Button scanButton;
     private readonly Func<CancellationToken, Task<IReadOnlyList<DiscoveredPhone>>> discoverPhones;
@@ -167,7 +167,7 @@ internal sealed partial class MainForm : Form
     private Bitmap? heldBitmapOutput;
     private int heldBitmapRotation;
     private PhoneBackgroundOutputGate phoneBackgroundGate = null!;
-    private PhoneBackgroundState phoneBackgroundCapability = PhoneBackgroundState.Unknown;
+    private PhoneBackgroundState? phoneBackgroundCapability;
     private PhoneBackgroundController? phoneBackgroundController;
     private MjpegStreamClient? phoneBackgroundClient;
     private readonly Guid phoneBackgroundSession = Guid.NewGuid();
@@ -179,7 +179,7 @@ internal sealed partial class MainForm : Form
     private byte[]? phoneBackgroundUpload;
     private DecodedVideoFrame? phoneBackgroundSafeSource;
     private Func<MjpegStreamClient, AppSettings, IPhoneBackgroundTransport> createPhoneBackgroundTransport = null!;
-    private CameraControlsState phoneCameraControls = new();
+    private CameraControlsState? phoneCameraControls;
     private readonly SemaphoreSlim phoneCameraControlGate = new(1, 1);
     private bool phoneZoomSourceTransition;
     private bool awaitingPhoneZoomFrame;
@@ -214,8 +214,8 @@ internal sealed partial class MainForm : Form
     private readonly RadioButton phoneZoomMode;
     private ZoomMode zoomMode = ZoomMode.Crop;
     private bool updatingMainZoom;
-    private CameraControlsState mainZoomState = new();
-    private LatestZoomRequest<PhoneZoomTarget> mainZoomRequests = new();
+    private CameraControlsState? mainZoomState;
+    private LatestZoomRequest<PhoneZoomTarget>? mainZoomRequests;
     private double mainRequestedZoom = 1;
     private long mainZoomEdit;
 
