@@ -73,6 +73,15 @@ internal static class FrameworkCompatibility
         }
     }
 
+    extension(HttpRequestException error)
+    {
+        /// <summary>
+        /// HttpRequestException.StatusCode of .NET 5: the status of a refused request (kept in Data
+        /// under "StatusCode" by whoever throws it); null when no answer came.
+        /// </summary>
+        public System.Net.HttpStatusCode? StatusCode => error.Data["StatusCode"] as System.Net.HttpStatusCode?;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static int DeviceDpiOf(Control control) => control.DeviceDpi;
 

@@ -173,13 +173,11 @@ class Phone:
             self.stream.push(kind, json.dumps(state).encode())
 
     # --- the camera pipeline ---
-    def restart_camera(self, new_capture):
-        """Runs a new encoder for the current picture; a new capture bumps the capture generation."""
+    def restart_camera(self):
+        """Runs a new encoder for the current picture (a new capture has bumped the generation first)."""
         if self.encoder:
             self.encoder.stop()
             self.encoder = None
-        if new_capture:
-            self.generation += 1
         if not self.stream or not self.devices['webcam']:
             return
         composed = self.bg['enabled'] and self.bg['assetHash'] in self.uploads
@@ -204,16 +202,17 @@ class Phone:
                 self.lens, self.revision = lens, self.revision + 1
             self.set_devices(query.get('webcam') == '1', query.get('microphone') == '1',
                              query.get('speaker') == '1', int(query.get('volume', '80')))
+            self.generation += 1
             self.push_state(CAMERA, self.camera_state())
             self.push_state(DEVICES, self.device_state())
-            self.restart_camera(True)
+            self.restart_camera()
         return stream
 
     def close_stream(self, stream):
         with self.lock:
             if self.stream is stream:
                 self.stream = None
-                self.restart_camera(False)
+                self.restart_camera()
 
     def set_devices(self, webcam, microphone, speaker, volume):
         if not 0 <= volume <= 100:
@@ -225,7 +224,8 @@ class Phone:
             camera_was_on = self.devices['webcam']
             self.set_devices(bool(body['webcam']), bool(body['microphone']), bool(body['speaker']), int(body['volume']))
             if camera_was_on != self.devices['webcam']:
-                self.restart_camera(True)
+                self.generation += 1
+                self.restart_camera()
             self.push_state(DEVICES, self.device_state())
             return self.device_state()
 
@@ -235,8 +235,8 @@ class Phone:
             raise HttpError(400, 'Unknown camera')
         with self.lock:
             if lens != self.lens:
-                self.lens, self.revision = lens, self.revision + 1
-                self.restart_camera(True)
+                self.lens, self.revision, self.generation = lens, self.revision + 1, self.generation + 1
+                self.restart_camera()
             state = self.camera_state()
             self.push_state(CAMERA, state)
             return state
@@ -260,7 +260,7 @@ class Phone:
                     raise HttpError(400, 'Zoom out of range')
                 if float(zoom) != current['zoom']:
                     current['zoom'] = float(zoom)
-                    self.restart_camera(False)
+                    self.restart_camera()
             self.push_state(CAMERA, self.camera_state())
             return self.camera_controls()
 
@@ -268,7 +268,7 @@ class Phone:
         session = str(uuid.UUID(body['sessionId']))
         with self.lock:
             self.session, self.token = session, self.token + 1
-            self.restart_camera(False)
+            self.restart_camera()
             return self.background_state()
 
     def check_session(self, session):
@@ -298,7 +298,7 @@ class Phone:
             self.bg_revision = revision
             self.bg.update(enabled=enabled, assetHash=digest if enabled else None,
                            view={k: view[k] for k in ('cropZoom', 'focusX', 'focusY', 'manualRotation')})
-            self.restart_camera(False)
+            self.restart_camera()
             self.push_state(CAMERA, self.camera_state())
             return self.background_state()
 
