@@ -90,7 +90,10 @@ internal sealed class MjpegStreamClient : IDisposable
     public event Action<StreamMetrics>? MetricsReported;
     public event Action<CameraState>? CameraStateReceived;
     public event Action<DeviceState>? DeviceStateReceived;
-    /// <summary>The stream ended: an HttpRequestException with a status is a refusal, anything else a lost link.</summary>
+    /// <summary>
+    /// The running stream ended: a lost link (end of stream, socket error, 5 s of silence) or a
+    /// picture or decoder the stream cannot go on with. Refusals are thrown by the requests instead.
+    /// </summary>
     public event Action<Exception>? Failed;
 
     /// <summary>
