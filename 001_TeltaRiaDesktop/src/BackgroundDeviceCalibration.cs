@@ -264,7 +264,7 @@ internal static class BackgroundDeviceCalibration
             for (uint index = 0; index < 32 && result.Count < 4; ++index)
             {
                 DirectN.IDXGIAdapter1? rawAdapter = null;
-                var status = factory.Object.EnumAdapters1(index, ref rawAdapter);
+                var status = factory.Object.EnumAdapters1(index, out rawAdapter);
                 if (status.UValue == 0x887A0002u)
                 {
                     break;
@@ -285,7 +285,7 @@ internal static class BackgroundDeviceCalibration
                 try
                 {
                     var description = default(DirectN.DXGI_ADAPTER_DESC1);
-                    adapter.Object.GetDesc1(ref description).ThrowOnError(true);
+                    adapter.Object.GetDesc1(out description).ThrowOnError(true);
                     // Adapters carrying the basic render flag are skipped and leave no probe
                     // entry.
                     if ((description.Flags & basicRenderAdapter) != 0)

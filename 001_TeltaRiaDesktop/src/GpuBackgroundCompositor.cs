@@ -108,7 +108,7 @@ void main(uint3 id : SV_DispatchThreadID) {
                     BindFlags = (uint)D3D11_BIND_FLAG.D3D11_BIND_CONSTANT_BUFFER
                 };
                 ID3D11Buffer parameterBuffer = null!;
-                device.Object.CreateBuffer(ref parameters, nint.Zero, ref parameterBuffer!).ThrowOnError();
+                device.Object.CreateBuffer(ref parameters, 0, out parameterBuffer!).ThrowOnError();
                 return (device, context, shader,
                     new ComObject<ID3D11Buffer>(parameterBuffer, true));
             }
@@ -127,7 +127,7 @@ void main(uint3 id : SV_DispatchThreadID) {
             Task.Run(() => Compose(source, crop, mask, background, destination)).GetAwaiter().GetResult();
             return;
         }
-        ObjectDisposedException.ThrowIf(disposed, this);
+        if (disposed) throw new ObjectDisposedException(GetType().FullName);
         // NV12 holds a full-resolution luma plane plus interleaved chroma at half height, so width
         // * height * 3 / 2 bytes. Example: 1280x720 gives 1382400.
         int nv12Bytes = checked(source.Width * source.Height * 3) / 2;
@@ -167,9 +167,9 @@ void main(uint3 id : SV_DispatchThreadID) {
             var axes = new Axis[crop.Width + crop.Height];
             // The first crop.Width entries map output columns and the rest map output rows. The
             // shader reads row entries at index Width + y, so this order must match it.
-            Map(axes.AsSpan(..crop.Width), crop.X, source.Width, swapped ? mask.Height : mask.Width,
+            Map(axes.AsSpan(0, crop.Width), crop.X, source.Width, swapped ? mask.Height : mask.Width,
                 source.RotationDegrees is 180 or 270);
-            Map(axes.AsSpan(crop.Width..), crop.Y, source.Height, swapped ? mask.Width : mask.Height,
+            Map(axes.AsSpan(crop.Width), crop.Y, source.Height, swapped ? mask.Width : mask.Height,
                 source.RotationDegrees is 90 or 180);
             Ensure(ref axesBuffer, checked(axes.Length * Marshal.SizeOf<Axis>()), BufferKind.Input);
             axesBuffer!.Upload(context.Object, MemoryMarshal.AsBytes(axes.AsSpan()));
@@ -188,7 +188,7 @@ void main(uint3 id : SV_DispatchThreadID) {
             Swapped = source.RotationDegrees is 90 or 270 ? 1u : 0,
             Length = (uint)outputBytes
         };
-        context.Object.UpdateSubresource(constants.Object, 0, nint.Zero, (nint)(&parameters), 0, 0);
+        context.Object.UpdateSubresource(constants.Object, 0, 0, (nint)(&parameters), 0, 0);
         context.Object.CSSetShader(shader.Object, null, 0);
         context.Object.CSSetConstantBuffers(0, 1, [constants.Object]);
         context.Object.CSSetShaderResources(0, 4,
@@ -300,7 +300,7 @@ void main(uint3 id : SV_DispatchThreadID) {
                 MiscFlags = kind == BufferKind.Readback ? 0u : (uint)D3D11_RESOURCE_MISC_FLAG.D3D11_RESOURCE_MISC_BUFFER_ALLOW_RAW_VIEWS
             };
             ID3D11Buffer buffer = null!;
-            device.CreateBuffer(ref description, nint.Zero, ref buffer!).ThrowOnError();
+            device.CreateBuffer(ref description, 0, out buffer!).ThrowOnError();
             Resource = new ComObject<ID3D11Buffer>(buffer, true);
             try
             {
@@ -349,7 +349,7 @@ void main(uint3 id : SV_DispatchThreadID) {
                 bytes = padded;
             }
             fixed (byte* data = bytes)
-                context.UpdateSubresource(Resource.Object, 0, nint.Zero, (nint)data, 0, 0);
+                context.UpdateSubresource(Resource.Object, 0, 0, (nint)data, 0, 0);
         }
 
         internal static void Ensure(ref Buffer? buffer, ID3D11Device device, int bytes, BufferKind kind)
@@ -412,7 +412,7 @@ void main(uint3 id : SV_DispatchThreadID) {
             if (hr < 0)
             {
                 string? log = errors is not null
-                    ? Marshal.PtrToStringUTF8(errors.GetBufferPointer(), checked((int)errors.GetBufferSize()))?.TrimEnd('\0')
+                    ? Marshal.PtrToStringAnsi(errors.GetBufferPointer(), checked((int)errors.GetBufferSize()))?.TrimEnd('\0')
                     : $"0x{hr:X8}";
                 throw new InvalidOperationException("GPU background shader compilation failed: " + log);
             }

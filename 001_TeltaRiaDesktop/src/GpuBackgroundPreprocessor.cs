@@ -119,7 +119,7 @@ internal sealed class GpuBackgroundPreprocessor : IDisposable
             copy.CopyTo(destination);
             return;
         }
-        ObjectDisposedException.ThrowIf(disposed, this);
+        if (disposed) throw new ObjectDisposedException(GetType().FullName);
         // The shader does no bounds checks of its own, so even sizes are required for the 2x2
         // chroma sampling and the NV12 length must be exactly width*height*3/2; for example
         // 640x480 needs 460800 bytes.

@@ -126,7 +126,7 @@ internal sealed class MediaFoundationH264Decoder : IH264FrameDecoder
     private static ComObject<Transform> CreateDecoder()
     {
         // Creates the in-box Media Foundation H.264 decoder through COM.
-        var decoderType = Type.GetTypeFromCLSID(DirectN.MFConstants.CLSID_CMSH264DecoderMFT)!;
+        var decoderType = ComClasses.GetTypeFromCLSID(DirectN.MFConstants.CLSID_CMSH264DecoderMFT)!;
         return new ComObject<Transform>((Transform)Activator.CreateInstance(decoderType)!, true);
     }
 
@@ -137,7 +137,7 @@ internal sealed class MediaFoundationH264Decoder : IH264FrameDecoder
     /// </summary>
     public void Reset()
     {
-        ObjectDisposedException.ThrowIf(disposed, this);
+        if (disposed) throw new ObjectDisposedException(GetType().FullName);
         decoder.Object.ProcessMessage(_MFT_MESSAGE_TYPE.MFT_MESSAGE_COMMAND_FLUSH, 0).ThrowOnError();
         pendingMetadata.Clear();
         decoder.Object.ProcessMessage(_MFT_MESSAGE_TYPE.MFT_MESSAGE_NOTIFY_START_OF_STREAM, 0)
@@ -151,7 +151,7 @@ internal sealed class MediaFoundationH264Decoder : IH264FrameDecoder
         int rotationDegrees,
         bool keyFrame)
     {
-        ObjectDisposedException.ThrowIf(disposed, this);
+        if (disposed) throw new ObjectDisposedException(GetType().FullName);
         var input = accessUnit;
         // Key frames carry the codec configuration in front of the access unit so the decoder can
         // restart from any key frame. The inputs are copied rather than modified.
@@ -165,7 +165,7 @@ internal sealed class MediaFoundationH264Decoder : IH264FrameDecoder
 
         var frames = new List<DecodedVideoFrame>(2);
         var attempts = 0;
-        const uint MfNotAccepting = 0xC00D36B0;
+        const uint MfNotAccepting = 0xC00D36B5;
         while (true)
         {
             // Sample times are in 100 ns units, the nanosecond capture time divided by 100. At 30
@@ -265,7 +265,7 @@ internal sealed class MediaFoundationH264Decoder : IH264FrameDecoder
         }
         finally
         {
-            Marshal.ReleaseComObject(type);
+            if (Marshal.IsComObject(type)) Marshal.ReleaseComObject(type);
         }
     }
 
@@ -280,7 +280,7 @@ internal sealed class MediaFoundationH264Decoder : IH264FrameDecoder
         }
         finally
         {
-            Marshal.ReleaseComObject(attributes);
+            if (Marshal.IsComObject(attributes)) Marshal.ReleaseComObject(attributes);
         }
     }
 
@@ -331,7 +331,7 @@ internal sealed class MediaFoundationH264Decoder : IH264FrameDecoder
         // below is reread on each format change.
         for (uint index = 0; index < 64; index++)
         {
-            var result = decoder.Object.GetOutputAvailableType(0, index, ref type);
+            var result = decoder.Object.GetOutputAvailableType(0, index, out type);
             if (result.IsError)
             {
                 break;
@@ -377,10 +377,10 @@ internal sealed class MediaFoundationH264Decoder : IH264FrameDecoder
                     height = displayArea.Height;
                     var matrix = current.GetInt32(
                         DirectN.MFConstants.MF_MT_YUV_MATRIX,
-                        (int)MFVideoTransferMatrix.MFVideoTransferMatrix_Unknown);
+                        (int)_MFVideoTransferMatrix.MFVideoTransferMatrix_Unknown);
                     var range = current.GetInt32(
                         DirectN.MFConstants.MF_MT_VIDEO_NOMINAL_RANGE,
-                        (int)MFNominalRange.MFNominalRange_Unknown);
+                        (int)_MFNominalRange.MFNominalRange_Unknown);
                     // Unknown (0) matrix and range fall back to the values 1 and 2.
                     colorInfo = new VideoColorInfo(
                         matrix == 0 ? 1u : checked((uint)matrix),
@@ -388,14 +388,14 @@ internal sealed class MediaFoundationH264Decoder : IH264FrameDecoder
                 }
                 finally
                 {
-                    Marshal.ReleaseComObject(current);
+                    if (Marshal.IsComObject(current)) Marshal.ReleaseComObject(current);
                 }
                 nv12OutputConfigured = true;
                 return;
             }
             finally
             {
-                Marshal.ReleaseComObject(type);
+                if (Marshal.IsComObject(type)) Marshal.ReleaseComObject(type);
             }
         }
         throw new NotSupportedException("Windows did not offer NV12 output for the H.264 stream.");
@@ -410,7 +410,7 @@ internal sealed class MediaFoundationH264Decoder : IH264FrameDecoder
         var frames = new List<DecodedVideoFrame>(2);
         while (true)
         {
-            decoder.Object.GetOutputStreamInfo(0, ref outputInfo).ThrowOnError();
+            decoder.Object.GetOutputStreamInfo(0, out outputInfo).ThrowOnError();
             var providesSamples =
                 (outputInfo.dwFlags &
                  (uint)_MFT_OUTPUT_STREAM_INFO_FLAGS.MFT_OUTPUT_STREAM_PROVIDES_SAMPLES) != 0;
