@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using TeltaRia.Desktop;
+using TeltaRia.Video;
 
 namespace TeltaRia.Tests;
 
@@ -28,7 +29,9 @@ public sealed class MjpegStreamClientTests : IDisposable
         var received = await frames;
         Assert.All(received, frame => Assert.Equal((854, 480, 854 * 480 * 3 / 2), (frame.Width, frame.Height, frame.Nv12.Length)));
         Assert.All(received.Zip(received.Skip(1), (first, next) => next.CapturedAtNanos > first.CapturedAtNanos), Assert.True);
-        Assert.All(received, frame => Assert.True(frame.DecodedAt > 0));
+        Assert.All(received, frame => Assert.True(frame.DecodedAt > 0 && frame.ColorInfo == VideoColorInfo.Bt709Limited));
+        // The test picture is decoded, not a blank buffer.
+        Assert.True(received[^1].Nv12.Take(854 * 480).Distinct().Count() > 50);
         Assert.True((await metrics)[1].DecodedFramesPerSecond > 10);
     }
 
