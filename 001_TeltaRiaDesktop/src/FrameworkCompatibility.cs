@@ -31,13 +31,10 @@ internal static class FrameworkCompatibility
 
     extension(Marshal)
     {
-        public static string? PtrToStringUTF8(IntPtr pointer)
+        public static string PtrToStringUTF8(IntPtr pointer, int byteLength)
         {
-            if (pointer == IntPtr.Zero) return null;
-            var length = 0;
-            while (Marshal.ReadByte(pointer, length) != 0) length++;
-            var bytes = new byte[length];
-            Marshal.Copy(pointer, bytes, 0, length);
+            var bytes = new byte[byteLength];
+            Marshal.Copy(pointer, bytes, 0, byteLength);
             return System.Text.Encoding.UTF8.GetString(bytes);
         }
     }
