@@ -616,7 +616,6 @@ internal sealed partial class MainForm
         // These conditions mirror the queueing checks; anything pending is discarded instead of
         // drawn.
         if (previewHidden || previewSuspended
-            || (isFrozen && freezeSettings.Content == FreezeContent.Blackout)
             || !webcamSharing
             || (client == null && !recoveryOutputActive))
         {

@@ -233,7 +233,7 @@ internal sealed partial class MainForm
 	{
 		StopPauseVideo();
 		SetStatus("Frozen · holding the last frame");
-		if (freezeSettings.Content == FreezeContent.LastFrame)
+		if (freezeSettings.Content == FreezeContent.Live)
 		{
 			PublishCropOutput();
 			RefreshFrozenPreview();
@@ -290,7 +290,7 @@ internal sealed partial class MainForm
 	{
 		// Only file-based pause content depends on output size; it is re-decoded from the same
 		// bytes when the resolution changes.
-		if (freezeSettings.Content != FreezeContent.LastFrame && pauseCacheSize != resolution.Dimensions())
+		if (freezeSettings.Content != FreezeContent.Live && pauseCacheSize != resolution.Dimensions())
 			ReloadPauseCache(preserveBytes: true, resolution: resolution);
 	}
 
@@ -308,7 +308,7 @@ internal sealed partial class MainForm
 		FreezeSettings selected = freezeSettings;
 		pauseCacheSize = (resolution ?? connectionSettings?.Resolution ?? SelectedResolution).Dimensions();
 		Size size = pauseCacheSize;
-		if (selected.Content == FreezeContent.LastFrame)
+		if (selected.Content == FreezeContent.Live)
 		{
 			PauseCacheReady = Task.CompletedTask;
 			return;
@@ -413,7 +413,7 @@ internal sealed partial class MainForm
 	/// <summary>
 	/// Zoom, pan and rotation apply only to the held camera frame; pause art is always full-frame.
 	/// </summary>
-	private bool CanAdjustView => !isFrozen || freezeSettings.Content == FreezeContent.LastFrame;
+	private bool CanAdjustView => !isFrozen || freezeSettings.Content == FreezeContent.Live;
 
 	private void UpdatePauseControls()
 	{
@@ -449,19 +449,19 @@ internal sealed partial class MainForm
 					shown.RotateFlip(RotateFlipType.RotateNoneFlipX);
 				}
 			}
-			else if (heldMirrorBitmap is not null && freezeSettings.Content == FreezeContent.LastFrame)
+			else if (heldMirrorBitmap is not null && freezeSettings.Content == FreezeContent.Live)
 			{
 				shown = (Bitmap)HeldBitmapView().Clone();
 				backgroundOutput = true;
 			}
-			else if (heldBackgroundOutput is not null && freezeSettings.Content == FreezeContent.LastFrame)
+			else if (heldBackgroundOutput is not null && freezeSettings.Content == FreezeContent.Live)
 			{
 				DecodedVideoFrame heldOutput = MirrorOutput(HeldBackgroundView());
 				shown = Nv12PreviewRenderer.ToBitmap(heldOutput);
 				shown.RotateFlip(RotationTransform(heldOutput.RotationDegrees));
 				backgroundOutput = true;
 			}
-			else if (freezeSettings.Content == FreezeContent.LastFrame && !BackgroundOwnsOutput)
+			else if (freezeSettings.Content == FreezeContent.Live && !BackgroundOwnsOutput)
 			{
 				// The raw source is shown here, so the preview control must apply the crop itself.
 				cropApplied = false;
@@ -497,7 +497,7 @@ internal sealed partial class MainForm
 			mirrored = !mirrored;
 			InvalidateBackgroundPreview(true);
 			lastPreviewAt = 0;
-			if (isFrozen && freezeSettings.Content != FreezeContent.LastFrame)
+			if (isFrozen && freezeSettings.Content != FreezeContent.Live)
 			{
 				if (pauseMirrorSource is not null)
 				{

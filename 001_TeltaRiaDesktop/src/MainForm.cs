@@ -153,7 +153,7 @@ internal sealed partial class MainForm : Form
     private Bitmap? pauseImage;
     private PauseMediaCache? pauseCache;
     private Exception? pauseCacheError;
-    private readonly SemaphoreSlim pauseCacheLoadGate = new(0, 1);
+    private readonly SemaphoreSlim pauseCacheLoadGate = new(1, 1);
     private int pauseCacheGeneration;
     private Size pauseCacheSize;
     private readonly Button freezeSettingsButton;

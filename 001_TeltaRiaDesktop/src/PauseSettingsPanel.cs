@@ -240,7 +240,7 @@ sealed class PauseSettingsPanel : UserControl, ISettingsThemeControl
         fileDetail.Text = "Up to 100 MB. Loaded ahead of time for a fast switch.";
         // Height is in 96-DPI units scaled to the current DPI: at 144 DPI a selected file gives 40
         // × 1.5 = 60 pixels for the two-line size and folder text.
-        fileDetail.Height = (int)((path.Length == 0 ? 20 : 40) * DeviceDpi / 96f);
+        fileDetail.Height = (int)((path.Length == 0 ? 20 : 40) * this.Dpi / 96f);
         if (path.Length > 0)
             try
             {
@@ -358,7 +358,7 @@ sealed class PauseSettingsPanel : UserControl, ISettingsThemeControl
         protected override void OnMouseLeave(EventArgs e) { hovered = false; Invalidate(); base.OnMouseLeave(e); }
         protected override void OnPaint(PaintEventArgs e)
         {
-            var scale = DeviceDpi / 96f;
+            var scale = this.Dpi / 96f;
             // Clears to the parent's colour so the corners outside the rounded shape blend with
             // the background.
             e.Graphics.Clear(Parent?.BackColor ?? palette.Surface);
