@@ -137,7 +137,7 @@ internal sealed class MediaFoundationH264Decoder : IH264FrameDecoder
     /// </summary>
     public void Reset()
     {
-        if (disposed) throw new ObjectDisposedException(GetType().FullName);
+        ObjectDisposedException.ThrowIf(disposed, this);
         decoder.Object.ProcessMessage(_MFT_MESSAGE_TYPE.MFT_MESSAGE_COMMAND_FLUSH, 0).ThrowOnError();
         pendingMetadata.Clear();
         decoder.Object.ProcessMessage(_MFT_MESSAGE_TYPE.MFT_MESSAGE_NOTIFY_START_OF_STREAM, 0)
@@ -151,7 +151,7 @@ internal sealed class MediaFoundationH264Decoder : IH264FrameDecoder
         int rotationDegrees,
         bool keyFrame)
     {
-        if (disposed) throw new ObjectDisposedException(GetType().FullName);
+        ObjectDisposedException.ThrowIf(disposed, this);
         var input = accessUnit;
         // Key frames carry the codec configuration in front of the access unit so the decoder can
         // restart from any key frame. The inputs are copied rather than modified.
