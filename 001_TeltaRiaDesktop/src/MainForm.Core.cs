@@ -288,7 +288,7 @@ internal sealed partial class MainForm
             if (isFrozen && (pauseImage is not null || pauseVideo is not null) || PublishBackgroundOutput()) return;
             if (cropSourceFrame is { } frame)
             {
-                frameBuffer?.WriteNv12(MirrorOutput(DigitalZoom.Apply(frame, zoom, focusX, focusY, ref cropPixels!)));
+                frameBuffer?.WriteNv12(MirrorOutput(DigitalZoom.Apply(frame, zoom, focusX, focusY, ref cropPixels)));
                 // Unmirrored frames reach the preview raw; mirrored ones through this wide preview.
                 if (mirrored) ScheduleMirroredSourcePreview(frame, previewEpoch);
             }

@@ -92,7 +92,7 @@ internal sealed partial class MainForm : Form
     private readonly object cropFrameGate = new();
     private DecodedVideoFrame? cropSourceFrame;
     private Bitmap? cropSourceBitmap;
-    private byte[]? cropPixels;
+    private byte[] cropPixels = [];
     private long lastFrameReceivedAt;
     private readonly TeltaRiaPreviewBox preview;
     private readonly StreamReadout connectionRail;
