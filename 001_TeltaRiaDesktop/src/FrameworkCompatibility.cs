@@ -81,4 +81,20 @@ internal static class FrameworkCompatibility
         try { using var graphics = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(graphics.DpiX); }
         catch (Exception) { return 96; }
     });
+
+    extension(Form form)
+    {
+        /// <summary>
+        /// Form.DpiChanged where the runtime has it; Mono's WinForms has neither the event nor its
+        /// delegate type, and its DPI does not change while a window is open.
+        /// </summary>
+        public void WhenDpiChanged(Action action)
+        {
+            try { SubscribeDpiChanged(form, action); }
+            catch (Exception exception) when (exception is MissingMethodException or TypeLoadException) { }
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void SubscribeDpiChanged(Form form, Action action) => form.DpiChanged += (_, _) => action();
 }
