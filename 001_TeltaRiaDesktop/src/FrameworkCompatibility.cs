@@ -31,13 +31,10 @@ internal static class FrameworkCompatibility
 
     extension(Marshal)
     {
-        public static string? PtrToStringUTF8(IntPtr pointer)
+        public static string PtrToStringUTF8(IntPtr pointer, int byteLength)
         {
-            if (pointer == IntPtr.Zero) return null;
-            var length = 0;
-            while (Marshal.ReadByte(pointer, length) != 0) length++;
-            var bytes = new byte[length];
-            Marshal.Copy(pointer, bytes, 0, length);
+            var bytes = new byte[byteLength];
+            Marshal.Copy(pointer, bytes, 0, byteLength);
             return System.Text.Encoding.UTF8.GetString(bytes);
         }
     }
@@ -71,6 +68,15 @@ internal static class FrameworkCompatibility
                 catch (MissingMethodException) { return ScreenDpi.Value; }
             }
         }
+    }
+
+    extension(HttpRequestException error)
+    {
+        /// <summary>
+        /// HttpRequestException.StatusCode of .NET 5: the status of a refused request (kept in Data
+        /// under "StatusCode" by whoever throws it); null when no answer came.
+        /// </summary>
+        public System.Net.HttpStatusCode? StatusCode => error.Data["StatusCode"] as System.Net.HttpStatusCode?;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -127,7 +127,7 @@ void main(uint3 id : SV_DispatchThreadID) {
             Task.Run(() => Compose(source, crop, mask, background, destination)).GetAwaiter().GetResult();
             return;
         }
-        if (disposed) throw new ObjectDisposedException(GetType().FullName);
+        ObjectDisposedException.ThrowIf(disposed, this);
         // NV12 holds a full-resolution luma plane plus interleaved chroma at half height, so width
         // * height * 3 / 2 bytes. Example: 1280x720 gives 1382400.
         int nv12Bytes = checked(source.Width * source.Height * 3) / 2;
@@ -412,7 +412,7 @@ void main(uint3 id : SV_DispatchThreadID) {
             if (hr < 0)
             {
                 string? log = errors is not null
-                    ? Marshal.PtrToStringAnsi(errors.GetBufferPointer(), checked((int)errors.GetBufferSize()))?.TrimEnd('\0')
+                    ? Marshal.PtrToStringUTF8(errors.GetBufferPointer(), checked((int)errors.GetBufferSize()))?.TrimEnd('\0')
                     : $"0x{hr:X8}";
                 throw new InvalidOperationException("GPU background shader compilation failed: " + log);
             }
