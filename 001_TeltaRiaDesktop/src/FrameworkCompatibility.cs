@@ -88,19 +88,16 @@ internal static class FrameworkCompatibility
         catch (Exception) { return 96; }
     });
 
-    extension(Form form)
+    extension(string text)
     {
-        /// <summary>
-        /// Form.DpiChanged where the runtime has it; Mono's WinForms has neither the event nor its
-        /// delegate type, and its DPI does not change while a window is open.
-        /// </summary>
-        public void WhenDpiChanged(Action action)
+        /// <summary>string.Replace with a comparison, of .NET Core 2.0 and later.</summary>
+        public string Replace(string oldValue, string? newValue, StringComparison comparison)
         {
-            try { SubscribeDpiChanged(form, action); }
-            catch (Exception exception) when (exception is MissingMethodException or TypeLoadException) { }
+            var result = new System.Text.StringBuilder();
+            int start = 0;
+            for (int found; (found = text.IndexOf(oldValue, start, comparison)) >= 0; start = found + oldValue.Length)
+                result.Append(text, start, found - start).Append(newValue);
+            return result.Append(text, start, text.Length - start).ToString();
         }
     }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private static void SubscribeDpiChanged(Form form, Action action) => form.DpiChanged += (_, _) => action();
 }

@@ -369,7 +369,7 @@ internal sealed partial class MainForm : Form
         // DWM attributes are tied to the handle, so they are applied again whenever a handle is
         // created and when the DPI changes.
         HandleCreated += (_, _) => ApplyWindowFrame();
-        this.WhenDpiChanged(ApplyWindowFrame);
+        DpiChanged += (_, _) => ApplyWindowFrame();
         if (IsHandleCreated)
         {
             ApplyWindowFrame();
@@ -402,8 +402,8 @@ internal sealed partial class MainForm : Form
     internal int HitTestWindowChrome(Point point) => WindowChrome.HitTest(
         point,
         ClientSize,
-        this.Dpi,
-        windowTitleBar?.Height ?? (int)(44f * this.Dpi / 96f),
+        DeviceDpi,
+        windowTitleBar?.Height ?? (int)(44f * DeviceDpi / 96f),
         WindowState == FormWindowState.Maximized);
 
     private void PerformCaptionAction(int hit)
@@ -460,7 +460,7 @@ internal sealed partial class MainForm : Form
             bool keyDownMessage = msg.Msg is 0x0100 or 0x0104;
             // Bit 30 of a key-down LParam marks auto-repeat. Holding Alt+E must not keep flipping
             // lenses.
-            if (keyDownMessage && ((long)msg.LParam & 0x40000000L) != 0)
+            if (keyDownMessage && (msg.LParam & 0x40000000L) != 0)
             {
                 return true;
             }
@@ -524,12 +524,12 @@ internal sealed partial class MainForm : Form
             // Default frame painting is skipped except while minimized, where the default path
             // still runs.
             case 0x0085 when !WindowChrome.IsIconic(Handle): // WM_NCPAINT
-                message.Result = default;
+                message.Result = 0;
                 return;
             case 0x0086 when !WindowChrome.IsIconic(Handle): // WM_NCACTIVATE
                 // With LParam -1 the default handler does not repaint the non-client area on
                 // activation, so no standard frame flashes over the custom title bar.
-                message.LParam = new(-1);
+                message.LParam = -1;
                 base.WndProc(ref message);
                 return;
             case 0x0047: // WM_WINDOWPOSCHANGING
@@ -561,7 +561,7 @@ internal sealed partial class MainForm : Form
             // removes the standard frame. A maximized window extends past the monitor by its frame
             // thickness, so the proposed rectangle, the first one LParam points to, is replaced
             // with the monitor's work area. This keeps content on screen and off the taskbar.
-            case 0x0083 when message.LParam != default: // WM_NCCALCSIZE
+            case 0x0083 when message.LParam != 0: // WM_NCCALCSIZE
                 if (WindowChrome.IsZoomed(Handle))
                 {
                     WindowChrome.MonitorInfo monitorInfo = new()
@@ -575,10 +575,10 @@ internal sealed partial class MainForm : Form
                         Marshal.StructureToPtr(monitorInfo.WorkArea, message.LParam, false);
                     }
                 }
-                message.Result = default;
+                message.Result = 0;
                 return;
             case 0x0084: // WM_NCHITTEST
-                message.Result = (nint)HitTestWindowChrome(
+                message.Result = HitTestWindowChrome(
                     PointToClient(WindowChrome.ScreenPoint(message.LParam)));
                 return;
             case 0x00A0: // WM_NCMOUSEMOVE
@@ -613,13 +613,13 @@ internal sealed partial class MainForm : Form
                     pressedCaptionButton = hit;
                     Capture = true;
                     windowTitleBar?.SetPressed(hit);
-                    message.Result = default;
+                    message.Result = 0;
                     return;
                 }
                 if (hit == WindowChrome.HtSysMenu)
                 {
                     ShowWindowMenu(PointToScreen(new Point(12, windowTitleBar?.Height ?? 44)));
-                    message.Result = default;
+                    message.Result = 0;
                     return;
                 }
                 break;
@@ -642,7 +642,7 @@ internal sealed partial class MainForm : Form
                     PerformCaptionAction(pressed);
                 }
 
-                message.Result = default;
+                message.Result = 0;
                 return;
             }
             case 0x0215: // WM_CAPTURECHANGED
@@ -654,7 +654,7 @@ internal sealed partial class MainForm : Form
                 if ((int)message.WParam is WindowChrome.HtCaption or WindowChrome.HtSysMenu)
                 {
                     ShowWindowMenu(WindowChrome.ScreenPoint(message.LParam));
-                    message.Result = default;
+                    message.Result = 0;
                     return;
                 }
                 break;
@@ -662,7 +662,7 @@ internal sealed partial class MainForm : Form
                 // Double-clicking the system-menu area closes the window, as with a standard
                 // window icon.
                 PerformCaptionAction(WindowChrome.HtClose);
-                message.Result = default;
+                message.Result = 0;
                 return;
         }
 
