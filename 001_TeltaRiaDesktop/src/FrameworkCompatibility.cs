@@ -87,4 +87,17 @@ internal static class FrameworkCompatibility
         try { using var graphics = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(graphics.DpiX); }
         catch (Exception) { return 96; }
     });
+
+    extension(string text)
+    {
+        /// <summary>string.Replace with a comparison, of .NET Core 2.0 and later.</summary>
+        public string Replace(string oldValue, string? newValue, StringComparison comparison)
+        {
+            var result = new System.Text.StringBuilder();
+            int start = 0;
+            for (int found; (found = text.IndexOf(oldValue, start, comparison)) >= 0; start = found + oldValue.Length)
+                result.Append(text, start, found - start).Append(newValue);
+            return result.Append(text, start, text.Length - start).ToString();
+        }
+    }
 }
