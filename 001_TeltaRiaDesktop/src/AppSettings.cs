@@ -32,7 +32,7 @@ internal sealed record AppSettings(
     BackgroundSettings? Background = null,
     bool Mirror = false)
 {
-    private static readonly string DirectoryPath = Path.Combine(
+    internal static readonly string DirectoryPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "TeltaRia");
     private static readonly string FilePath = Path.Combine(DirectoryPath, "settings.json");

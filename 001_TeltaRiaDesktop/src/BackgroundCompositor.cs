@@ -262,7 +262,7 @@ sealed class BackgroundCompositor : IDisposable
                     var third = ToAlpha(rowOffset + x + floatWidth * 2, nextOffset + x + floatWidth * 2, weight, scale);
                     var fourth = ToAlpha(rowOffset + x + floatWidth * 3, nextOffset + x + floatWidth * 3, weight, scale);
                     Vector.Narrow(Vector.Narrow(first, second), Vector.Narrow(third, fourth))
-                        .CopyTo(sampledAlpha.AsSpan(outputOffset + x));
+                        .CopyTo(sampledAlpha, outputOffset + x);
                 }
             }
             for (; x < crop.Width; x++)
@@ -291,9 +291,12 @@ sealed class BackgroundCompositor : IDisposable
     }
 
     private Vector<uint> ToAlpha(int low, int high, Vector<float> weight, Vector<float> scale) =>
-        Vector.AsVectorUInt32(Vector.ConvertToInt32(Vector.Round(Vector.Min(Vector.Max(
+        Vector.AsVectorUInt32(Vector.ConvertToInt32(Vector.Min(Vector.Max(
             (new Vector<float>(horizontalAlpha, low) + (new Vector<float>(horizontalAlpha, high) -
-                new Vector<float>(horizontalAlpha, low)) * weight) * scale, Vector<float>.Zero), scale))));
+                new Vector<float>(horizontalAlpha, low)) * weight) * scale, Vector<float>.Zero), scale) + Rounder - Rounder));
+
+    // Adding and taking away 2^23 rounds 0..255 to whole numbers, ties to even, as Round does.
+    private static readonly Vector<float> Rounder = new(8388608f);
 
     private sealed record Axis(int[] Low, int[] High, float[] Weight);
 
@@ -321,22 +324,20 @@ sealed class BackgroundCompositor : IDisposable
         int index = 0;
         if (useSimd && Vector.IsHardwareAccelerated)
         {
-            Vector<ushort> ones = new Vector<ushort>((ushort)255), center = new Vector<ushort>((ushort)128);
+            Vector<ushort> ones = new Vector<ushort>((ushort)255), center = new Vector<ushort>((ushort)128), step = new Vector<ushort>((ushort)256);
             for (; index <= output.Length - Vector<byte>.Count; index += Vector<byte>.Count)
             {
-                Vector.Widen(new Vector<byte>(foreground[index..]), out var low, out var high);
-                Vector.Widen(new Vector<byte>(background[index..]), out var backgroundLow, out var backgroundHigh);
-                Vector.Widen(new Vector<byte>(alpha[index..]), out var alphaLow, out var alphaHigh);
+                Vector.Widen(MemoryMarshal.Read<Vector<byte>>(foreground[index..]), out var low, out var high);
+                Vector.Widen(MemoryMarshal.Read<Vector<byte>>(background[index..]), out var backgroundLow, out var backgroundHigh);
+                Vector.Widen(MemoryMarshal.Read<Vector<byte>>(alpha[index..]), out var alphaLow, out var alphaHigh);
                 var firstNumerator = low * alphaLow + backgroundLow * (ones - alphaLow) + center;
                 var secondNumerator = high * alphaHigh + backgroundHigh * (ones - alphaHigh) + center;
                 // (n + (n >> 8)) >> 8 approximates n / 255 with rounding, since the center of 128
                 // is already added; it is meant to agree within one step with the scalar (x + 127)
                 // / 255 tail loop below.
-                var firstBlend = Vector.ShiftRightLogical(firstNumerator +
-                    Vector.ShiftRightLogical(firstNumerator, 8), 8);
-                var secondBlend = Vector.ShiftRightLogical(secondNumerator +
-                    Vector.ShiftRightLogical(secondNumerator, 8), 8);
-                Vector.Narrow(firstBlend, secondBlend).CopyTo(output[index..]);
+                var firstBlend = (firstNumerator + firstNumerator / step) / step;
+                var secondBlend = (secondNumerator + secondNumerator / step) / step;
+                MemoryMarshal.Cast<byte, Vector<byte>>(output[index..])[0] = Vector.Narrow(firstBlend, secondBlend);
             }
         }
         for (; index < output.Length; index++)

@@ -174,31 +174,31 @@ internal sealed class BackgroundMaskPipeline : IDisposable
                         lock (sync) markDrop = ReplacedInputs;
                         BackgroundEngineDebugMetrics inferenceMetrics = engine.DebugMetrics;
                         debug.Record(new ProcessingDebugSample(ProcessingDebugKind.Inference,
-                            work: BackgroundProcessing.Computer, maskWidth: engine.MaskWidth,
-                            maskHeight: engine.MaskHeight,
-                            endToEndMs: ProcessingDebugCapture.Number(clock.Elapsed(input.DecodedAt, segmentation.CompletedAt).TotalMilliseconds),
-                            alphaActiveRatio: ProcessingDebugCapture.Number((double)active / mask.Length),
-                            classCoverageBeforeHoleFilling: ProcessingDebugCapture.Number((double)debugActivePixels / mask.Length),
-                            mean: ProcessingDebugCapture.Number(sum / mask.Length), peak: ProcessingDebugCapture.Number(peak),
-                            frameWidth: input.Frame.Width, frameHeight: input.Frame.Height,
-                            rotationDegrees: input.Frame.RotationDegrees,
-                            colorMatrix: input.Frame.ColorInfo.Resolve().Matrix,
-                            colorRange: input.Frame.ColorInfo.Resolve().NominalRange,
-                            bufferMs: input.BufferMilliseconds,
-                            preprocessingMs: ProcessingDebugCapture.Number(inferenceMetrics.PreprocessingMs),
-                            inferenceMs: ProcessingDebugCapture.Number(inferenceMetrics.InferenceMs),
-                            refinementMs: ProcessingDebugCapture.Number(LastRefinementMs),
-                            chairPreprocessingMs: ProcessingDebugCapture.Number(inferenceMetrics.ChairPreprocessingMs),
-                            chairInferenceMs: ProcessingDebugCapture.Number(inferenceMetrics.ChairInferenceMs),
-                            firstLayerProvider: inferenceMetrics.ChairProvider,
-                            inferenceProvider: inferenceMetrics.Provider,
-                            inputProvider: inferenceMetrics.InputProvider,
-                            deviceIndex: inferenceMetrics.DeviceIndex,
-                            inferenceFallback: inferenceMetrics.InferenceFallback,
-                            inputFallback: inferenceMetrics.InputFallback,
-                            inferences: Inferences, replacedInputs: markDrop,
-                            failure: inferenceMetrics.FallbackFailure,
-                            hresult: inferenceMetrics.FallbackHResult));
+                            Processing: BackgroundProcessing.Computer, Width: engine.MaskWidth,
+                            Height: engine.MaskHeight,
+                            FrameAgeMs: ProcessingDebugCapture.Number(clock.Elapsed(input.DecodedAt, segmentation.CompletedAt).TotalMilliseconds),
+                            ForegroundCoverage: ProcessingDebugCapture.Number((double)active / mask.Length),
+                            RawForegroundCoverage: ProcessingDebugCapture.Number((double)debugActivePixels / mask.Length),
+                            MeanAlpha: ProcessingDebugCapture.Number(sum / mask.Length), MaximumAlpha: ProcessingDebugCapture.Number(peak),
+                            SourceWidth: input.Frame.Width, SourceHeight: input.Frame.Height,
+                            RotationDegrees: input.Frame.RotationDegrees,
+                            ColorMatrix: input.Frame.ColorInfo.Resolve().Matrix,
+                            ColorRange: input.Frame.ColorInfo.Resolve().NominalRange,
+                            BufferMilliseconds: input.BufferMilliseconds,
+                            PreprocessingMs: ProcessingDebugCapture.Number(inferenceMetrics.PreprocessingMs),
+                            InferenceMs: ProcessingDebugCapture.Number(inferenceMetrics.InferenceMs),
+                            RefinementMs: ProcessingDebugCapture.Number(LastRefinementMs),
+                            ChairPreprocessingMs: ProcessingDebugCapture.Number(inferenceMetrics.ChairPreprocessingMs),
+                            ChairInferenceMs: ProcessingDebugCapture.Number(inferenceMetrics.ChairInferenceMs),
+                            ChairProvider: inferenceMetrics.ChairProvider,
+                            Provider: inferenceMetrics.Provider,
+                            InputProvider: inferenceMetrics.InputProvider,
+                            DeviceIndex: inferenceMetrics.DeviceIndex,
+                            InferenceFallback: inferenceMetrics.InferenceFallback,
+                            InputFallback: inferenceMetrics.InputFallback,
+                            Inferences: Inferences, ReplacedInputs: markDrop,
+                            Failure: inferenceMetrics.FallbackFailure,
+                            FailureHResult: inferenceMetrics.FallbackHResult));
                     }
                     // The callback runs on the worker thread, so pacing and the next inference
                     // wait until it returns.
@@ -215,8 +215,8 @@ internal sealed class BackgroundMaskPipeline : IDisposable
                     if (readDebugCapture?.Invoke() is { } failureDebug)
                     {
                         failureDebug.Record(new ProcessingDebugSample(ProcessingDebugKind.Anomaly,
-                            work: BackgroundProcessing.Computer, stage: stage,
-                            failure: ProcessingDebugCapture.Classify(exception), hresult: exception.HResult));
+                            Processing: BackgroundProcessing.Computer, FailureStage: stage,
+                            Failure: ProcessingDebugCapture.Classify(exception), FailureHResult: exception.HResult));
                     }
                     failed(exception);
                 }

@@ -38,7 +38,7 @@ internal sealed class BackgroundOutputGate : IDisposable {
     internal const int MaximumBufferedFrames = 4;
     private readonly object sync = new();
     private readonly object compositionSync = new();
-    private readonly BackgroundCompositor compositor = new(allowSynchronousInitialization: true);
+    private readonly BackgroundCompositor compositor = new();
     private readonly Queue<BufferedBackgroundFrame> bufferedFrames = new();
     private readonly List<BackgroundMask> bufferedMasks = new(MaximumBufferedFrames + 1);
     private readonly IBackgroundClock clock;
@@ -639,7 +639,7 @@ internal sealed class BackgroundOutputGate : IDisposable {
             if (mask is not null) outputCompositionMs += compositor.LastCompositionMs;
             lock (sync) {
                 if (enabled && !disposed && !paused && source == sourceEpoch && effect == effectEpoch && configuration == configurationEpoch)
-                    RecordPreviewLocked(frame, fallback);
+                    RecordPreviewLocked(frame, fallback, null);
                 // The reasons are checked in priority order. Interruption comes first, then user
                 // state, and the age-based reasons come last.
                 var reason = source != sourceEpoch || effect != effectEpoch || configuration != configurationEpoch || disposed || !enabled
@@ -680,21 +680,21 @@ internal sealed class BackgroundOutputGate : IDisposable {
         var capture = readDebugCapture?.Invoke();
         if (capture is { IsRunning: true }) capture.Record(new ProcessingDebugSample(
             ProcessingDebugKind.ManualOutput, BackgroundProcessing.Computer, quality, status.State,
-            sourceWidth: sourceContract?.Width, sourceHeight: sourceContract?.Height, gpuEnabled: gpuComposition,
-            decision: decision, reason: reason, maskAgeMilliseconds: ProcessingDebugCapture.Number(maskAgeMs),
-            frameAgeMilliseconds: ProcessingDebugCapture.Number(
+            SourceWidth: sourceContract?.Width, SourceHeight: sourceContract?.Height, GpuRequested: gpuComposition,
+            Decision: decision, Reason: reason, MaskAgeMs: ProcessingDebugCapture.Number(maskAgeMs),
+            FrameAgeMs: ProcessingDebugCapture.Number(
                 clock.Elapsed(decodedAt, clock.Timestamp).TotalMilliseconds),
-            sceneAgeMilliseconds: ProcessingDebugCapture.Number(sceneAgeMs),
-            outputMilliseconds: ProcessingDebugCapture.Number(compositionMs),
-            alphaMilliseconds: ProcessingDebugCapture.Number(alphaSamplingMs),
-            compositionProvider: usedGpu ? ProcessingDebugProvider.Gpu : ProcessingDebugProvider.Cpu,
-            humanFallback: compositor.GpuFallback && decision == ProcessingDebugDecision.FreshMask,
-            restartAttempts: restartAttempts, bufferMilliseconds: bufferMilliseconds,
-            bufferQueueMilliseconds: ProcessingDebugCapture.Number(queueMs), bufferFresh: fresh,
-            bufferedFrameDrops: bufferedFrameDrops,
-            bufferDeliveryAgeMilliseconds: buffered is null ? null : ProcessingDebugCapture.Number(
+            SceneAgeMs: ProcessingDebugCapture.Number(sceneAgeMs),
+            CompositionMs: ProcessingDebugCapture.Number(compositionMs),
+            AlphaSamplingMs: ProcessingDebugCapture.Number(alphaSamplingMs),
+            CompositionProvider: usedGpu ? ProcessingDebugProvider.Gpu : ProcessingDebugProvider.Cpu,
+            CompositionFallback: compositor.GpuFallback && decision == ProcessingDebugDecision.FreshMask,
+            RecoveryAttempts: restartAttempts, BufferMilliseconds: bufferMilliseconds,
+            BufferWaitMs: ProcessingDebugCapture.Number(queueMs), MaskMatched: fresh,
+            BufferedFrameDrops: bufferedFrameDrops,
+            LatestInputAgeMs: buffered is null ? null : ProcessingDebugCapture.Number(
                 clock.Elapsed(latestBufferedInputAt, clock.Timestamp).TotalMilliseconds),
-            inputGapMilliseconds: ProcessingDebugCapture.Number(inputGapMs)));
+            InputGapMs: ProcessingDebugCapture.Number(inputGapMs)));
     }
 
     private void RecordPreviewLocked(DecodedVideoFrame source, DecodedVideoFrame camera, BackgroundMask? mask,

@@ -30,12 +30,9 @@ internal interface IBackgroundSegmentationEngine : IDisposable
 
     int MaskHeight { get; }
 
-    public string ProcessingDescription => Optimized ? "CPU" : "GPU";
+    string ProcessingDescription { get; }
 
-    public BackgroundEngineDebugMetrics DebugMetrics => new(
-        Optimized ? ProcessingDebugProvider.Cpu : ProcessingDebugProvider.Gpu,
-        ProcessingDebugProvider.Cpu,
-        null, null, null, false, false, null, null, null, null, null);
+    BackgroundEngineDebugMetrics DebugMetrics { get; }
 }
 
 internal static class BackgroundAlpha

@@ -56,9 +56,9 @@ internal sealed class ChairBackgroundSegmentationEngine : IBackgroundSegmentatio
         // model.
         var person = new OnnxBackgroundSegmentationEngine(
             forceCpu: forceCpu,
-            manifestFileName: quality == BackgroundQuality.High
+            manifestFile: quality == BackgroundQuality.High
                 ? "portrait-matting.manifest.json" : "selfie-segmentation.manifest.json",
-            maskOutput: "person_probability", calibrate: calibrate, gpuInput: gpuInput && quality == BackgroundQuality.High);
+            outputSemantics: "person_probability", calibrate: calibrate, gpuPreprocessing: gpuInput && quality == BackgroundQuality.High);
         if (!keepChair)
         {
             return person;
@@ -68,8 +68,8 @@ internal sealed class ChairBackgroundSegmentationEngine : IBackgroundSegmentatio
         {
             return new ChairBackgroundSegmentationEngine(person,
                 new OnnxBackgroundSegmentationEngine(forceCpu: forceCpu,
-                    manifestFileName: "chair-segmentation.manifest.json",
-                    maskOutput: "chair_probability", calibrate: calibrate, gpuInput: false));
+                    manifestFile: "chair-segmentation.manifest.json",
+                    outputSemantics: "chair_probability", calibrate: calibrate, gpuPreprocessing: false));
         }
         catch
         {

@@ -14,6 +14,8 @@ internal static class FrameworkCompatibility
     extension(float)
     {
         public static bool IsFinite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
+        public static float Clamp(float value, float min, float max) => Math.Min(Math.Max(value, min), max);
+        public static float Abs(float value) => Math.Abs(value);
     }
 
     extension(ValueTask)
@@ -81,4 +83,28 @@ internal static class FrameworkCompatibility
         try { using var graphics = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(graphics.DpiX); }
         catch (Exception) { return 96; }
     });
+
+    // net48 counts neither GC pauses nor allocated bytes: both read as zero.
+    extension(GC)
+    {
+        public static TimeSpan GetTotalPauseDuration() => TimeSpan.Zero;
+        public static long GetTotalAllocatedBytes() => 0;
+    }
+
+    extension<T>(System.Threading.Channels.ChannelReader<T> reader)
+    {
+        public async IAsyncEnumerable<T> ReadAllAsync()
+        {
+            while (await reader.WaitToReadAsync().ConfigureAwait(false))
+                while (reader.TryRead(out var item)) yield return item;
+        }
+    }
+}
+
+// net48 has no MathF, and the internal one inside System.Numerics.Vectors makes the name
+// inaccessible (CS0122); this one, in the project's namespace, is found first.
+internal static class MathF
+{
+    public static float Round(float value) => (float)Math.Round(value);
+    public static float Exp(float value) => (float)Math.Exp(value);
 }

@@ -330,13 +330,13 @@ internal sealed partial class MainForm : Form
         if (capture is not null)
             capture.Record(new ProcessingDebugSample(
                 ProcessingDebugKind.Phone,
-                Requested: plan is not null,
+                Enabled: plan is not null,
                 Width: plan?.Width,
                 Height: plan?.Height,
-                RequestedFps: plan?.RequestedFps,
-                AcceptedFps: plan?.SelectedFps,
-                AeMinimumFps: plan?.AeMinFps,
-                AeMaximumFps: plan?.AeMaxFps));
+                TargetFps: plan?.RequestedFps,
+                SelectedFps: plan?.SelectedFps,
+                AeMinFps: plan?.AeMinFps,
+                AeMaxFps: plan?.AeMaxFps));
         if (controlsChanged) UpdateCaptureActions();
     }
 
@@ -346,10 +346,10 @@ internal sealed partial class MainForm : Form
         var capture = ReadProcessingDebugCapture();
         capture?.Record(new ProcessingDebugSample(
             ProcessingDebugKind.CaptureRequest,
-            Requested: settings.WebcamEnabled,
+            Enabled: settings.WebcamEnabled,
             Width: dimensions.Width,
             Height: dimensions.Height,
-            RequestedFps: (int)settings.FrameRate));
+            TargetFps: (int)settings.FrameRate));
     }
 
     private void RecordProcessingDebugSettings()
@@ -365,13 +365,13 @@ internal sealed partial class MainForm : Form
             Processing: background.Processing,
             Quality: background.Quality,
             Processor: background.EffectiveProcessor,
-            Requested: background.Enabled,
+            Enabled: background.Enabled,
             KeepChair: background.KeepChair,
-            CompositionGpu: processorOptions.GpuComposition,
+            GpuRequested: processorOptions.GpuComposition,
             Calibrate: processorOptions.Calibrate,
             Width: dimensions.Width,
             Height: dimensions.Height,
-            RequestedFps: (int)(settings?.FrameRate ?? SelectedFrameRate),
+            TargetFps: (int)(settings?.FrameRate ?? SelectedFrameRate),
             BufferMilliseconds: background.BufferMilliseconds));
     }
 
@@ -396,10 +396,10 @@ internal sealed partial class MainForm : Form
             ProcessingDebugKind.PhoneState,
             Processing: BackgroundProcessing.Phone,
             State: phoneState,
-            Supported: state.Supported,
-            Stage: state.Supported ? null : ProcessingDebugStage.PhoneCapability,
+            PhoneSupported: state.Supported,
+            FailureStage: state.Supported ? null : ProcessingDebugStage.PhoneCapability,
             Failure: state.Supported ? null : ProcessingDebugFailure.PhoneUnsupported,
-            Diagnostics: diagnostics));
+            PhoneDiagnostics: diagnostics));
     }
 
     private void RecordProcessingDebugFailure(Exception error, ProcessingDebugStage stage)
@@ -407,9 +407,9 @@ internal sealed partial class MainForm : Form
         var capture = ReadProcessingDebugCapture();
         capture?.Record(new ProcessingDebugSample(
             ProcessingDebugKind.Failure,
-            Stage: stage,
+            FailureStage: stage,
             Failure: ProcessingDebugCapture.Classify(error),
-            HResult: error.HResult));
+            FailureHResult: error.HResult));
     }
 
     private async Task FinishProcessingDebugCaptureAsync()

@@ -44,7 +44,7 @@ internal static class BackgroundRuntimePrivacy
                     Marshal.ReadIntPtr(api, IntPtr.Size)).Invoke());
             // Only this runtime version is accepted, because the table offsets used below are
             // fixed for it.
-            if (version != "1.24.2")
+            if (version != "1.24.4")
             {
                 throw new InvalidOperationException(
                     "The installed background runtime version does not match its privacy audit. Repair the TeltaRia installation.");

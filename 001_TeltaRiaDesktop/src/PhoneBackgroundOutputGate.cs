@@ -14,7 +14,7 @@ internal sealed class PhoneBackgroundOutputGate : IDisposable
     internal static readonly TimeSpan MaximumSceneHold = TimeSpan.FromMilliseconds(250);
 
     private readonly IBackgroundClock clock;
-    private readonly BackgroundCompositor safe = new(safeMode: true);
+    private readonly BackgroundCompositor safe = new();
     private PhoneBackgroundState? expected;
     private DecodedVideoFrame? heldScene;
     private long heldAt;
@@ -161,7 +161,7 @@ internal sealed class PhoneBackgroundOutputGate : IDisposable
             if (sceneAge >= TimeSpan.Zero && sceneAge <= MaximumSceneHold)
             {
                 RecordDebugOutput(
-                    ProcessingDebugDecision.PhoneHeld, ProcessingDebugReason.StaleMask,
+                    ProcessingDebugDecision.PhoneHeld, ProcessingDebugReason.MaskStale,
                     frame.Width, frame.Height, age.TotalMilliseconds, sceneAge.TotalMilliseconds);
                 return held;
             }
@@ -169,11 +169,11 @@ internal sealed class PhoneBackgroundOutputGate : IDisposable
         // The fallback uses the desired view so the safe background keeps the same framing as the
         // phone output.
         var wideScene = frame with { RotationDegrees = (frame.RotationDegrees + desired.ManualRotation) % 360 };
-        var safeFrame = safe.Compose(wideScene, desired.CropZoom, desired.FocusX, desired.FocusY);
+        var safeFrame = safe.Compose(wideScene, desired.CropZoom, desired.FocusX, desired.FocusY, null);
         RecordDebugOutput(
             ProcessingDebugDecision.SafeBackground,
             Status.State == BackgroundState.Failed ? ProcessingDebugReason.Failure :
-            compatible ? ProcessingDebugReason.StaleMask : ProcessingDebugReason.PhoneWaiting,
+            compatible ? ProcessingDebugReason.MaskStale : ProcessingDebugReason.PhoneWaiting,
             frame.Width, frame.Height, age.TotalMilliseconds);
         return safeFrame;
     }
@@ -196,7 +196,7 @@ internal sealed class PhoneBackgroundOutputGate : IDisposable
             Height: height,
             Decision: decision,
             Reason: reason,
-            AgeMs: ProcessingDebugCapture.Number(ageMs),
+            FrameAgeMs: ProcessingDebugCapture.Number(ageMs),
             SceneAgeMs: ProcessingDebugCapture.Number(sceneAgeMs)));
     }
 

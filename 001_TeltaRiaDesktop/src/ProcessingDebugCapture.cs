@@ -107,7 +107,7 @@ internal sealed class ProcessingDebugCapture {
             // A custom stream has no directory to prepare; for the default file the directory is
             // created first so opening it does not fail.
             if (openStream is null) Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-            await using var output = openStream?.Invoke() ?? new FileStream(
+            using var output = openStream?.Invoke() ?? new FileStream(
                 FilePath, FileMode.CreateNew, FileAccess.Write, FileShare.Read,
                 16 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
             long written = 0;
@@ -209,17 +209,17 @@ internal sealed class ProcessingDebugCapture {
                         Stopwatch.GetElapsedTime(previousTimestamp, timestamp).TotalSeconds /
                         Environment.ProcessorCount * 100),
                     WorkingSetBytes: current.WorkingSet64,
-                    CameraReceivedPerSecond: Number(metrics?.ReceivedFramesPerSecond),
+                    ReceivedFps: Number(metrics?.ReceivedFramesPerSecond),
                     Gen2Collections: collections - previousCollections,
-                    PauseMilliseconds: Number((pause - previousPause).TotalMilliseconds),
+                    GcPauseMs: Number((pause - previousPause).TotalMilliseconds),
                     AllocatedBytesPerSecond: Number((allocated - previousAllocated) /
                         Stopwatch.GetElapsedTime(previousTimestamp, timestamp).TotalSeconds),
-                    CameraDecodedPerSecond: Number(metrics?.DecodedFramesPerSecond),
-                    DecodeMilliseconds: Number(metrics?.DecodeMilliseconds),
-                    CameraMegabitsPerSecond: Number(metrics?.MegabitsPerSecond),
-                    CameraDropped: metrics?.DroppedFrames,
-                    Pipeline: metrics?.Pipeline,
-                    OldestReceivedAgeMilliseconds: metrics is { ReportedAt: > 0 }
+                    DecodedFps: Number(metrics?.DecodedFramesPerSecond),
+                    DecodeMs: Number(metrics?.DecodeMilliseconds),
+                    MegabitsPerSecond: Number(metrics?.MegabitsPerSecond),
+                    DroppedFrames: metrics?.DroppedFrames,
+                    StreamPipeline: metrics?.Pipeline,
+                    StreamMetricsAgeMs: metrics is { ReportedAt: > 0 }
                         ? Number(Math.Max(0, Stopwatch.GetElapsedTime(metrics.ReportedAt).TotalMilliseconds))
                         : null));
                 previousCpu = cpu; previousTimestamp = timestamp; previousCollections = collections;
@@ -231,9 +231,9 @@ internal sealed class ProcessingDebugCapture {
             // capture has already stopped.
             Record(new ProcessingDebugSample(
                 ProcessingDebugKind.Failure,
-                Stage: ProcessingDebugStage.ProcessSampling,
+                FailureStage: ProcessingDebugStage.ProcessSampling,
                 Failure: Classify(error),
-                NativeCode: error.HResult));
+                FailureHResult: error.HResult));
         }
     }
 

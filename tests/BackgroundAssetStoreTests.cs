@@ -1,0 +1,39 @@
+using System.Drawing.Imaging;
+using TeltaRia.Desktop;
+
+namespace TeltaRia.Tests;
+
+public sealed class BackgroundAssetStoreTests : IDisposable
+{
+    private readonly string directory = Path.Combine(Path.GetTempPath(), "teltaria-tests-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose() { if (Directory.Exists(directory)) Directory.Delete(directory, true); }
+
+    private string Image(string name, Color color, ImageFormat format)
+    {
+        Directory.CreateDirectory(directory);
+        var path = Path.Combine(directory, name);
+        using var image = new Bitmap(640, 360);
+        using (var graphics = Graphics.FromImage(image)) graphics.Clear(color);
+        image.Save(path, format);
+        return path;
+    }
+
+    [Fact]
+    public async Task ImportGivesAnAssetIdAThumbnailAndTheImageAndPrunesWhatIsNotKept()
+    {
+        var store = new BackgroundAssetStore(Path.Combine(directory, "Backgrounds"));
+        var first = await store.ImportAsync(Image("beach.png", Color.Blue, ImageFormat.Png), CancellationToken.None, []);
+        Assert.True(BackgroundSettings.IsAssetId(first.AssetId));
+        Assert.Equal("beach.png", first.DisplayName);
+        using (var thumbnail = store.LoadThumbnail(first.AssetId!)) Assert.Equal(new Size(320, 180), thumbnail!.Size);
+        using (var image = store.LoadImage(first.AssetId!)) Assert.Equal(Color.Blue.ToArgb(), image.GetPixel(10, 10).ToArgb());
+
+        var second = await store.ImportAsync(Image("forest.jpg", Color.Green, ImageFormat.Jpeg), CancellationToken.None, [first.AssetId!]);
+        Assert.NotNull(store.LoadThumbnail(first.AssetId!));
+        await store.ImportAsync(Image("city.png", Color.Gray, ImageFormat.Png), CancellationToken.None, [second.AssetId!]);
+        Assert.Null(store.LoadThumbnail(first.AssetId!));
+        Assert.NotNull(store.LoadThumbnail(second.AssetId!));
+        await Assert.ThrowsAsync<InvalidDataException>(() => store.ImportAsync(Image("notes.gif", Color.Red, ImageFormat.Gif), CancellationToken.None, []));
+    }
+}

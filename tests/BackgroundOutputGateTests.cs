@@ -1,0 +1,54 @@
+using TeltaRia.Desktop;
+
+namespace TeltaRia.Tests;
+
+public sealed class BackgroundOutputGateTests
+{
+    // Milliseconds that move only when the test says so.
+    private sealed class ManualClock : IBackgroundClock
+    {
+        public long Timestamp { get; set; } = 1_000;
+        public TimeSpan Elapsed(long earlier, long later) => TimeSpan.FromMilliseconds(later - earlier);
+    }
+
+    private static BackgroundOutputGate Gate(ManualClock clock, Func<IBackgroundSegmentationEngine> createEngine)
+    {
+        var gate = new BackgroundOutputGate(createEngine, clock);
+        gate.Enable();
+        var image = new Bitmap(8, 8);
+        using (var graphics = Graphics.FromImage(image)) graphics.Clear(Color.Red);
+        gate.SetImage(image);
+        gate.SetDemand(true);
+        return gate;
+    }
+
+    [Fact]
+    public void SafetyBackgroundUntilTheFirstMaskThenTheComposedPerson()
+    {
+        var clock = new ManualClock();
+        using var gate = Gate(clock, () => new BackgroundEngineTests.FixedEngine(16, 16, [.. Enumerable.Repeat(1f, 256)]));
+        var camera = BackgroundEngineTests.Frame(16, 16, 200);
+        var safety = gate.Compose(camera, 1, 0.5, 0.5, clock.Timestamp);
+        Assert.NotEqual(camera.Nv12, safety.Nv12);
+        SpinWait.SpinUntil(() => gate.LatestMask is not null, TimeSpan.FromSeconds(30));
+        var composed = gate.Compose(camera, 1, 0.5, 0.5, clock.Timestamp);
+        Assert.Equal(camera.Nv12, composed.Nv12);
+        Assert.Equal(BackgroundState.Active, gate.Status.State);
+    }
+
+    [Fact]
+    public async Task FailsAfterItsRetriesWhenTheEngineCannotStart()
+    {
+        var clock = new ManualClock();
+        using var gate = Gate(clock, () => throw new InvalidOperationException("no engine"));
+        var camera = BackgroundEngineTests.Frame(16, 16);
+        for (int attempt = 1; attempt <= 3; attempt++)
+        {
+            gate.Compose(camera, 1, 0.5, 0.5, clock.Timestamp);
+            await gate.WorkerCompletion;
+            Assert.Equal(attempt, gate.RecoveryAttempts);
+            Assert.Equal(attempt < 3 ? BackgroundState.Recovering : BackgroundState.Failed, gate.Status.State);
+            clock.Timestamp += 2_000;
+        }
+    }
+}
