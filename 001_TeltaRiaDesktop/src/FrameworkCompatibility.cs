@@ -14,6 +14,8 @@ internal static class FrameworkCompatibility
     extension(float)
     {
         public static bool IsFinite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
+        public static float Clamp(float value, float min, float max) => Math.Min(Math.Max(value, min), max);
+        public static float Abs(float value) => Math.Abs(value);
     }
 
     extension(ValueTask)
@@ -31,13 +33,10 @@ internal static class FrameworkCompatibility
 
     extension(Marshal)
     {
-        public static string? PtrToStringUTF8(IntPtr pointer)
+        public static string PtrToStringUTF8(IntPtr pointer, int byteLength)
         {
-            if (pointer == IntPtr.Zero) return null;
-            var length = 0;
-            while (Marshal.ReadByte(pointer, length) != 0) length++;
-            var bytes = new byte[length];
-            Marshal.Copy(pointer, bytes, 0, length);
+            var bytes = new byte[byteLength];
+            Marshal.Copy(pointer, bytes, 0, byteLength);
             return System.Text.Encoding.UTF8.GetString(bytes);
         }
     }
@@ -73,6 +72,15 @@ internal static class FrameworkCompatibility
         }
     }
 
+    extension(HttpRequestException error)
+    {
+        /// <summary>
+        /// HttpRequestException.StatusCode of .NET 5: the status of a refused request (kept in Data
+        /// under "StatusCode" by whoever throws it); null when no answer came.
+        /// </summary>
+        public System.Net.HttpStatusCode? StatusCode => error.Data["StatusCode"] as System.Net.HttpStatusCode?;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static int DeviceDpiOf(Control control) => control.DeviceDpi;
 
@@ -81,4 +89,41 @@ internal static class FrameworkCompatibility
         try { using var graphics = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(graphics.DpiX); }
         catch (Exception) { return 96; }
     });
+
+    extension(string text)
+    {
+        /// <summary>string.Replace with a comparison, of .NET Core 2.0 and later.</summary>
+        public string Replace(string oldValue, string? newValue, StringComparison comparison)
+        {
+            var result = new System.Text.StringBuilder();
+            int start = 0;
+            for (int found; (found = text.IndexOf(oldValue, start, comparison)) >= 0; start = found + oldValue.Length)
+                result.Append(text, start, found - start).Append(newValue);
+            return result.Append(text, start, text.Length - start).ToString();
+        }
+    }
+
+    // net48 counts neither GC pauses nor allocated bytes: both read as zero.
+    extension(GC)
+    {
+        public static TimeSpan GetTotalPauseDuration() => TimeSpan.Zero;
+        public static long GetTotalAllocatedBytes() => 0;
+    }
+
+    extension<T>(System.Threading.Channels.ChannelReader<T> reader)
+    {
+        public async IAsyncEnumerable<T> ReadAllAsync()
+        {
+            while (await reader.WaitToReadAsync().ConfigureAwait(false))
+                while (reader.TryRead(out var item)) yield return item;
+        }
+    }
+}
+
+// net48 has no MathF, and the internal one inside System.Numerics.Vectors makes the name
+// inaccessible (CS0122); this one, in the project's namespace, is found first.
+internal static class MathF
+{
+    public static float Round(float value) => (float)Math.Round(value);
+    public static float Exp(float value) => (float)Math.Exp(value);
 }
