@@ -198,7 +198,7 @@ internal sealed class BackgroundSettingsPanel : UserControl, ISettingsThemeContr
         // The import resumes off the UI thread because of ConfigureAwait(false), so control state
         // is only touched inside InvokeAsync, and disposal is checked again there.
         if (IsDisposed || lifetime.IsCancellationRequested) return;
-        await InvokeAsync(() =>
+        await this.InvokeAsync(() =>
         {
             if (IsDisposed || lifetime.IsCancellationRequested) return;
             // importing is reset only here on the UI thread; the early returns above leave it set,
@@ -217,9 +217,9 @@ internal sealed class BackgroundSettingsPanel : UserControl, ISettingsThemeContr
         // runs, and settings are stored only when validation returns null.
         string? problem = selection.Enabled && selection.Processing == BackgroundProcessing.Phone
             ? actions?.PhoneUnavailableReason?.Invoke() : null;
-        // requireImage is always true, so enabling replacement without an image is reported as a
+        // The image is always required, so enabling replacement without an image is reported as a
         // problem and nothing is stored.
-        problem ??= selection.Validate(requireImage: true) ?? actions?.SetSettings(selection);
+        problem ??= selection.Validate(requireSelectionForEnable: true) ?? actions?.SetSettings(selection);
         if (problem != null)
         {
             ShowError(problem);
@@ -330,7 +330,7 @@ internal sealed class BackgroundSettingsPanel : UserControl, ISettingsThemeContr
             // posting to a disposed control.
             if (IsDisposed || lifetime.IsCancellationRequested) { image?.Dispose(); return; }
             Bitmap? loaded = image;
-            await InvokeAsync(() =>
+            await this.InvokeAsync(() =>
             {
                 // Only the newest thumbnail request may set the image; an older load that finishes
                 // late frees its bitmap so a stale preview never replaces the current one.
@@ -345,7 +345,7 @@ internal sealed class BackgroundSettingsPanel : UserControl, ISettingsThemeContr
         {
             image?.Dispose();
             if (!IsDisposed && !lifetime.IsCancellationRequested)
-                await InvokeAsync(() =>
+                await this.InvokeAsync(() =>
                 {
                     // The preview error is shown only if this load is still the current one.
                     if (generation == thumbnailGeneration && !IsDisposed)

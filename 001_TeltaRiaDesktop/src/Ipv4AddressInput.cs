@@ -34,7 +34,6 @@ internal sealed class Ipv4AddressInput : UserControl
 			Dock = DockStyle.Fill,
 			Margin = Padding.Empty,
 			MaxLength = 3,
-			PlaceholderText = "___",
 			TextAlign = HorizontalAlignment.Center,
 			TabIndex = index,
 			AccessibleName = $"IP address part {index + 1} of 4"
@@ -124,6 +123,8 @@ internal sealed class Ipv4AddressInput : UserControl
 			if (keys == Keys.Right && SelectionLength == 0 && SelectionStart == TextLength && owner.MovePart(index + 1, selectAll: false))
 				return true;
 			if (keys == (Keys.Control | Keys.C)) { CopyAddress(); return true; }
+			// Mono pastes on Ctrl+V without WM_PASTE, so the key goes to the WM_PASTE handling below.
+			if (keys == (Keys.Control | Keys.V)) { var paste = Message.Create(Handle, 0x302, IntPtr.Zero, IntPtr.Zero); WndProc(ref paste); return true; }
 			return base.ProcessCmdKey(ref message, keys);
 		}
 
@@ -190,14 +191,14 @@ internal sealed class Ipv4AddressInput : UserControl
 				return;
 			}
 			base.WndProc(ref message);
-			// After the normal WM_PAINT, an empty box is overdrawn with the guide so it shows even
-			// where the built-in placeholder is not drawn.
+			// After the normal WM_PAINT, an empty box is overdrawn with the guide, as the box has no
+			// built-in placeholder.
 			if (message.Msg == 0xF) {
 				if (Text.Length == 0) {
 					using var graphics = Graphics.FromHwnd(Handle);
 					PaintGuide(graphics);
 				}
-			} else if ((message.Msg == 0x317 || message.Msg == 0x318) && message.WParam != 0 && Text.Length == 0) {
+			} else if ((message.Msg == 0x317 || message.Msg == 0x318) && message.WParam != IntPtr.Zero && Text.Length == 0) {
 				using var graphics = Graphics.FromHdc(message.WParam);
 				PaintGuide(graphics);
 			}

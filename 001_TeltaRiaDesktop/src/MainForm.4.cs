@@ -28,7 +28,7 @@ internal sealed partial class MainForm : Form
         title.Controls.Add(advancedCaptureButton,1,0);
         // Apply starts hidden and disabled, and stays in the auto-sized third title column.
         applyCaptureButton.Text="Apply";applyCaptureButton.AccessibleName="Apply capture settings";applyCaptureButton.Dock=DockStyle.Fill;applyCaptureButton.Margin=new(4,0,0,3);applyCaptureButton.Font=new(Font.FontFamily,9.5f,FontStyle.Bold);applyCaptureButton.Visible=false;applyCaptureButton.Enabled=false;
-        BindTheme(applyCaptureButton,p=>{applyCaptureButton.BackColor=p.Primary;applyCaptureButton.ForeColor=p.Surface;});
+        BindTheme(applyCaptureButton,p=>{applyCaptureButton.BackColor=p.Accent;applyCaptureButton.ForeColor=p.OnAccent;});
         // The surface motion runs on every enable change, in either direction.
         applyCaptureButton.EnabledChanged+=(_,_)=>SetSurfaceMotion(applyCaptureButton,true);
         applyCaptureButton.Click+=(_,_)=>ApplyCaptureChoice();

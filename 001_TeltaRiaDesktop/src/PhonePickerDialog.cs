@@ -90,7 +90,7 @@ internal sealed class PhonePickerDialog : Form
 
     private sealed record PhoneChoice(DiscoveredPhone Phone)
     {
-        internal string Label =>
+        public string Label =>
             $"{Phone.Name}  ·  {Phone.Address}:{Phone.Port}";
     }
 }
