@@ -14,6 +14,8 @@ internal static class FrameworkCompatibility
     extension(float)
     {
         public static bool IsFinite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
+        public static float Clamp(float value, float min, float max) => Math.Min(Math.Max(value, min), max);
+        public static float Abs(float value) => Math.Abs(value);
     }
 
     extension(ValueTask)
@@ -88,8 +90,45 @@ internal static class FrameworkCompatibility
         catch (Exception) { return 96; }
     });
 
+    extension(string text)
+    {
+        /// <summary>string.Replace with a comparison, of .NET Core 2.0 and later.</summary>
+        public string Replace(string oldValue, string? newValue, StringComparison comparison)
+        {
+            var result = new System.Text.StringBuilder();
+            int start = 0;
+            for (int found; (found = text.IndexOf(oldValue, start, comparison)) >= 0; start = found + oldValue.Length)
+                result.Append(text, start, found - start).Append(newValue);
+            return result.Append(text, start, text.Length - start).ToString();
+        }
+    }
+
+    // net48 counts neither GC pauses nor allocated bytes: both read as zero.
+    extension(GC)
+    {
+        public static TimeSpan GetTotalPauseDuration() => TimeSpan.Zero;
+        public static long GetTotalAllocatedBytes() => 0;
+    }
+
+    extension<T>(System.Threading.Channels.ChannelReader<T> reader)
+    {
+        public async IAsyncEnumerable<T> ReadAllAsync()
+        {
+            while (await reader.WaitToReadAsync().ConfigureAwait(false))
+                while (reader.TryRead(out var item)) yield return item;
+        }
+    }
+
     extension(Task task)
     {
         public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
     }
+}
+
+// net48 has no MathF, and the internal one inside System.Numerics.Vectors makes the name
+// inaccessible (CS0122); this one, in the project's namespace, is found first.
+internal static class MathF
+{
+    public static float Round(float value) => (float)Math.Round(value);
+    public static float Exp(float value) => (float)Math.Exp(value);
 }
