@@ -9,7 +9,7 @@ public sealed class CommandLineTests : IDisposable
     public void Dispose() { if (Directory.Exists(data)) Directory.Delete(data, true); }
 
     // Register and install stop at the program's own Windows 11 check; the rest have nothing to do here.
-    [Theory(Skip = "Program.cs comes into the build with MainForm")]
+    [Theory]
     [InlineData("--register-camera", 1, "requires Windows 11")]
     [InlineData("--install-camera", 5, "")]
     [InlineData("--unregister-camera", 0, "")]
