@@ -28,4 +28,16 @@ public sealed class OutputGeometryTests
         // Turned a quarter, the shown left and right are the frame's top and bottom rows.
         Assert.Equal([4, 5, 6, 7, 0, 1, 2, 3, 100, 101, 102, 103], FrameMirror.Apply(Numbered(4, 2, 90), true, ref pixels).Nv12);
     }
+
+    [Fact]
+    public void FrameMirrorRendersTheCropFlipped()
+    {
+        // A drawn-on source and a reused target, as the output path has them.
+        using var source = new Bitmap(4, 2);
+        using (var graphics = Graphics.FromImage(source)) { graphics.Clear(Color.Blue); graphics.FillRectangle(Brushes.Red, 0, 0, 1, 1); }
+        Bitmap? target = null;
+        FrameMirror.Render(source, new RectangleF(0, 0, 2, 2), false, ref target);
+        using var output = FrameMirror.Render(source, new RectangleF(0, 0, 2, 2), true, ref target);
+        Assert.Equal((Color.Blue.ToArgb(), Color.Red.ToArgb()), (output.GetPixel(0, 0).ToArgb(), output.GetPixel(1, 0).ToArgb()));
+    }
 }

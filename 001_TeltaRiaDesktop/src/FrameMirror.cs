@@ -59,9 +59,11 @@ internal static class FrameMirror
             graphics.CompositingMode = CompositingMode.SourceCopy;
             graphics.InterpolationMode = InterpolationMode.NearestNeighbor;
             graphics.PixelOffsetMode = PixelOffsetMode.Half;
-            graphics.DrawImage(source, new Rectangle(Point.Empty, area.Size), area, GraphicsUnit.Pixel);
+            // Mono's RotateFlip leaves a drawn-on bitmap unflipped, so a mirrored crop is drawn flipped:
+            // the whole source right to left, placed so that the crop lands on the target.
+            if (mirrored) graphics.DrawImage(source, new Rectangle(area.Right, -area.Y, -source.Width, source.Height));
+            else graphics.DrawImage(source, new Rectangle(Point.Empty, area.Size), area, GraphicsUnit.Pixel);
         }
-        if (mirrored) target.RotateFlip(RotateFlipType.RotateNoneFlipX);
         return target;
     }
 }
