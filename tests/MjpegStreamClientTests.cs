@@ -78,8 +78,7 @@ public sealed class MjpegStreamClientTests : IDisposable
         await frame;
         phones[0].Kill();
         var error = (await failure)[0];
-        Assert.True(error is EndOfStreamException or IOException, error.ToString());
-        Assert.False(error is HttpRequestException);
+        Assert.True(MainForm.IsRecoverableConnectionError(error), error.ToString());
     }
 
     [Fact]
