@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using TeltaRia.Desktop;
 
 namespace TeltaRia.Tests;
@@ -27,5 +28,27 @@ public sealed class WindowChromeTests
         Assert.Equal(17, WindowChrome.HitTest(new Point(895, 595), Client, 144, 66, maximized: false));
         Assert.Equal(WindowChrome.HtClient, WindowChrome.HitTest(new Point(4, 300), Client, 144, 66, maximized: true));
         Assert.Equal(WindowChrome.HtClose, WindowChrome.HitTest(new Point(895, 2), Client, 144, 66, maximized: true));
+    }
+
+    [Fact]
+    public void AClickOnTheTitleBarsCloseButtonClosesTheWindow()
+    {
+        string settings = Path.Combine(Path.GetTempPath(), "teltaria-chrome-" + Guid.NewGuid().ToString("N") + ".json");
+        using var form = new MainForm(new AppSettings(), false, settingsFilePath: settings);
+        bool closed = false;
+        form.FormClosed += (_, _) => closed = true;
+        form.Show();
+        var titleBar = form.Controls.Cast<Control>().Single(control => control.AccessibleRole == AccessibleRole.TitleBar);
+        var close = new Point(titleBar.Width - 10, 20);
+        // Off Windows the press reaches the title bar; the release goes to the form, which took the capture.
+        Send(titleBar, 0x0201, close);
+        Send(form, 0x0202, close);
+        Assert.True(closed);
+    }
+
+    private static void Send(Control control, int message, Point point)
+    {
+        var sent = Message.Create(control.Handle, message, IntPtr.Zero, (IntPtr)(point.Y << 16 | point.X));
+        control.WindowTarget.OnMessage(ref sent);
     }
 }

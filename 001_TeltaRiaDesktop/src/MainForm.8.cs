@@ -580,6 +580,15 @@ internal sealed partial class MainForm : Form
         protected override void WndProc(ref Message m)
         {
             if (m.Msg == 0x84) { m.Result = (IntPtr)(-1); return; }
+            // Being transparent to hit-testing, this control gets no mouse input on Windows; Mono gives it
+            // all, so it goes to the form as the non-client message Windows sends there (WM_NCMOUSEMOVE …
+            // WM_NCRBUTTONUP, WM_NCMOUSELEAVE).
+            if (m.Msg is >= 0x200 and <= 0x205 or 0x2A3)
+            {
+                var screen = PointToScreen(WindowChrome.ScreenPoint(m.LParam));
+                WindowChrome.SendMessage(owner.Handle, m.Msg == 0x2A3 ? 0x2A2 : m.Msg - 0x160, owner.HitTestWindowChrome(owner.PointToClient(screen)), screen.Y << 16 | screen.X & 0xFFFF);
+                return;
+            }
             base.WndProc(ref m);
         }
     }

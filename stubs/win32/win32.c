@@ -90,14 +90,10 @@ BOOL StartService(HANDLE service, int32_t count, HANDLE arguments) { errno = Err
 BOOL CloseServiceHandle(HANDLE handle) { return 1; }
 
 /* user32: one monitor the size of xvfb-run's default screen, no taskbar; no window is minimized or
-   maximized; the window menu is dismissed; messages sent here reach no window. */
+   maximized. Messages and the window menu are WindowManager.cs's, beside this file. */
 
 BOOL SetProcessDPIAware(void) { return 1; }
-intptr_t SendMessage(HANDLE window, int32_t message, intptr_t wParam, intptr_t lParam) { return 0; }
 BOOL SetWindowPos(HANDLE window, HANDLE insertAfter, int32_t x, int32_t y, int32_t width, int32_t height, uint32_t flags) { return 1; }
-HANDLE GetSystemMenu(HANDLE window, BOOL revert) { return 3; }
-int32_t EnableMenuItem(HANDLE menu, uint32_t item, uint32_t flags) { return 0; }
-int32_t TrackPopupMenuEx(HANDLE menu, uint32_t flags, int32_t x, int32_t y, HANDLE window, HANDLE parameters) { return 0; }
 BOOL IsIconic(HANDLE window) { return 0; }
 BOOL IsZoomed(HANDLE window) { return 0; }
 BOOL TrackMouseEvent(void *tracking) { return 1; }
