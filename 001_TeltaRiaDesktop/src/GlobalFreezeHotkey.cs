@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace TeltaRia.Desktop;
 
 /// <summary>
@@ -37,9 +35,9 @@ internal sealed class GlobalFreezeHotkey(IntPtr windowHandle) : IDisposable
     // Modifier bits of the settings are those of RegisterHotKey: Alt 1, Ctrl 2, Shift 4, Win 8.
     private bool Apply(FreezeSettings? settings)
     {
-        if (registered) { UnregisterHotKey(windowHandle, Id); registered = false; }
+        if (registered) { WindowChrome.UnregisterHotKey(windowHandle, Id); registered = false; }
         return settings is not { HotkeyEnabled: true } || suspended
-            || (registered = RegisterHotKey(windowHandle, Id, (uint)settings.HotkeyModifiers | NoRepeat, (uint)settings.Key));
+            || (registered = WindowChrome.RegisterHotKey(windowHandle, Id, (uint)settings.HotkeyModifiers | NoRepeat, (uint)settings.Key));
     }
 
     public void Dispose()
@@ -47,7 +45,4 @@ internal sealed class GlobalFreezeHotkey(IntPtr windowHandle) : IDisposable
         current = null;
         Apply(null);
     }
-
-    [DllImport("user32.dll", SetLastError = true)] private static extern bool RegisterHotKey(IntPtr window, int id, uint modifiers, uint key);
-    [DllImport("user32.dll", SetLastError = true)] private static extern bool UnregisterHotKey(IntPtr window, int id);
 }

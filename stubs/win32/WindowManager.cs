@@ -1,4 +1,4 @@
-// Stand-in for user32's SendMessage and window menu off Windows: a message goes to the form's WndProc, then DefWindowProc's part happens here; the menu is a popup.
+// Stand-in for user32's SendMessage, window menu and hotkeys off Windows: a message goes to the form's WndProc, then DefWindowProc's part happens here; the menu is a popup; a registered shortcut pressed in this program comes as WM_HOTKEY.
 using System.Threading;
 
 namespace TeltaRia.Desktop;
@@ -66,5 +66,37 @@ static partial class WindowChrome
         // The keyboard goes back to where it was.
         (form.ActiveControl ?? form).Focus();
         return chosen;
+    }
+
+    static readonly List<(IntPtr Window, int Id, uint Modifiers, Keys Keys)> hotkeys = [];
+    static HotkeyFilter? hotkeyFilter;
+
+    /// <summary>
+    /// Nothing else holds a shortcut, so a combination is refused only while this program holds it.
+    /// The X server keeps its keyboard, so the shortcut is seen while a window of this program has
+    /// the focus. Win (8) is no WinForms modifier, so a combination with it is held but never comes.
+    /// </summary>
+    internal static bool RegisterHotKey(IntPtr window, int id, uint modifiers, uint key)
+    {
+        modifiers &= 0xF;
+        var keys = (Keys)key | ((modifiers & 1) != 0 ? Keys.Alt : 0) | ((modifiers & 2) != 0 ? Keys.Control : 0) | ((modifiers & 4) != 0 ? Keys.Shift : 0);
+        if (hotkeys.Any(hotkey => hotkey.Modifiers == modifiers && hotkey.Keys == keys)) return false;
+        hotkeys.Add((window, id, modifiers, keys));
+        if (hotkeyFilter is null) Application.AddMessageFilter(hotkeyFilter = new());
+        return true;
+    }
+
+    internal static bool UnregisterHotKey(IntPtr window, int id) => hotkeys.RemoveAll(hotkey => hotkey.Window == window && hotkey.Id == id) > 0;
+
+    sealed class HotkeyFilter : IMessageFilter
+    {
+        public bool PreFilterMessage(ref Message message)
+        {
+            if (message.Msg is not (0x0100 or 0x0104)) return false; // WM_KEYDOWN, WM_SYSKEYDOWN
+            var keys = (Keys)(int)message.WParam | Control.ModifierKeys;
+            foreach (var (window, id, modifiers, combination) in hotkeys.ToArray())
+                if ((modifiers & 8) == 0 && combination == keys) { SendMessage(window, WmHotKey, id, 0); return true; }
+            return false;
+        }
     }
 }

@@ -10,8 +10,7 @@ typedef intptr_t HANDLE;
 typedef uint16_t WCHAR;
 
 /* Mono hands Marshal.GetLastWin32Error the errno left by a SetLastError call, so errno carries Win32 codes. */
-enum { ErrorFileNotFound = 2, ErrorAccessDenied = 5, ErrorInvalidHandle = 6, ErrorServiceNotActive = 1062, ErrorInvalidWindowHandle = 1400,
-    ErrorHotkeyAlreadyRegistered = 1409, ErrorHotkeyNotRegistered = 1419 };
+enum { ErrorFileNotFound = 2, ErrorAccessDenied = 5, ErrorInvalidHandle = 6, ErrorServiceNotActive = 1062, ErrorInvalidWindowHandle = 1400 };
 
 /* kernel32 */
 
@@ -111,28 +110,6 @@ BOOL GetMonitorInfo(HANDLE monitor, MonitorInfo *info)
     info->Monitor = info->WorkArea = screen;
     info->Flags = 1; /* primary */
     return 1;
-}
-
-/* Nothing else holds a shortcut, so a combination is refused only while this process holds it. */
-static struct { HANDLE window; int32_t id; uint32_t modifiers, key; BOOL used; } hotkeys[64];
-
-BOOL RegisterHotKey(HANDLE window, int32_t id, uint32_t modifiers, uint32_t key)
-{
-    modifiers &= 0x000F; /* MOD_NOREPEAT does not make another combination */
-    for (int i = 0; i < 64; i++)
-        if (hotkeys[i].used && hotkeys[i].modifiers == modifiers && hotkeys[i].key == key) { errno = ErrorHotkeyAlreadyRegistered; return 0; }
-    for (int i = 0; i < 64; i++)
-        if (!hotkeys[i].used) { hotkeys[i].window = window; hotkeys[i].id = id; hotkeys[i].modifiers = modifiers; hotkeys[i].key = key; hotkeys[i].used = 1; return 1; }
-    errno = ErrorHotkeyAlreadyRegistered;
-    return 0;
-}
-
-BOOL UnregisterHotKey(HANDLE window, int32_t id)
-{
-    for (int i = 0; i < 64; i++)
-        if (hotkeys[i].used && hotkeys[i].window == window && hotkeys[i].id == id) { hotkeys[i].used = 0; return 1; }
-    errno = ErrorHotkeyNotRegistered;
-    return 0;
 }
 
 /* dwmapi: composition on, every attribute accepted; DWM handles no message itself. */
