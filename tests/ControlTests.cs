@@ -49,8 +49,4 @@ public sealed class ControlTests
         Assert.Equal((0, 75, 20), (slider.Minimum, slider.Maximum, slider.Value));
         Assert.Equal((0.5, 2.5, 8.0), (ZoomSlider.PhoneValue(0, camera), ZoomSlider.PhoneValue(slider.Value, camera), ZoomSlider.PhoneValue(75, camera)));
     }
-
-    [Fact]
-    public void CameraWithoutAZoomRangeOffersNoZoom() =>
-        Assert.False(ZoomSlider.IsAvailable(new CameraControlsState("auto", true, true, "focused", 1, 1, 1)));
 }

@@ -103,7 +103,9 @@ public sealed class MjpegStreamClientTests : IDisposable
         await client.ConnectAsync(settings);
         Assert.True(client.ResetPhoneBackgroundExpectationForExplicitOff());
         using var image = new Bitmap(64, 48);
-        var bytes = Jpeg(image);
+        using var stream = new MemoryStream();
+        image.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
+        var bytes = stream.ToArray();
         using var sha = SHA256.Create();
         var hash = string.Concat(sha.ComputeHash(bytes).Select(value => value.ToString("x2")));
         var view = new PhoneBackgroundView(1.5, 0.25, 0.75, 90);
@@ -133,13 +135,6 @@ public sealed class MjpegStreamClientTests : IDisposable
         var report = await http.GetStringAsync($"http://127.0.0.1:{settings.Port}/audio");
         Assert.Contains("\"sampleRate\": 48000", report);
         Assert.DoesNotContain("\"chunks\": 0", report);
-    }
-
-    private static byte[] Jpeg(Bitmap image)
-    {
-        using var stream = new MemoryStream();
-        image.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
-        return stream.ToArray();
     }
 
     private MjpegStreamClient Client()

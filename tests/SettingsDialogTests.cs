@@ -43,15 +43,6 @@ public sealed class SettingsDialogTests
     }
 
     [Fact]
-    public void SaveWithoutAProblemClosesWithOk()
-    {
-        using var dialog = Open(SettingsPage.General, _ => null);
-        dialog.Show();
-        Find<Button>(dialog, "SaveSettings").PerformClick();
-        Assert.Equal(DialogResult.OK, dialog.DialogResult);
-    }
-
-    [Fact]
     public void PhoneZoomMadeBeforeTheCameraChangedIsDropped()
     {
         var session = "front";

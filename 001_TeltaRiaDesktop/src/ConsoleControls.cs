@@ -3,15 +3,14 @@ using System.Drawing.Drawing2D;
 namespace TeltaRia.Desktop;
 
 /// <summary>
-/// The main window's rounded push button, painted in its own BackColor and ForeColor. A quiet
-/// button shows its fill and outline only under the pointer; a preview-style button sits on the
-/// dark preview bar with rounder corners and a fainter outline.
+/// The main window's rounded push button, painted in its own BackColor and ForeColor. A
+/// preview-style button sits on the dark preview bar with rounder corners and a fainter outline.
 /// </summary>
 internal sealed class ConsoleButton : Button
 {
-    private bool quiet, previewStyle, hovered, pressed;
+    private bool previewStyle, hovered, pressed;
 
-    internal bool Quiet { get => quiet; set { quiet = value; Invalidate(); } }
+    internal bool Quiet { get; set; }
     internal bool PreviewStyle { get => previewStyle; set { previewStyle = value; Invalidate(); } }
 
     internal ConsoleButton()
@@ -29,21 +28,15 @@ internal sealed class ConsoleButton : Button
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        var outside = Parent?.BackColor ?? BackColor;
-        e.Graphics.Clear(outside);
+        e.Graphics.Clear(Parent?.BackColor ?? BackColor);
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         var bounds = new Rectangle(0, 0, Width - 1, Height - 1);
         if (bounds.Width < 4 || bounds.Height < 4) return;
         var radius = (int)((previewStyle ? 9 : 6) * this.Dpi / 96F);
-        var active = Enabled && (hovered || pressed);
         // Hover and press tint the fill towards the text colour: 8% and 16%.
-        var fill = quiet && !active ? outside : Tint.Blend(BackColor, ForeColor, !Enabled ? 0 : pressed ? 0.16 : hovered ? 0.08 : 0);
+        var fill = Tint.Blend(BackColor, ForeColor, !Enabled ? 0 : pressed ? 0.16 : hovered ? 0.08 : 0);
         using (var brush = new SolidBrush(fill)) GraphicsExtensions.FillRoundedRectangle(e.Graphics, brush, bounds, radius);
-        if (!quiet || active)
-        {
-            using var pen = new Pen(Tint.Blend(BackColor, ForeColor, previewStyle ? 0.16 : 0.24));
-            GraphicsExtensions.DrawRoundedRectangle(e.Graphics, pen, bounds, radius);
-        }
+        using (var pen = new Pen(Tint.Blend(BackColor, ForeColor, previewStyle ? 0.16 : 0.24))) GraphicsExtensions.DrawRoundedRectangle(e.Graphics, pen, bounds, radius);
         var text = Enabled ? ForeColor : Tint.Blend(fill, ForeColor, 0.45);
         TextRenderer.DrawText(e.Graphics, Text, Font, bounds, text,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);

@@ -8,6 +8,9 @@ internal enum FreezeContent { Live, Image, Video }
 /// </summary>
 internal sealed record FreezeSettings(FreezeContent Content, string MediaPath, bool HotkeyEnabled, int HotkeyModifiers, int KeyCode)
 {
+    /// <summary>The last frame, with the shortcut Ctrl+Alt+Shift+F on.</summary>
+    internal static readonly FreezeSettings Default = new(FreezeContent.Live, "", true, 7, 70);
+
     internal Keys Key => (Keys)KeyCode;
     internal bool HasValidHotkey => ShortcutKeys.Validate(HotkeyModifiers, Key) is null;
 

@@ -246,7 +246,7 @@ internal sealed partial class MainForm : Form
     internal string? SavePreferences(
         AppSettings draft, bool refreshPauseMedia = false) {
         // With no freeze settings in the draft, these defaults are validated and saved.
-        var freeze = draft.Freeze ?? new FreezeSettings(FreezeContent.Live, "", true, 7, 70);
+        var freeze = draft.Freeze ?? FreezeSettings.Default;
         // Every check runs before any side effect, so a rejected draft changes nothing.
         if (freeze.Validate() is { } freezeFailure) return freezeFailure;
         if (!Enum.IsDefined(draft.Appearance))

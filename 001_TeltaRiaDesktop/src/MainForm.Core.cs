@@ -1,30 +1,22 @@
 using System.Drawing.Drawing2D;
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using TeltaRia.Video;
 
 namespace TeltaRia.Desktop;
 
 internal sealed partial class MainForm
 {
     /// <summary>
-    /// The program passes only the settings; tests also pass their own files, phone, discovery,
-    /// background engine, clock and hooks.
+    /// The program passes only the settings; tests also pass their own settings and frame files.
     /// </summary>
-    internal MainForm(AppSettings settings, bool enablePlatformIntegration, string? settingsFilePath = null, string? frameBufferPath = null,
-        Func<MjpegStreamClient>? createStreamClient = null, Func<CancellationToken, Task<IReadOnlyList<DiscoveredPhone>>>? discoverPhones = null,
-        Func<IBackgroundSegmentationEngine>? createBackgroundEngine = null, IBackgroundClock? backgroundClock = null, string? cameraFormatFilePath = null,
-        Func<IReadOnlyCollection<string>>? runningProcessNames = null, Func<MjpegStreamClient, AppSettings, IPhoneBackgroundTransport>? createPhoneBackgroundTransport = null,
-        Func<AppAppearance>? systemAppearance = null, Func<bool>? askShowPauseOnConnectFailure = null)
+    internal MainForm(AppSettings settings, bool enablePlatformIntegration, string? settingsFilePath = null, string? frameBufferPath = null)
     {
         this.enablePlatformIntegration=enablePlatformIntegration;this.settingsFilePath=settingsFilePath;this.frameBufferPath=frameBufferPath??SharedFrameBuffer.FilePath;
         // Null means no Windows camera reads a format profile, so none is written.
-        this.cameraFormatFilePath=cameraFormatFilePath??(enablePlatformIntegration?CameraFormatProfileFile.PathFor(this.frameBufferPath):null)!;
-        this.createStreamClient=createStreamClient??(()=>new MjpegStreamClient());this.discoverPhones=discoverPhones??(token=>PhoneDiscovery.FindAsync(TimeSpan.FromSeconds(3),token));
+        this.cameraFormatFilePath=(enablePlatformIntegration?CameraFormatProfileFile.PathFor(this.frameBufferPath):null)!;
+        createStreamClient=()=>new MjpegStreamClient();discoverPhones=token=>PhoneDiscovery.FindAsync(TimeSpan.FromSeconds(3),token);
         // A null engine factory lets the gate build the engine that the settings choose.
-        this.createBackgroundEngine=createBackgroundEngine!;this.backgroundClock=backgroundClock??new BackgroundClock();this.createPhoneBackgroundTransport=createPhoneBackgroundTransport!;
-        if(systemAppearance is not null)this.systemAppearance=systemAppearance;if(askShowPauseOnConnectFailure is not null)this.askShowPauseOnConnectFailure=askShowPauseOnConnectFailure;
+        createBackgroundEngine=null!;backgroundClock=new BackgroundClock();
         trayBackgroundItem=new("Virtual background");trayConnectItem=new("Connect");trayDisconnectItem=new("Disconnect");trayFreezeItem=new("Freeze video");trayBackCameraItem=new(CameraLens.Back.Label());trayFrontCameraItem=new(CameraLens.Front.Label());trayIcon=new();
         addressInput=new();portInput=new(){BorderStyle=BorderStyle.None,MaxLength=5};codeInput=new(){BorderStyle=BorderStyle.None,MaxLength=6};resolutionInput=new();frameRateInput=new();cameraInput=new();captureModeButtons=[];cameraButtons=[];captureModeHint=new();
         advancedCaptureButton=new ConsoleButton();applyCaptureButton=new ConsoleButton();connectButton=new ConsoleButton{Text="Connect"};freezeButton=new ConsoleButton();previewToggleButton=new ConsoleButton();rotateButton=new ConsoleButton();mirrorButton=new ConsoleButton();
@@ -34,7 +26,7 @@ internal sealed partial class MainForm
         // What LoadSettings leaves out: format, view, mirror, search and recovery choices, pause and the phone's identity.
         cameraFormatMode=Enum.IsDefined(settings.CameraFormat)?settings.CameraFormat:default;rotationDegrees=settings.RotationDegrees is 90 or 180 or 270?settings.RotationDegrees:0;
         zoom=Math.Clamp(settings.Zoom,1,2.5);focusX=Math.Clamp(settings.FocusX,0,1);focusY=Math.Clamp(settings.FocusY,0,1);mirrored=settings.Mirror;autoDiscovery=settings.AutoDiscovery;autoIpRecovery=settings.AutoIpRecovery;
-        freezeSettings=settings.Freeze??new(default,"",true,7,70);if(settings.PhoneDeviceId is { } phoneId)RememberPhoneIdentity(settings.Address,settings.Port,phoneId);
+        freezeSettings=settings.Freeze??FreezeSettings.Default;if(settings.PhoneDeviceId is { } phoneId)RememberPhoneIdentity(settings.Address,settings.Port,phoneId);
         Text="TeltaRia";Icon=TeltaRiaIcon;Font=new("Segoe UI Variable Text",10);StartPosition=FormStartPosition.CenterScreen;ClientSize=new(1180,780);MinimumSize=new(960,640);
         windowTitleBar=new WindowTitleBar(this){Dock=DockStyle.Top,Height=(int)(44f*this.Dpi/96f)};
         // Columns line up with the status panel's: the preview fills, a 20px gutter, and a 336px side column.
@@ -55,8 +47,8 @@ internal sealed partial class MainForm
         var status=StatusPanel();root.Controls.Add(status,0,3);root.SetColumnSpan(status,3);
         Controls.Add(root);Controls.Add(windowTitleBar);
         cameraInput.SelectedIndexChanged+=(_,_)=>{UpdateCameraButtons();UpdateTrayActions();};
-        InitializeWindowChrome();InitializeBackgroundUI();ConfigureTray();LoadSettings(settings);SetDeviceControlsEnabled(true);SetInputsEnabled(true);StartCameraFormat(runningProcessNames);
-        UpdateFreezeShortcutLabel();UpdateCameraButtons();RefreshMainZoomControls();SetAppearance(settings.Appearance);ApplyBackgroundSettings(settings.Background??new());UpdateTrayActions();
+        InitializeWindowChrome();InitializeBackgroundUI();ConfigureTray();LoadSettings(settings);SetDeviceControlsEnabled(true);SetInputsEnabled(true);StartCameraFormat(null);
+        UpdateFreezeShortcutLabel();RefreshMainZoomControls();SetAppearance(settings.Appearance);ApplyBackgroundSettings(settings.Background??new());UpdateTrayActions();
     }
 
     // Connects with the given settings and wires the client's frames, metrics, state and failures
@@ -200,7 +192,7 @@ internal sealed partial class MainForm
         HttpRequestException request when request.StatusCode is { } status =>
             $"The phone refused the connection ({(int)status}). Update TeltaRia on your phone and try again.",
         TimeoutException or OperationCanceledException => "The phone did not answer in time. Check that TeltaRia is open on your phone and that both are on the same Wi-Fi.",
-        SocketException or HttpRequestException or EndOfStreamException or IOException { InnerException: SocketException } =>
+        _ when IsRecoverableConnectionError(error) =>
             "Could not reach the phone. Check the IP address and port, and that TeltaRia is open on your phone.",
         _ => error.Message,
     };
@@ -303,11 +295,8 @@ internal sealed partial class MainForm
     {
         lock (cropFrameGate)
         {
-            cropSourceFrame = null;
-            cropSourceBitmap?.Dispose();
-            cropSourceBitmap = null;
-            lastBackgroundOutput = heldBackgroundOutput = null;
-            lastBackgroundOutputView = null;
+            ClearPhoneInput();
+            heldBackgroundOutput = null;
             ReleaseHeldMirrorScene();
         }
     }

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
-using System.Drawing.Imaging;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
@@ -42,14 +41,7 @@ namespace TeltaRia.Desktop;
  *   6 keep-alive, empty: sent after a second without other messages.
  * A stream that stays silent for 5 s, ends, or breaks is a lost link (recoverable); a refusal is final.
  *
- * How MainForm.ConnectAsync wires one connection (createStreamClient returns a new client):
- *   var next = createStreamClient();
- *   next.FrameReceived += OnFrame; next.VideoFrameReceived += OnVideoFrame; next.MetricsReported += OnMetrics;
- *   next.CameraStateReceived += state => SafeUi(() => ApplyCameraState(next, state));
- *   next.DeviceStateReceived += state => SafeUi(() => ApplyDeviceState(next, state));
- *   next.Failed += error => SafeUi(() => _ = HandleConnectionFailureAsync(next, settings, error, allowRecovery));
- *   client = next; await next.ConnectAsync(settings, cancellation);   // throws a refusal or a lost link
- * and DisconnectCoreAsync disposes it. Events come from worker threads; Failed is raised at most once.
+ * Events come from worker threads; Failed is raised at most once.
  */
 internal sealed class MjpegStreamClient : IDisposable
 {

@@ -151,7 +151,7 @@ internal sealed class SettingsDialog : Form
         phoneMode.CheckedChanged += (_, _) => { if (!refreshing && phoneMode.Checked) camera.SetZoomMode?.Invoke(ZoomMode.Phone); };
 
         var pausePage = Page("Camera pause");
-        pause = new PauseSettingsPanel(current.Freeze ?? new FreezeSettings(FreezeContent.Live, "", true, 7, 70), palette, actions.CaptureShortcut) { Dock = DockStyle.Top };
+        pause = new PauseSettingsPanel(current.Freeze ?? FreezeSettings.Default, palette, actions.CaptureShortcut) { Dock = DockStyle.Top };
         SettingsLayout.Add(pausePage, pause);
 
         var devices = Page("Devices");

@@ -5,7 +5,7 @@
 It keeps the phone's state (lens, revisions, zoom and focus, device toggles, the background
 session and the audio it received) and answers every request from that state.
 """
-import argparse, hashlib, ipaddress, json, os, queue, re, socket, struct, subprocess, sys, tempfile, threading, time, uuid
+import argparse, hashlib, ipaddress, json, os, queue, re, socket, struct, subprocess, tempfile, threading, time, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
@@ -136,7 +136,7 @@ class Phone:
         self.session, self.token, self.bg_revision = '', 0, 0
         self.bg = dict(enabled=False, assetHash=None, view=dict(cropZoom=1.0, focusX=0.5, focusY=0.5, manualRotation=0))
         self.uploads = set()
-        self.audio = dict(chunks=0, bytes=0, sampleRate=0, channels=0, peak=0)
+        self.audio = dict(chunks=0, bytes=0, sampleRate=0, channels=0)
         self.stream = None
         self.encoder = None
 
@@ -310,10 +310,8 @@ class Phone:
         with self.lock:
             if not self.devices['speaker']:
                 raise HttpError(409, 'The phone speaker is off')
-            samples = struct.unpack(f'<{len(pcm) // 2}h', pcm)
             self.audio.update(chunks=self.audio['chunks'] + 1, bytes=self.audio['bytes'] + len(pcm),
-                              sampleRate=int(rate[1]), channels=int(channels[1]),
-                              peak=max(map(abs, samples), default=0))
+                              sampleRate=int(rate[1]), channels=int(channels[1]))
 
 
 class Handler(BaseHTTPRequestHandler):
