@@ -51,4 +51,22 @@ public sealed class BackgroundOutputGateTests
             clock.Timestamp += 2_000;
         }
     }
+
+    [Fact]
+    public void WithoutAGpuTheCompositorComposesOnTheCpu()
+    {
+        // No adapter here: device creation fails, so the requested GPU composition falls back.
+        Assert.Throws<System.Runtime.InteropServices.COMException>(() => new GpuBackgroundCompositor());
+        using var compositor = new BackgroundCompositor();
+        compositor.SetGpuComposition(true);
+        using var blue = new Bitmap(16, 16);
+        using (var graphics = Graphics.FromImage(blue)) graphics.Clear(Color.Blue);
+        compositor.SetImage(new Bitmap(blue));
+        var camera = new DecodedVideoFrame([.. Enumerable.Repeat((byte)200, 16 * 16), .. Enumerable.Repeat((byte)128, 16 * 8)], 16, 16, 1, 0, 0);
+        var composed = compositor.Compose(camera, 1, 0.5, 0.5, new BackgroundMask(new float[16 * 16], 16, 16, 0, 0, 1, 0, 0));
+        Assert.True(compositor.GpuFallback);
+        Assert.False(compositor.LastUsedGpu);
+        // A mask of zeros shows only the background: blue, not the camera's grey.
+        Assert.True(composed.Nv12[16 * 16 + 8 * 8] > 150 && composed.Nv12[0] < 100);
+    }
 }

@@ -17,7 +17,6 @@ public interface IMFTransform
 public enum _MFT_MESSAGE_TYPE
 {
     MFT_MESSAGE_COMMAND_FLUSH = 0,
-    MFT_MESSAGE_COMMAND_DRAIN = 1,
     MFT_MESSAGE_SET_D3D_MANAGER = 2,
     MFT_MESSAGE_NOTIFY_BEGIN_STREAMING = 0x10000000,
     MFT_MESSAGE_NOTIFY_END_STREAMING = 0x10000001,
@@ -98,14 +97,6 @@ internal sealed unsafe class H264DecoderTransform : IMFTransform, IDisposable
                 if (context != IntPtr.Zero) FFmpeg.avcodec_flush_buffers(context);
                 DropPictures();
                 break;
-            case _MFT_MESSAGE_TYPE.MFT_MESSAGE_COMMAND_DRAIN when context != IntPtr.Zero:
-                // The pictures held for reordering come out; then the decoder takes input again.
-                FFmpeg.avcodec_send_packet(context, IntPtr.Zero);
-                Receive();
-                FFmpeg.avcodec_flush_buffers(context);
-                break;
-            case _MFT_MESSAGE_TYPE.MFT_MESSAGE_SET_D3D_MANAGER:
-                return HRESULTS.E_NOTIMPL;
         }
         return HRESULTS.S_OK;
     }
@@ -198,11 +189,7 @@ internal sealed unsafe class H264DecoderTransform : IMFTransform, IDisposable
 
     private static IMFMediaType Describe(Format format)
     {
-        var type = new MFMediaType();
-        type.SetGUID(MFConstants.MF_MT_MAJOR_TYPE, MFConstants.MFMediaType_Video);
-        type.SetGUID(MFConstants.MF_MT_SUBTYPE, MFConstants.MFVideoFormat_NV12);
-        type.SetSize(MFConstants.MF_MT_FRAME_SIZE, (uint)format.CodedWidth, (uint)format.CodedHeight);
-        type.SetUINT32(MFConstants.MF_MT_DEFAULT_STRIDE, (uint)format.CodedWidth);
+        var type = MFMediaType.Video(MFConstants.MFVideoFormat_NV12, format.CodedWidth, format.CodedHeight, format.CodedWidth);
         if (format.Matrix != 0) type.SetUINT32(MFConstants.MF_MT_YUV_MATRIX, format.Matrix);
         if (format.Range != 0) type.SetUINT32(MFConstants.MF_MT_VIDEO_NOMINAL_RANGE, format.Range);
         if (format.Width == format.CodedWidth && format.Height == format.CodedHeight) return type;

@@ -13,12 +13,10 @@ public readonly struct HRESULT(int value)
     public static implicit operator HRESULT(int value) => new(value);
     public static implicit operator HRESULT(uint value) => new(unchecked((int)value));
 
-    /// <summary>Throws a COMException carrying the code; with throwOnError false it returns it instead.</summary>
-    public Exception? ThrowOnError(bool throwOnError = true)
+    /// <summary>Throws a COMException carrying the code when the call failed (and throwOnError is true).</summary>
+    public void ThrowOnError(bool throwOnError = true)
     {
-        if (!IsError) return null;
-        var error = new COMException($"The call failed with HRESULT {this}.", Value);
-        return throwOnError ? throw error : error;
+        if (throwOnError && IsError) throw new COMException($"The call failed with HRESULT {this}.", Value);
     }
 
     public override string ToString() => $"0x{UValue:X8}";

@@ -33,7 +33,7 @@ public static class MFConstants
 /// <summary>Media Foundation error codes the stand-in returns (mferror.h).</summary>
 internal static class MFErrors
 {
-    internal const uint MF_E_BUFFERTOOSMALL = 0xC00D36B1, MF_E_INVALIDSTREAMNUMBER = 0xC00D36B3;
+    internal const uint MF_E_BUFFERTOOSMALL = 0xC00D36B1;
     internal const uint MF_E_INVALIDMEDIATYPE = 0xC00D36B4, MF_E_NOTACCEPTING = 0xC00D36B5, MF_E_NO_MORE_TYPES = 0xC00D36B9;
     internal const uint MF_E_INVALIDTYPE = 0xC00D36BD, MF_E_UNSUPPORTED_BYTESTREAM_TYPE = 0xC00D36C4, MF_E_UNSUPPORTED_TIME_FORMAT = 0xC00D36C5;
     internal const uint MF_E_NO_SAMPLE_TIMESTAMP = 0xC00D36C8, MF_E_NO_SAMPLE_DURATION = 0xC00D36C9, MF_E_ATTRIBUTENOTFOUND = 0xC00D36E6;
@@ -110,12 +110,23 @@ internal class MFAttributes : IMFAttributes
         if (result.IsError) return result;
         if (blob.Length > bufferSize) return unchecked((int)0x8007007A); // E_NOT_SUFFICIENT_BUFFER
         blob.CopyTo(buffer, 0);
-        if (blobSize != 0) Marshal.WriteInt32(blobSize, blob.Length);
         return HRESULTS.S_OK;
     }
 }
 
-internal sealed class MFMediaType : MFAttributes, IMFMediaType;
+internal sealed class MFMediaType : MFAttributes, IMFMediaType
+{
+    /// <summary>A video type: major type, subtype, frame size and default stride.</summary>
+    internal static MFMediaType Video(Guid subtype, int width, int height, int stride)
+    {
+        var type = new MFMediaType();
+        type.SetGUID(MFConstants.MF_MT_MAJOR_TYPE, MFConstants.MFMediaType_Video);
+        type.SetGUID(MFConstants.MF_MT_SUBTYPE, subtype);
+        type.SetSize(MFConstants.MF_MT_FRAME_SIZE, (uint)width, (uint)height);
+        type.SetUINT32(MFConstants.MF_MT_DEFAULT_STRIDE, (uint)stride);
+        return type;
+    }
+}
 
 internal sealed class MFSample : MFAttributes, IMFSample
 {
@@ -128,19 +139,8 @@ internal sealed class MFSample : MFAttributes, IMFSample
     public HRESULT SetSampleDuration(long value) { duration = value; return HRESULTS.S_OK; }
     public HRESULT AddBuffer(IMFMediaBuffer buffer) { buffers.Add(buffer); return HRESULTS.S_OK; }
 
-    /// <summary>One buffer is handed back as it is; several are joined into one that replaces them.</summary>
-    public HRESULT ConvertToContiguousBuffer(out IMFMediaBuffer buffer)
-    {
-        if (buffers.Count == 1) { buffer = buffers[0]; return HRESULTS.S_OK; }
-        var parts = buffers.Select(MFMemoryBuffer.Read).ToList();
-        var joined = new MFMemoryBuffer((uint)parts.Sum(part => part.Length));
-        var offset = 0;
-        foreach (var bytes in parts) { bytes.CopyTo(joined.Data, offset); offset += bytes.Length; }
-        joined.SetCurrentLength((uint)offset);
-        buffers.Clear();
-        buffers.Add(buffer = joined);
-        return HRESULTS.S_OK;
-    }
+    /// <summary>The project's samples hold one buffer each, which is handed back as it is.</summary>
+    public HRESULT ConvertToContiguousBuffer(out IMFMediaBuffer buffer) { buffer = buffers.Single(); return HRESULTS.S_OK; }
 }
 
 /// <summary>A managed array, pinned while locked.</summary>
@@ -170,18 +170,6 @@ internal sealed class MFMemoryBuffer(uint maxLength) : IMFMediaBuffer
         if (length > Data.Length) return HRESULTS.E_INVALIDARG;
         current = length;
         return HRESULTS.S_OK;
-    }
-
-    internal static byte[] Read(IMFMediaBuffer buffer)
-    {
-        buffer.Lock(out var pointer, out _, out var length).ThrowOnError();
-        try
-        {
-            var bytes = new byte[length];
-            Marshal.Copy(pointer, bytes, 0, bytes.Length);
-            return bytes;
-        }
-        finally { buffer.Unlock(); }
     }
 }
 
@@ -243,7 +231,7 @@ public static class MFFunctions
 
     public static IComObject<IMFSourceReader> MFCreateSourceReaderFromByteStream(IMFByteStream byteStream, IMFAttributes? attributes)
     {
-        SourceReader.Create(byteStream, attributes, out var reader).ThrowOnError();
+        SourceReader.Create(byteStream, out var reader).ThrowOnError();
         return new ComObject<IMFSourceReader>(reader);
     }
 }

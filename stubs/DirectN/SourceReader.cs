@@ -38,9 +38,9 @@ internal sealed class MFStreamByteStream(Stream stream) : IMFByteStream
 }
 
 /// <summary>
-/// Reads the first video stream of a byte stream. Its only output type is RGB32 (BGRX, top-down,
-/// stride width * 4), which like Media Foundation's needs MF_SOURCE_READER_ENABLE_VIDEO_PROCESSING;
-/// sample times are 100 ns from the stream's start.
+/// Reads the first video stream of a byte stream, which the project names as
+/// MF_SOURCE_READER_FIRST_VIDEO_STREAM with video processing enabled. Its only output type is RGB32
+/// (BGRX, top-down, stride width * 4); sample times are 100 ns from the stream's start.
 /// </summary>
 internal sealed unsafe class SourceReader : IMFSourceReader, IDisposable
 {
@@ -48,18 +48,17 @@ internal sealed unsafe class SourceReader : IMFSourceReader, IDisposable
     private readonly IMFByteStream stream;
     private readonly FFmpeg.ReadCallback read;
     private readonly FFmpeg.SeekCallback seek;
-    private readonly bool processing;
     private IntPtr io, format, codec, packet, frame, scaler;
     private int index, width, height;
     private FFmpeg.Rational timeBase;
     private long start;
     private IMFMediaType? output;
 
-    private SourceReader(IMFByteStream stream, bool processing) => (this.stream, this.processing, read, seek) = (stream, processing, Read, Seek);
+    private SourceReader(IMFByteStream stream) => (this.stream, read, seek) = (stream, Read, Seek);
 
-    internal static HRESULT Create(IMFByteStream stream, IMFAttributes? attributes, out IMFSourceReader reader)
+    internal static HRESULT Create(IMFByteStream stream, out IMFSourceReader reader)
     {
-        var created = new SourceReader(stream, attributes?.GetInt32(MFConstants.MF_SOURCE_READER_ENABLE_VIDEO_PROCESSING, 0) is 1);
+        var created = new SourceReader(stream);
         reader = created;
         if (created.Open()) return HRESULTS.S_OK;
         created.Dispose();
@@ -87,10 +86,7 @@ internal sealed unsafe class SourceReader : IMFSourceReader, IDisposable
 
     public HRESULT SetCurrentMediaType(uint streamIndex, nint reserved, IMFMediaType mediaType)
     {
-        if (streamIndex is not (MFConstants.MF_SOURCE_READER_FIRST_VIDEO_STREAM or 0)) return MFErrors.MF_E_INVALIDSTREAMNUMBER;
         if (mediaType.GetGuid(MFConstants.MF_MT_SUBTYPE) != MFConstants.MFVideoFormat_RGB32) return MFErrors.MF_E_INVALIDMEDIATYPE;
-        // Without video processing no converter to RGB32 is loaded.
-        if (!processing) return MFErrors.MF_E_TOPO_CODEC_NOT_FOUND;
         output = Describe();
         return HRESULTS.S_OK;
     }
@@ -98,14 +94,12 @@ internal sealed unsafe class SourceReader : IMFSourceReader, IDisposable
     public HRESULT GetCurrentMediaType(uint streamIndex, out IMFMediaType mediaType)
     {
         mediaType = output!;
-        return streamIndex is not (MFConstants.MF_SOURCE_READER_FIRST_VIDEO_STREAM or 0) ? MFErrors.MF_E_INVALIDSTREAMNUMBER
-            : output is null ? MFErrors.MF_E_INVALIDMEDIATYPE : HRESULTS.S_OK;
+        return output is null ? MFErrors.MF_E_INVALIDMEDIATYPE : HRESULTS.S_OK;
     }
 
     public HRESULT ReadSample(uint streamIndex, uint controlFlags, out uint actualStreamIndex, out uint streamFlags, out long timestamp, out IMFSample? sample)
     {
         (actualStreamIndex, streamFlags, timestamp, sample) = (0, 0, 0, null);
-        if (streamIndex is not (MFConstants.MF_SOURCE_READER_FIRST_VIDEO_STREAM or 0)) return MFErrors.MF_E_INVALIDSTREAMNUMBER;
         if (output is null) return MFErrors.MF_E_INVALIDMEDIATYPE;
         while (true)
         {
@@ -156,15 +150,7 @@ internal sealed unsafe class SourceReader : IMFSourceReader, IDisposable
         return HRESULTS.S_OK;
     }
 
-    private IMFMediaType Describe()
-    {
-        var type = new MFMediaType();
-        type.SetGUID(MFConstants.MF_MT_MAJOR_TYPE, MFConstants.MFMediaType_Video);
-        type.SetGUID(MFConstants.MF_MT_SUBTYPE, MFConstants.MFVideoFormat_RGB32);
-        type.SetSize(MFConstants.MF_MT_FRAME_SIZE, (uint)width, (uint)height);
-        type.SetUINT32(MFConstants.MF_MT_DEFAULT_STRIDE, (uint)(width * 4));
-        return type;
-    }
+    private IMFMediaType Describe() => MFMediaType.Video(MFConstants.MFVideoFormat_RGB32, width, height, width * 4);
 
     private int Read(IntPtr opaque, IntPtr buffer, int size) =>
         stream.Read(buffer, (uint)size, out var count).IsError ? -5 : count == 0 ? FFmpeg.ErrorEof : (int)count; // -5: AVERROR(EIO)
@@ -188,6 +174,5 @@ internal sealed unsafe class SourceReader : IMFSourceReader, IDisposable
         if (io == IntPtr.Zero) return;
         FFmpeg.av_free(FFmpeg.IoBuffer(io));
         FFmpeg.avio_context_free(ref io);
-        (scaler, io) = (IntPtr.Zero, IntPtr.Zero);
     }
 }
