@@ -23,14 +23,6 @@ internal static class FrameworkCompatibility
         public static ValueTask<T> FromResult<T>(T result) => new(result);
     }
 
-    extension(ObjectDisposedException)
-    {
-        public static void ThrowIf(bool condition, object instance)
-        {
-            if (condition) throw new ObjectDisposedException(instance.GetType().FullName);
-        }
-    }
-
     extension(Marshal)
     {
         public static string PtrToStringUTF8(IntPtr pointer, int byteLength)

@@ -23,14 +23,14 @@ internal sealed partial class MainForm
             Color ink = active ? owner.palette.Text : owner.palette.Secondary;
             int icon = (int)(16 * scale);
             graphics.DrawIcon(TeltaRiaIcon, new Rectangle((int)(12 * scale), (Height - icon) / 2, icon, icon));
-            var minimize = Button(WindowChrome.HtMinButton, dpi);
+            var minimize = WindowChrome.ButtonBounds(WindowChrome.HtMinButton, Width, dpi, Height);
             var title = Rectangle.FromLTRB(WindowChrome.IconZone(dpi), 0, minimize.Left - (int)(8 * scale), Height);
             TextRenderer.DrawText(graphics, owner.Text, Font, title, ink,
                 TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
             foreach (int hit in new[] { WindowChrome.HtMinButton, WindowChrome.HtMaxButton, WindowChrome.HtClose })
             {
-                var bounds = Button(hit, dpi);
+                var bounds = WindowChrome.ButtonBounds(hit, Width, dpi, Height);
                 // A press shows only while the pointer stays on its button, as Windows does.
                 bool down = pressed == hit && hover == hit, lit = hover == hit;
                 Color glyph = ink;
@@ -60,14 +60,6 @@ internal sealed partial class MainForm
                 else
                     graphics.DrawRectangle(pen, x, y, size, size);
             }
-        }
-
-        /// <summary>A caption button's bounds in this control, which sits at the top of the form.</summary>
-        Rectangle Button(int hit, int dpi)
-        {
-            var bounds = WindowChrome.ButtonBounds(hit, owner.ClientSize.Width, dpi, Height);
-            bounds.Offset(-Left, -Top);
-            return bounds;
         }
     }
 }
