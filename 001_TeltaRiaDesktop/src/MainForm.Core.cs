@@ -83,8 +83,7 @@ internal sealed partial class MainForm
             if (!ReferenceEquals(client, active)) return;
             recoveryStreamStarted = true;
             // The system stays awake and the display on while the phone streams.
-            try { streamingPowerPolicy ??= new StreamingPowerPolicy(); }
-            catch (Exception error) when (error is DllNotFoundException or EntryPointNotFoundException) { }
+            streamingPowerPolicy ??= new StreamingPowerPolicy();
             RecordProcessingDebugCaptureRequest(settings);
             RefreshPhoneBackgroundConnection();
             EnsurePauseCacheSize(settings.Resolution);
