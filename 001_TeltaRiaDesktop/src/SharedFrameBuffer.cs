@@ -1,4 +1,6 @@
 using System.Buffers.Binary;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using TeltaRia.Video;
 
 namespace TeltaRia.Desktop;
@@ -26,6 +28,7 @@ internal sealed class SharedFrameBuffer : IDisposable
     private readonly byte[] header = new byte[HeaderSize];
     private readonly byte[] picture;
     private readonly int width, height;
+    private byte[] converted = [];
     private long sequence;
 
     public SharedFrameBuffer(StreamResolution resolution, StreamFrameRate frameRate, string path)
@@ -42,7 +45,7 @@ internal sealed class SharedFrameBuffer : IDisposable
         // Until the first picture the camera shows black.
         picture.AsSpan(0, width * height).Fill(16);
         picture.AsSpan(width * height).Fill(128);
-        Publish(VideoColorInfo.Bt709Limited);
+        lock (gate) Publish(VideoColorInfo.Bt709Limited);
     }
 
     public void WriteNv12(DecodedVideoFrame frame)
@@ -56,8 +59,44 @@ internal sealed class SharedFrameBuffer : IDisposable
         }
     }
 
-    /// <summary>Converts the bitmap to BT.709 limited-range NV12 and fits it.</summary>
-    public void Write(Bitmap bitmap) => WriteNv12(BackgroundCompositor.FromBitmap(bitmap, 0, 0, VideoColorInfo.Bt709Limited));
+    /// <summary>Converts the bitmap to BT.709 limited-range NV12 (odd edges trimmed) and fits it.</summary>
+    // It reads the pixels without drawing (unlike BackgroundCompositor.FromBitmap): callers on worker
+    // threads would otherwise draw with GDI+ beside the UI's text drawing, which corrupts libgdiplus's heap under Mono.
+    public void Write(Bitmap bitmap)
+    {
+        int w = bitmap.Width & ~1, h = bitmap.Height & ~1;
+        var data = bitmap.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+        var pixels = new byte[w * 4 * h];
+        try
+        {
+            for (int y = 0; y < h; y++) Marshal.Copy(data.Scan0 + y * data.Stride, pixels, y * w * 4, w * 4);
+        }
+        finally { bitmap.UnlockBits(data); }
+        lock (gate)
+        {
+            if (converted.Length != w * h * 3 / 2) converted = new byte[w * h * 3 / 2];
+            for (int y = 0; y < h; y += 2)
+                for (int x = 0; x < w; x += 2)
+                {
+                    int blue = 0, green = 0, red = 0;
+                    for (int i = 0; i < 4; i++)
+                    {
+                        int index = (y + i / 2) * w + x + i % 2, offset = index * 4;
+                        blue += pixels[offset]; green += pixels[offset + 1]; red += pixels[offset + 2];
+                        // BT.709 luma, scaled to 16..235.
+                        converted[index] = (byte)Math.Round(16 + (0.2126 * pixels[offset + 2] + 0.7152 * pixels[offset + 1]
+                            + 0.0722 * pixels[offset]) * 219 / 255);
+                    }
+                    // Chroma from the 2x2 sums: Cb = (B - Y) / 1.8556, Cr = (R - Y) / 1.5748, scaled to 224 steps.
+                    double luma = (0.2126 * red + 0.7152 * green + 0.0722 * blue) / 4;
+                    int uv = w * h + y / 2 * w + x;
+                    converted[uv] = (byte)Math.Clamp((int)Math.Round(128 + (blue / 4.0 - luma) / 1.8556 * 224 / 255), 16, 240);
+                    converted[uv + 1] = (byte)Math.Clamp((int)Math.Round(128 + (red / 4.0 - luma) / 1.5748 * 224 / 255), 16, 240);
+                }
+            resampler.ResizeToFit(converted, w, h, picture, width, height);
+            Publish(VideoColorInfo.Bt709Limited);
+        }
+    }
 
     private void Publish(VideoColorInfo color)
     {
