@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
+using System.Reflection;
 using System.Windows.Forms;
 using TeltaRia.Desktop;
 
@@ -81,14 +82,18 @@ public sealed class MainFormJobTests(NamespacePhone phone) : IDisposable
     public async Task FreezeHoldsTheLastFrame()
     {
         var window = await ConnectedAsync();
-        window.Ui(() => window.Form.ToggleFreeze());
-        Assert.True(window.Ui(() => window.Form.CameraFrozen));
-        await Task.Delay(300);
-        var held = Picture();
-        await Task.Delay(700);
-        Assert.Equal(held, Picture());
-        window.Ui(() => window.Form.ToggleFreeze());
-        await Until(() => !Picture().SequenceEqual(held));
+        await FreezeAndResumeAsync(window, () => window.Ui(() => window.Form.ToggleFreeze()));
+    }
+
+    [Fact]
+    public async Task TrayFreezeAndCameraItemsFollowTheLiveConnection()
+    {
+        var window = await ConnectedAsync();
+        var tray = window.Ui(() => ((NotifyIcon)typeof(MainForm).GetField("trayIcon", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window.Form)).ContextMenuStrip);
+        var freeze = window.Ui(() => tray.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == "Freeze video"));
+        var camera = window.Ui(() => tray.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == "Camera"));
+        await Until(() => window.Ui(() => freeze.Enabled && camera.DropDownItems.Cast<ToolStripItem>().All(item => item.Enabled)));
+        await FreezeAndResumeAsync(window, () => window.Ui(() => { Assert.True(freeze.Enabled); freeze.PerformClick(); }));
     }
 
     [Fact]
@@ -142,6 +147,19 @@ public sealed class MainFormJobTests(NamespacePhone phone) : IDisposable
         window.Ui(() => Button(window.Form, "Connect").PerformClick());
         await Until(() => window.Ui(() => Button(window.Form, "Connect").Text == "Disconnect") && EdgeColour(Picture()) == "red");
         return window;
+    }
+
+    // The output holds one picture while frozen and moves on once resumed.
+    private async Task FreezeAndResumeAsync(Window window, Action toggle)
+    {
+        toggle();
+        Assert.True(window.Ui(() => window.Form.CameraFrozen));
+        await Task.Delay(300);
+        var held = Picture();
+        await Task.Delay(700);
+        Assert.Equal(held, Picture());
+        toggle();
+        await Until(() => !Picture().SequenceEqual(held));
     }
 
     private (int Width, int Height, int FrameRate) Header()

@@ -506,6 +506,7 @@ internal sealed partial class MainForm
             performanceLabel.Text = $"{metrics.DecodeMilliseconds:0.0} ms decode  ·  {metrics.DroppedFrames} dropped";
             freezeButton.Enabled = isConnected && webcamSharing;
             UpdateCaptureActions();
+            UpdateTrayActions();
 
             if (!isFrozen && isConnected)
             {
