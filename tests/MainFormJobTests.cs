@@ -46,6 +46,21 @@ public sealed class MainFormJobTests(NamespacePhone phone) : IDisposable
     }
 
     [Fact]
+    public async Task ADroppedConnectionIsRecoveredEveryTime()
+    {
+        var window = await ConnectedAsync();
+        for (var drop = 0; drop < 2; drop++)
+        {
+            // Without the link the stream falls silent; the window reconnects once it is back.
+            phone.SetLink(false);
+            try { await Until(() => window.Ui(() => Labels(window.Form)).Contains("Reconnecting")); }
+            finally { phone.SetLink(true); }
+            await Until(() => window.Ui(() => Find<Button>(window.Form).Any(button => button.Text == "Disconnect")));
+            await NextPictureAsync();
+        }
+    }
+
+    [Fact]
     public async Task CaptureModeAppliesByReconnecting()
     {
         var window = await ConnectedAsync();
@@ -297,6 +312,9 @@ public sealed class NamespacePhone : IDisposable
         if (process.StandardOutput.ReadLine() is not { } line || !line.Contains("192.168.79.2"))
             throw new InvalidOperationException("The stand-in phone did not start (netns.sh needs root).");
     }
+
+    /// <summary>Takes this machine's end of the phone's link down or up.</summary>
+    public void SetLink(bool up) => Process.Start("ip", $"link set teltariat0 {(up ? "up" : "down")}")!.WaitForExit();
 
     public void Dispose()
     {

@@ -78,7 +78,9 @@ internal sealed partial class MainForm
             active.MetricsReported += OnMetrics;
             active.CameraStateReceived += state => SafeUi(() => ApplyCameraState(active, state));
             active.DeviceStateReceived += state => SafeUi(() => ApplyDeviceState(active, state));
-            active.Failed += error => SafeUi(() => _ = HandleConnectionFailureAsync(active, settings, error, allowRecovery));
+            // A failure while recovery runs goes back to its loop; a live connection that drops later is recovered
+            // however it was made.
+            active.Failed += error => SafeUi(() => _ = HandleConnectionFailureAsync(active, settings, error, true));
             await active.ConnectAsync(settings, cancellation);
             if (!ReferenceEquals(client, active)) return;
             recoveryStreamStarted = true;
