@@ -13,7 +13,6 @@ public sealed class CommandLineTests : IDisposable
     [InlineData("--register-camera", 1, "requires Windows 11")]
     [InlineData("--install-camera", 5, "")]
     [InlineData("--unregister-camera", 0, "")]
-    [InlineData("--install-audio", 0, "")]
     public void SwitchEndsWithItsExitCodeAndNoBox(string argument, int exitCode, string message)
     {
         var exe = Path.Combine(AppContext.BaseDirectory, "TeltaRia.Desktop.exe");

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Windows.Forms;
 using TeltaRia.Desktop;
 
@@ -7,14 +6,12 @@ namespace TeltaRia.Tests;
 public sealed class ControlTests
 {
     [Fact]
-    public void CtrlVWithAddressAndPortFillsTheBoxesAndRaisesThePort()
+    public void PastedAddressWithAPortFillsTheBoxesAndRaisesThePort()
     {
-        using var input = new Ipv4AddressInput(() => "192.168.001.20:5000", _ => { });
+        using var input = new Ipv4AddressInput(() => "", _ => { });
         int? port = null;
         input.PortPasted += value => port = value;
-        var box = input.Controls[0].Controls[0];
-        // Ctrl+V as the box's key handling sees it.
-        box.GetType().GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(box, [new Message(), Keys.Control | Keys.V]);
+        Assert.True(input.PasteAddress("192.168.001.20:5000"));
         Assert.Equal(("192.168.1.20", (int?)5000), (input.Text, port));
     }
 

@@ -29,26 +29,16 @@ public sealed class MediaFoundationH264DecoderTests
     }
 
     [Fact]
-    public void ThrowsStalledOnceMoreThan120InputsGaveNoPicture()
+    public void ThrowsStalledOnceMoreThan120InputsSinceTheLastResetGaveNoPicture()
     {
         using var decoder = new MediaFoundationH264Decoder(64, 48, 10, []);
-        for (var index = 0; index < 120; index++)
+        for (var index = 0; index < 220; index++)
         {
+            if (index == 100) decoder.Reset();
             Assert.Empty(decoder.Decode(Undecodable, index, index * 100_000_000L, 0, true));
         }
 
-        Assert.Throws<H264DecoderStalledException>(() => decoder.Decode(Undecodable, 120, 12_000_000_000L, 0, true));
-    }
-
-    [Fact]
-    public void ResetForgetsTheInputsStillWaitingForAPicture()
-    {
-        using var decoder = new MediaFoundationH264Decoder(64, 48, 10, []);
-        for (var index = 0; index < 200; index++)
-        {
-            if (index == 100) decoder.Reset();
-            decoder.Decode(Undecodable, index, index * 100_000_000L, 0, true);
-        }
+        Assert.Throws<H264DecoderStalledException>(() => decoder.Decode(Undecodable, 220, 22_000_000_000L, 0, true));
     }
 
     /// <summary>An IDR slice that names a picture parameter set the decoder never saw.</summary>

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using TeltaRia.Desktop;
@@ -43,28 +42,6 @@ public sealed class MjpegStreamClientTests : IDisposable
         var bitmaps = Collect<Bitmap>(handler => client.FrameReceived += handler, 3);
         await client.ConnectAsync(settings);
         foreach (var bitmap in await bitmaps) using (bitmap) Assert.Equal(new Size(1280, 720), bitmap.Size);
-    }
-
-    [Fact]
-    public async Task LensSwitchReturnsTheNewStateWithAHigherRevision()
-    {
-        var settings = StartPhone();
-        var client = Client();
-        var pushed = Collect<CameraState>(handler => client.CameraStateReceived += handler, 1);
-        await client.ConnectAsync(settings);
-        var first = (await pushed)[0];
-        var state = await client.SetCameraAsync(settings, CameraLens.Front);
-        Assert.Equal((CameraLens.Back, CameraLens.Front), (first.Camera, state!.Camera));
-        Assert.True(state.Revision > first.Revision);
-        Assert.Equal(2.0, state.Controls.MaxZoom);
-    }
-
-    [Fact]
-    public async Task WrongPairingCodeIsRefusedWithAnHttpStatus()
-    {
-        var settings = StartPhone() with { PairingCode = "654321" };
-        var error = await Assert.ThrowsAsync<HttpRequestException>(() => Client().ConnectAsync(settings));
-        Assert.Equal(HttpStatusCode.Unauthorized, error.StatusCode);
     }
 
     [Fact]

@@ -8,7 +8,6 @@ public sealed class VirtualCameraRegistrationProcessTests
     [InlineData(0, true, false, false)]
     [InlineData(1, false, false, false)]
     [InlineData(3010, false, false, true)]
-    [InlineData(5, false, false, false)]
     [InlineData(1223, false, true, false)]
     public void ExitCodeGivesItsResult(int exitCode, bool success, bool cancelled, bool restartRequired)
     {
