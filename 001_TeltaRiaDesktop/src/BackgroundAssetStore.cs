@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
 namespace TeltaRia.Desktop;
@@ -30,6 +31,12 @@ internal sealed class BackgroundAssetStore
         string extension = bytes.Take(8).SequenceEqual(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }) ? ".png"
             : bytes.Take(3).SequenceEqual(new byte[] { 0xFF, 0xD8, 0xFF }) ? ".jpg"
             : throw new InvalidDataException("Choose a PNG or JPEG image.");
+        // The limits that the Background page names: 20 MB, and 16 megapixels of an image that decodes.
+        if (bytes.Length > 20 * 1024 * 1024) throw new InvalidDataException("Choose an image of up to 20 MB.");
+        Size size;
+        try { using var image = Image.FromStream(new MemoryStream(bytes)); size = image.Size; }
+        catch (Exception error) when (error is ArgumentException or ExternalException or OutOfMemoryException) { throw new InvalidDataException("The image could not be read.", error); }
+        if ((long)size.Width * size.Height > 16_000_000) throw new InvalidDataException("Choose an image of up to 16 megapixels.");
         string id = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
         cancellationToken.ThrowIfCancellationRequested();
         Directory.CreateDirectory(directory);
