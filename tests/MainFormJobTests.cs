@@ -37,6 +37,14 @@ public sealed class MainFormJobTests(NamespacePhone phone) : IDisposable
     }
 
     [Fact]
+    public async Task FindFillsTheAddressAndPortOfThePhoneThatAnswers()
+    {
+        var window = Open(phone.Settings with { Address = "", Port = 5000 });
+        window.Ui(() => Button(window.Form, "Find").PerformClick());
+        await Until(() => window.Ui(() => (Find<Ipv4AddressInput>(window.Form).Single().Text, Find<TextBox>(window.Form).Single(box => box.MaxLength == 5).Text)) == ("192.168.79.2", "4747"));
+    }
+
+    [Fact]
     public async Task WrongPairingCodeIsReported()
     {
         var window = Open(phone.Settings with { PairingCode = "654321" });
@@ -112,6 +120,26 @@ public sealed class MainFormJobTests(NamespacePhone phone) : IDisposable
     }
 
     [Fact]
+    public async Task CameraFormatIsWrittenToTheProfileAndAutomaticFollowsACompatibilityApp()
+    {
+        // The window writes the profile only as the program builds it, with platform integration.
+        var window = Open(phone.Settings, true);
+        string Profile() => File.ReadAllText(CameraFormatProfileFile.PathFor(FramePath));
+        window.Ui(() => window.Form.SelectCameraFormat(CameraFormatMode.Standard));
+        Assert.Equal("standard", Profile());
+        window.Ui(() => window.Form.SelectCameraFormat(CameraFormatMode.Compatibility));
+        Assert.Equal("compatibility", Profile());
+        window.Ui(() => window.Form.SelectCameraFormat(CameraFormatMode.Automatic));
+        Assert.Equal("standard", Profile());
+        // A running app whose name the compatibility detection knows.
+        var app = Path.Combine(directory, "Discord");
+        File.Copy("/bin/sleep", app);
+        using var running = Process.Start(app, "60")!;
+        try { await Until(() => Profile() == "compatibility"); }
+        finally { running.Kill(); }
+    }
+
+    [Fact]
     public async Task SettingsSavedByTheDialogAreReadByANewWindow()
     {
         var window = Open(phone.Settings);
@@ -149,9 +177,9 @@ public sealed class MainFormJobTests(NamespacePhone phone) : IDisposable
     private string SettingsPath => Path.Combine(directory, "settings.json");
     private string FramePath => Path.Combine(directory, "camera.frame");
 
-    private Window Open(AppSettings settings)
+    private Window Open(AppSettings settings, bool platformIntegration = false)
     {
-        var window = new Window(() => new MainForm(settings, false, SettingsPath, FramePath));
+        var window = new Window(() => new MainForm(settings, platformIntegration, SettingsPath, FramePath));
         windows.Add(window);
         return window;
     }
