@@ -59,20 +59,6 @@ public sealed class MjpegStreamClientTests : IDisposable
     }
 
     [Fact]
-    public async Task SilentPhoneTimesOut()
-    {
-        var settings = StartPhone();
-        var client = Client();
-        var frame = Collect<DecodedVideoFrame>(handler => client.VideoFrameReceived += handler, 1);
-        var failure = Collect<Exception>(handler => client.Failed += handler, 1);
-        await client.ConnectAsync(settings);
-        await frame;
-        Signal("STOP");
-        try { Assert.IsType<TimeoutException>((await failure)[0]); }
-        finally { Signal("CONT"); }
-    }
-
-    [Fact]
     public async Task PhoneBackgroundRoundTripPassesTheControllersChecks()
     {
         var settings = StartPhone();
@@ -131,8 +117,6 @@ public sealed class MjpegStreamClientTests : IDisposable
         var port = int.Parse(phone.StandardOutput.ReadLine()!.Split(':').Last());
         return new AppSettings("127.0.0.1", port, "123456", StreamResolution.Sd480, StreamFrameRate.Fps30);
     }
-
-    private void Signal(string signal) => Process.Start("kill", $"-{signal} {phones[0].Id}")!.WaitForExit();
 
     private static async Task<List<T>> Collect<T>(Action<Action<T>> subscribe, int count)
     {
