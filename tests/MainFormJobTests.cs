@@ -112,11 +112,19 @@ public sealed class MainFormJobTests(NamespacePhone phone) : IDisposable
     public async Task TrayFreezeAndCameraItemsFollowTheLiveConnection()
     {
         var window = await ConnectedAsync();
-        var tray = window.Ui(() => ((NotifyIcon)typeof(MainForm).GetField("trayIcon", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window.Form)).ContextMenuStrip);
-        var freeze = window.Ui(() => tray.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == "Freeze video"));
-        var camera = window.Ui(() => tray.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == "Camera"));
+        var freeze = TrayItem(window, "Freeze video");
+        var camera = TrayItem(window, "Camera");
         await Until(() => window.Ui(() => freeze.Enabled && camera.DropDownItems.Cast<ToolStripItem>().All(item => item.Enabled)));
         await FreezeAndResumeAsync(window, () => window.Ui(() => { Assert.True(freeze.Enabled); freeze.PerformClick(); }));
+    }
+
+    [Fact]
+    public void TurningTheCameraOffGreysTheTrayCameraItems()
+    {
+        var window = Open(phone.Settings);
+        var lenses = TrayItem(window, "Camera").DropDownItems.Cast<ToolStripItem>();
+        window.Ui(() => Find<CheckBox>(window.Form).Single(box => box.Text == "Camera").Checked = false);
+        Assert.Equal([false, false], window.Ui(() => lenses.Select(item => item.Enabled).ToArray()));
     }
 
     [Fact]
@@ -251,6 +259,9 @@ public sealed class MainFormJobTests(NamespacePhone phone) : IDisposable
             _ => "magenta",
         };
     }
+
+    private static ToolStripMenuItem TrayItem(Window window, string text) => window.Ui(() =>
+        ((NotifyIcon)typeof(MainForm).GetField("trayIcon", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window.Form)).ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == text));
 
     private static IEnumerable<T> Find<T>(Control root) where T : Control =>
         root.Controls.Cast<Control>().SelectMany(child => (child is T found ? [found] : Enumerable.Empty<T>()).Concat(Find<T>(child)));

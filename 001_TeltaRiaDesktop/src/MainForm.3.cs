@@ -64,6 +64,8 @@ internal sealed partial class MainForm
         {
             button.Enabled = canEdit;
         }
+        // The tray's Camera items follow the lens tabs.
+        trayBackCameraItem.Enabled = trayFrontCameraItem.Enabled = canEdit;
         applyCaptureButton.Visible = false;
         applyCaptureButton.Enabled = false;
 
