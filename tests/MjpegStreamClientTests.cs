@@ -92,10 +92,13 @@ public sealed class MjpegStreamClientTests : IDisposable
         await client.ConnectAsync(settings);
         var state = await client.ConfigureDevicesAsync(settings with { SpeakerEnabled = true, SpeakerVolume = 40 });
         Assert.Equal((true, 40), (state!.Speaker, state.Volume));
-        await Task.Delay(1000);
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Add("X-Pairing-Code", settings.PairingCode);
-        var report = await http.GetStringAsync($"http://127.0.0.1:{settings.Port}/audio");
+        // The first sound reaches the phone once the capture and its link are up.
+        var waited = Stopwatch.StartNew();
+        string report;
+        do { await Task.Delay(250); report = await http.GetStringAsync($"http://127.0.0.1:{settings.Port}/audio"); }
+        while (report.Contains("\"chunks\": 0") && waited.Elapsed < TimeSpan.FromSeconds(15));
         Assert.Contains("\"sampleRate\": 48000", report);
         Assert.DoesNotContain("\"chunks\": 0", report);
     }
