@@ -34,6 +34,11 @@ public sealed class BackgroundOutputGateTests
         var composed = gate.Compose(camera, 1, 0.5, 0.5, clock.Timestamp);
         Assert.Equal(camera.Nv12, composed.Nv12);
         Assert.Equal(BackgroundState.Active, gate.Status.State);
+        // Long after, a new image meets a stale mask: its preparation starts its own deadline.
+        clock.Timestamp += 20_000;
+        gate.SetImage(new Bitmap(8, 8));
+        gate.Compose(camera, 1, 0.5, 0.5, clock.Timestamp);
+        Assert.Equal(BackgroundState.Preparing, gate.Status.State);
     }
 
     [Fact]

@@ -72,7 +72,9 @@ public sealed class MjpegStreamClientTests : IDisposable
         using var sha = SHA256.Create();
         var hash = string.Concat(sha.ComputeHash(bytes).Select(value => value.ToString("x2")));
         var view = new PhoneBackgroundView(1.5, 0.25, 0.75, 90);
-        using var controller = new PhoneBackgroundController(new PhoneBackgroundTransport(client, settings));
+        using var controller = new PhoneBackgroundController(new FirstClaimUnavailable(new PhoneBackgroundTransport(client, settings)));
+        // A phone that refuses the first claim is claimed again once it can serve.
+        await Assert.ThrowsAsync<InvalidDataException>(() => controller.QueueAsync(true, hash, bytes, view));
         var confirmed = Collect<PhoneBackgroundState>(handler => controller.Confirmed += (_, state) => handler(state), 1);
         await controller.QueueAsync(true, hash, bytes, view);
         var state = (await confirmed)[0];
@@ -82,6 +84,18 @@ public sealed class MjpegStreamClientTests : IDisposable
             frame => frame.PhoneBackground is { Composed: true });
         Assert.Equal(new PhoneBackgroundFrame(state.SessionToken, state.Revision, state.CaptureGeneration, true, true, false), composed.PhoneBackground);
         Assert.False(client.ResetPhoneBackgroundExpectationForExplicitOff());
+    }
+
+    // The phone's first claim answers that it cannot process backgrounds yet.
+    private sealed class FirstClaimUnavailable(IPhoneBackgroundTransport phone) : IPhoneBackgroundTransport
+    {
+        private int claims;
+        public async Task<PhoneBackgroundState> ClaimAsync(Guid sessionId, CancellationToken cancellation) =>
+            await phone.ClaimAsync(sessionId, cancellation) is var state && ++claims == 1 ? state with { Supported = false, Message = "The camera is busy." } : state;
+        public Task UploadAsync(Guid sessionId, string hash, byte[] image, CancellationToken cancellation) => phone.UploadAsync(sessionId, hash, image, cancellation);
+        public Task<PhoneBackgroundState> ConfigureAsync(Guid sessionId, long revision, bool enabled, string? hash, PhoneBackgroundView view, CancellationToken cancellation) =>
+            phone.ConfigureAsync(sessionId, revision, enabled, hash, view, cancellation);
+        public Task<PhoneBackgroundState> ReadAsync(Guid sessionId, CancellationToken cancellation) => phone.ReadAsync(sessionId, cancellation);
     }
 
     [Fact]

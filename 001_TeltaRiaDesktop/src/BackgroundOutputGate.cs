@@ -396,6 +396,8 @@ internal sealed class BackgroundOutputGate : IDisposable {
             // A selected asset is new user intent. An older automatic recovery
             // failure must not keep Background disabled or replace that asset.
             if (status.State == BackgroundState.Failed) RestartEpoch();
+            // The new asset's preparation gets its own 10-second deadline.
+            preparingAt = clock.Timestamp;
             SetStatus(demand ? BackgroundState.Preparing : BackgroundState.WaitingForStream,
                 demand ? "Preparing background…" : "Background starts when the camera connects");
         }

@@ -63,7 +63,7 @@ internal sealed class H264DecodeBuffer
                 ResetDecoder = true,
                 CodecConfiguration = codecConfiguration,
             });
-            return dropped;
+            return RecordDrops(dropped);
         }
     }
 

@@ -178,7 +178,8 @@ internal sealed partial class MainForm : Form
             if (!settings.WebcamEnabled) ClearDevicePreview();
             connectionSettings = settings;
             RecordProcessingDebugCaptureRequest(settings);
-            settings.Save(settingsFilePath);
+            try { if (enablePlatformIntegration || settingsFilePath is not null) settings.Save(settingsFilePath); }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException) { SetStatus("Device preferences could not be saved: " + error.Message, true); }
             ApplyDeviceState(active, state);
             if (settings.WebcamEnabled) RefreshPhoneBackgroundConnection();
         }

@@ -81,8 +81,8 @@ internal sealed class MediaFoundationH264Decoder : IH264FrameDecoder
         // Size of a tightly packed NV12 picture: a luma plane plus a half-size interleaved chroma
         // plane. For 1920x1080 that is 1920*1080*3/2 = 3,110,400 bytes.
         expectedLength = checked(width * height * 3) / 2;
-        // Takes a shared Media Foundation lease. The catch below returns it if construction fails,
-        // because Dispose never runs on a half-built object.
+        // Takes a shared Media Foundation lease. The catch below returns it, with the transform and
+        // any device, if construction fails, because Dispose never runs on a half-built object.
         mediaFoundationLifetime = MediaFoundationRuntime.Acquire();
         try
         {
@@ -118,6 +118,8 @@ internal sealed class MediaFoundationH264Decoder : IH264FrameDecoder
         }
         catch
         {
+            decoder?.Dispose();
+            DisposeHardwareDecoding();
             mediaFoundationLifetime.Dispose();
             throw;
         }

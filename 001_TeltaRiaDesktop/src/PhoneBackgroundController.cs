@@ -145,9 +145,10 @@ internal sealed class PhoneBackgroundController : IDisposable
                     // one session token covers later uploads.
                     claimed ??= await transport.ClaimAsync(SessionId, cancellation.Token).ConfigureAwait(false);
                     // A missing or non-positive token is treated as a phone build without this
-                    // protocol.
+                    // protocol. A refused claim is not kept, so the next request claims again.
                     if (claimed.SessionToken <= 0)
                     {
+                        claimed = null;
                         throw new InvalidDataException("Install the new Android prototype to use phone background processing.");
                     }
                     hasClaimed = true;
@@ -155,6 +156,7 @@ internal sealed class PhoneBackgroundController : IDisposable
                     // background off keeps working.
                     if (request.Enabled && claimed.UnavailableReason is { } claimFailure)
                     {
+                        claimed = null;
                         throw new InvalidDataException(claimFailure);
                     }
 
@@ -204,8 +206,8 @@ internal sealed class PhoneBackgroundController : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    // A failure leaves claim and upload in place, so the next request retries
-                    // without reclaiming unless asked.
+                    // A failure after an accepted claim leaves claim and upload in place, so the
+                    // next request retries without reclaiming unless asked.
                     if (request.Version == Version) Failed?.Invoke(request.Version, ex);
                     request.Completion.TrySetException(ex);
                 }
