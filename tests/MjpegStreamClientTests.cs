@@ -90,8 +90,11 @@ public sealed class MjpegStreamClientTests : IDisposable
     private sealed class FirstClaimUnavailable(IPhoneBackgroundTransport phone) : IPhoneBackgroundTransport
     {
         private int claims;
-        public async Task<PhoneBackgroundState> ClaimAsync(Guid sessionId, CancellationToken cancellation) =>
-            await phone.ClaimAsync(sessionId, cancellation) is var state && ++claims == 1 ? state with { Supported = false, Message = "The camera is busy." } : state;
+        public async Task<PhoneBackgroundState> ClaimAsync(Guid sessionId, CancellationToken cancellation)
+        {
+            var state = await phone.ClaimAsync(sessionId, cancellation);
+            return ++claims == 1 ? state with { Supported = false, Message = "The camera is busy." } : state;
+        }
         public Task UploadAsync(Guid sessionId, string hash, byte[] image, CancellationToken cancellation) => phone.UploadAsync(sessionId, hash, image, cancellation);
         public Task<PhoneBackgroundState> ConfigureAsync(Guid sessionId, long revision, bool enabled, string? hash, PhoneBackgroundView view, CancellationToken cancellation) =>
             phone.ConfigureAsync(sessionId, revision, enabled, hash, view, cancellation);
