@@ -210,7 +210,6 @@ internal sealed partial class MainForm
         var lens = (cameraInput.SelectedItem as CameraChoice)?.Value;
         trayBackCameraItem.Checked = lens == CameraLens.Back;
         trayFrontCameraItem.Checked = lens == CameraLens.Front;
-        trayBackCameraItem.Enabled = trayFrontCameraItem.Enabled = CanEditCaptureSettings;
         UpdateBackgroundTray();
     }
 
