@@ -29,13 +29,13 @@ internal sealed partial class MainForm
             button.Checked = presetMode == mode;
         }
 
+        updatingCaptureMode = false;
+        UpdateCaptureActions();
         // CaptureModes.Summary may return null for a preset, and then the manual description is
-        // shown instead.
+        // shown instead. It is written after the capture actions, which set their own hint.
         captureModeHint.Text = (presetMode is { } preset
             ? CaptureModes.Summary(preset)
             : null) ?? $"Manual: {SelectedResolution.Label()} / {SelectedFrameRate.Label()} target.";
-        updatingCaptureMode = false;
-        UpdateCaptureActions();
     }
 
     private bool CanEditCaptureSettings =>
