@@ -57,6 +57,9 @@ public sealed class MainFormJobTests(NamespacePhone phone) : IDisposable
     public async Task ADroppedConnectionIsRecoveredEveryTime()
     {
         var window = await ConnectedAsync();
+        // A lens chosen while connected is the one the reconnect asks for.
+        window.Ui(() => Find<RadioButton>(window.Form).Single(button => button.Text == "Front").PerformClick());
+        await Until(() => EdgeColour(Picture()) == "black");
         for (var drop = 0; drop < 2; drop++)
         {
             // Without the link the stream falls silent; the window reconnects once it is back.
@@ -65,6 +68,8 @@ public sealed class MainFormJobTests(NamespacePhone phone) : IDisposable
             finally { phone.SetLink(true); }
             await Until(() => window.Ui(() => Find<Button>(window.Form).Any(button => button.Text == "Disconnect")));
             await NextPictureAsync();
+            await Task.Delay(500);
+            Assert.Equal("black", EdgeColour(Picture()));
         }
     }
 
@@ -180,6 +185,14 @@ public sealed class MainFormJobTests(NamespacePhone phone) : IDisposable
         Assert.Null(window.Ui(() => window.Form.SaveBackgroundPreferences(imported with { Enabled = true })));
         // The placeholder model finds no person, so the whole picture is the blue background.
         await Until(() => EdgeColour(Picture()) == "blue", 60);
+        // Turning the background off while frozen applies once the camera, turned off and on, ends the pause.
+        window.Ui(() => window.Form.ToggleFreeze());
+        Assert.Null(window.Ui(() => window.Form.SaveBackgroundPreferences(imported with { Enabled = false })));
+        var camera = window.Ui(() => Find<CheckBox>(window.Form).Single(box => box.Text == "Camera"));
+        window.Ui(() => camera.Checked = false);
+        await Until(() => window.Ui(() => Labels(window.Form)).Contains("Camera off"));
+        window.Ui(() => camera.Checked = true);
+        await Until(() => EdgeColour(Picture()) == "red");
     }
 
     private string SettingsPath => Path.Combine(directory, "settings.json");

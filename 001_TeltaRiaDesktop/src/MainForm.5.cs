@@ -240,6 +240,9 @@ internal sealed partial class MainForm : Form
 
     private void ClearDevicePreview()
     {
+        // As on a disconnect, the pause ends first and the background resumes with it, committing
+        // a change held for the resume.
+        lock (cropFrameGate) if (isFrozen) { isFrozen = false; ResumeBackground(); }
         connectionRail.SetSignal(false);
         bitrateLabel.Text = "— Mbps";
         StopPauseVideo();
@@ -256,7 +259,6 @@ internal sealed partial class MainForm : Form
         var replaced = preview.Image;
         preview.Image = null;
         replaced?.Dispose();
-        isFrozen = false;
         UpdatePauseControls();
         freezeButton.Text = "Freeze video";
         freezeButton.Enabled = false;
