@@ -79,8 +79,9 @@ internal sealed partial class MainForm
             active.CameraStateReceived += state => SafeUi(() => ApplyCameraState(active, state));
             active.DeviceStateReceived += state => SafeUi(() => ApplyDeviceState(active, state));
             // A failure while recovery runs goes back to its loop; a live connection that drops later is recovered
-            // however it was made, with the lens and devices changed while it ran.
-            active.Failed += error => SafeUi(() => _ = HandleConnectionFailureAsync(active, ReferenceEquals(client, active) ? connectionSettings : settings, error, true));
+            // however it was made, with the lens and devices changed while it ran (a failure from a replaced
+            // client is ignored before its settings are read).
+            active.Failed += error => SafeUi(() => _ = HandleConnectionFailureAsync(active, connectionSettings, error, true));
             await active.ConnectAsync(settings, cancellation);
             if (!ReferenceEquals(client, active)) return;
             recoveryStreamStarted = true;
